@@ -1,0 +1,6 @@
+namespace SelneZo
+{
+    internal static partial class PerceptionService
+    {
+    }
+}
