@@ -1,6 +1,6 @@
 namespace Dratetra.DemoBridge;
 
-internal delegate void ProgressFn(string label, int percent, string note);
+internal delegate void ProgressFn(string label, int percent, string note = null);
 
 internal delegate BuildResult Builder(Spec spec, ProgressFn progress);
 

@@ -26,6 +26,8 @@ namespace Dratetra.DemoBridge {
                 };
                 int port = ResolvePort();
                 Log.Write("Dratetra.DemoBridge 启动，端口 " + port.ToString(CultureInfo.InvariantCulture));
+                // Mono 没有 COM：改用 stubs/Wps 的 WPS 自动化替身。
+                if (Type.GetType("Mono.Runtime") != null) OfficeCom.Factory = WpsStandIn.WpsApps.Create;
                 var jobs = new JobManager(BridgeBuilder.Build);
                 new HttpServer(jobs, port).Start();
                 // HttpServer presumably serves on its own threads; the main thread just keeps the

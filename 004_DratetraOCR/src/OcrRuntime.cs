@@ -644,6 +644,11 @@ namespace Dratetra.OCR
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadLibraryW(string fileName);
 
+        // Mono on Linux has no kernel32: the Unix loader takes the library (RTLD_NOW | RTLD_GLOBAL),
+        // and the payload's Microsoft.ML.OnnxRuntime.dll.config maps DllImport("onnxruntime") to it.
+        [DllImport("libdl.so.2")]
+        private static extern IntPtr dlopen(string fileName, int flags);
+
         /// <summary>
         /// Runs only under Gate through EnsureLoaded, so the plain flag is enough to keep the
         /// handler from being added twice.
@@ -930,7 +935,7 @@ namespace Dratetra.OCR
 
             // Keeping the handle without freeing it keeps onnxruntime.dll loaded for the life of
             // the process.
-            _nativeHandle = LoadLibraryW(ort);
+            _nativeHandle = Environment.OSVersion.Platform == PlatformID.Unix ? dlopen(ort, 0x102) : LoadLibraryW(ort);
             if (_nativeHandle == IntPtr.Zero)
             {
                 throw new DratetraException("本地 OCR 引擎加载失败（错误码 " + Marshal.GetLastWin32Error().ToString(CultureInfo.InvariantCulture) + "）。");

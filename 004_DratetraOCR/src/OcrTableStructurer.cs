@@ -1185,7 +1185,7 @@ namespace Dratetra.OCR
         /// <summary>
         /// 合并同一格内的两行文字；英文和数字之间要保留空格，中文直接相连。
         /// </summary>
-        private static string Append(string left, string right)
+        internal static string Append(string left, string right)
         {
             string value = right == null ? string.Empty : right.Trim();
             if (value.Length == 0)
@@ -1323,7 +1323,7 @@ namespace Dratetra.OCR
             return groups;
         }
 
-        private static List<RowCluster> ClusterRows(List<OcrTextBox> boxes)
+        internal static List<RowCluster> ClusterRows(List<OcrTextBox> boxes)
         {
             // The tolerance is 0.7 of the median box height, at least 1 px. For example, median
             // height 20 gives a 14 px window.
@@ -1433,7 +1433,7 @@ namespace Dratetra.OCR
         }
 
         /// <summary>聚类中心排序后，以相邻中心的中点作区间边界。</summary>
-        private static double[] BuildBounds(List<double> centers, double max)
+        internal static double[] BuildBounds(List<double> centers, double max)
         {
             List<double> sorted = new List<double>(centers);
             sorted.Sort();
@@ -1476,7 +1476,7 @@ namespace Dratetra.OCR
 
             return values;
         }
-        private static int ColumnIndex(double x, double[] bounds)
+        internal static int ColumnIndex(double x, double[] bounds)
         {
             for (int i = 0; i + 1 < bounds.Length; i++)
             {
@@ -1517,7 +1517,7 @@ namespace Dratetra.OCR
             return y >= bounds[firstDataRow] ? bounds.Length - 2 : firstDataRow;
         }
 
-        private static double[,] BuildFontSizes(List<OcrTextBox> boxes, double[] columnBounds, double[] rowBounds, int rowCount, int colCount)
+        internal static double[,] BuildFontSizes(List<OcrTextBox> boxes, double[] columnBounds, double[] rowBounds, int rowCount, int colCount)
         {
             double[,] cellHeights = new double[rowCount, colCount];
             foreach (OcrTextBox box in boxes)
@@ -1585,7 +1585,7 @@ namespace Dratetra.OCR
             return heights.Count % 2 == 1 ? heights[heights.Count / 2] : (heights[heights.Count / 2 - 1] + heights[heights.Count / 2]) * 0.5;
         }
 
-        private sealed class RowCluster
+        internal sealed class RowCluster
         {
             public List<OcrTextBox> Boxes { get; } = new List<OcrTextBox>();
             /// <summary>

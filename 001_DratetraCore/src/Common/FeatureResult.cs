@@ -6,7 +6,7 @@ namespace Dratetra.Core.Common
     public sealed record FeatureResult(FeatureStatus Status, string Message, int Processed = 0, int Failed = 0)
     {
         /// <summary>执行成功 — 可带处理数 / 失败数。</summary>
-        public static FeatureResult Ok(string message, int processed = 0, int failed = 0) =>
+        public static FeatureResult Ok(string message = "", int processed = 0, int failed = 0) =>
             new(FeatureStatus.Success, message, processed, failed);
 
         /// <summary>执行出错。</summary>

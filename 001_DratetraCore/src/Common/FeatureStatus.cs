@@ -13,5 +13,14 @@ namespace Dratetra.Core.Common
 
         /// <summary>只是提示，不算成功也不算失败（如未识别到有效数字）。</summary>
         Info,
+
+        /// <summary>同 <see cref="Success"/>。</summary>
+        OK = Success,
+
+        /// <summary>同 <see cref="Failed"/>。</summary>
+        Error = Failed,
+
+        /// <summary>被拦下未执行，同 <see cref="Failed"/>。</summary>
+        Blocked = Failed,
     }
 }

@@ -12,7 +12,7 @@ public static class ReadWindow
     /// Returns at most maxCols columns, and as many rows as the budget allows. For example,
     /// 100000×50 with the defaults gives 30 columns and 20000/30 = 666 rows.
     /// </summary>
-    public static (int Rows, int Cols) Compute(int rows, int cols, int cellBudget = CellBudget, int maxCols = MaxCols)
+    public static (int rows, int cols) Compute(int rows, int cols, int cellBudget = CellBudget, int maxCols = MaxCols)
     {
         // An empty or negative shape still gets a 1×1 window.
         if (rows < 1 || cols < 1)

@@ -11,5 +11,8 @@ namespace Dratetra.Core.Recipe
 
         /// <summary>输出维度与目标区域不符。</summary>
         Mismatch,
+
+        /// <summary>同 <see cref="Mismatch"/>。</summary>
+        TooLarge = Mismatch,
     }
 }

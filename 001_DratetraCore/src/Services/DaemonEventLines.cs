@@ -25,7 +25,7 @@ public static class DaemonEventLines
         $"{{\"t\":\"{now:yyyy-MM-dd HH:mm:ss}\",\"id\":\"{Esc(installId)}\",\"seq\":{TrackedEvent.NextSeq()},\"type\":\"blocked-suspect\",\"detail\":\"{Esc(detail ?? "")}\"}}";
 
     /// <summary>最小 JSON 转义(值可能含 " \ 换行/控制字符,得转,不引第二 JSON 库)。</summary>
-    private static string Esc(string s)
+    internal static string Esc(string s)
     {
         // Null yields "" so the interpolated JSON string never contains the word null; an empty
         // input passes through unchanged.

@@ -6,7 +6,7 @@ using System.Text;
 namespace Dratetra.Core.Services;
 
 /// <summary>install 指纹计算(PLAN §3.1):指纹=SHA256(HKLM\SOFTWARE\Microsoft\Cryptography MachineGuid + salt),
-/// salt 固定常量。**跨平台安全**:非 Windows 或读注册表失败一律返回 ""。</summary>
+/// salt 固定常量。非 Windows 以系统 machine id(/etc/machine-id)代替 MachineGuid;读取失败一律返回 ""。</summary>
 public static class FingerprintComputer
 {
     /// <summary>盐(PLAN §3.1 固定算法常量)。Compute=SHA256(MachineGuid + Salt) → 64 hex。</summary>
@@ -43,12 +43,12 @@ public static class FingerprintComputer
 
     /// <summary>读 HKLM\SOFTWARE\Microsoft\Cryptography 的 MachineGuid(带 WOW6464 标志读 64 位视图,
     /// 防 32 位进程被 WOW64 重定向)。
-    /// 非 Windows **返回 ""(不 P/Invoke)**;其余异常兜底返回 ""。</summary>
+    /// 非 Windows **读 /etc/machine-id(不 P/Invoke)**,缺失时返回 "";其余异常兜底返回 ""。</summary>
     public static string GetMachineGuid()
     {
         // The platform check comes before the try, so the advapi32 import is never invoked off
-        // Windows.
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return "";
+        // Windows; there the system's machine id stands in for the registry value.
+        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return ReadMachineId("/etc/machine-id");
         try
         {
             var sb = new StringBuilder(128);
@@ -60,6 +60,12 @@ public static class FingerprintComputer
                 "MachineGuid", RrfRtRegSz | RrfSubkeyWow6464Key, out type, sb, ref cap);
             return rc == 0 ? sb.ToString() : "";
         }
+        catch { return ""; }
+    }
+
+    private static string ReadMachineId(string path)
+    {
+        try { return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path).Trim() : ""; }
         catch { return ""; }
     }
 }

@@ -7,13 +7,6 @@ using System.Threading.Tasks;
 
 namespace Dratetra.Core.Services;
 
-/// <summary>注册通道抽象(纯逻辑可单测,无 Office 依赖):Register 给指纹拿 install_id。
-/// HttpRegisterChannel 生产(POST /api/register);测试用假通道。</summary>
-public interface IRegisterChannel
-{
-    Task<string?> RegisterAsync(string fingerprint, CancellationToken ct);
-}
-
 /// <summary>HTTP 注册实现:POST {url}/api/register 请求体 {"fingerprint":"...","source":"..."},解析响应 install_id。
 /// source 只取 "handshake" 或 "register"(其余值一律按 "register")。
 /// 网络失败/异常返回 null(调用方兜底)。ServerUrl 可为逗号分隔的候选端点串(<see cref="EndpointList.Parse"/>);

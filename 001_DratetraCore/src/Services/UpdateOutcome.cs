@@ -19,5 +19,8 @@ namespace Dratetra.Core.Services
         Committed,
 
         RolledBack,
+
+        /// <summary>本轮在进入编排前就结束（无 server / 探测失败 / manifest 无效 / 已隔离 / 异常）。</summary>
+        Skipped,
     }
 }
