@@ -84,6 +84,7 @@ namespace WelneZo
             try
             {
                 // Consent is reloaded here because it can change after startup.
+                AppConfig.Load().Refresh();
                 if (!AppConfig.Load().TelemetryEnabled) return; // consent 关掉：哨兵不动
                 var onLoad = LastOnLoadAt();
                 // 5 s of slack lets an OnLoad logged just before this process's start time still
@@ -160,6 +161,7 @@ namespace WelneZo
         private void RunCycle()
         {
             // Uploads and heartbeat happen only with consent; update checks run regardless of it.
+            AppConfig.Load().Refresh();
             if (AppConfig.Load().TelemetryEnabled)
             {
                 try { _uploader.FlushAsync().GetAwaiter().GetResult(); }

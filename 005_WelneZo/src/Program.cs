@@ -55,7 +55,10 @@ namespace WelneZo
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new DaemonContext(trayMode));
+            // Disposing the context removes the tray icon before exit (under Mono its finalizer
+            // would otherwise crash the process with exit code 255).
+            using var context = new DaemonContext(trayMode);
+            Application.Run(context);
         }
 
         /// <summary>向后台实例发 shutdown 信号并立即返回（best-effort；无后台实例则 no-op）。</summary>
@@ -104,8 +107,10 @@ namespace WelneZo
             {
                 try
                 {
+                    // HasExited is polled: under Mono WaitForExit returns at once for a process
+                    // that is not our child.
                     using (var parent = Process.GetProcessById(pid))
-                        parent.WaitForExit();
+                        while (!parent.HasExited) Thread.Sleep(1000);
                 }
                 catch { /* parent already gone or not accessible — still exit */ }
                 try { Environment.Exit(0); } catch { }

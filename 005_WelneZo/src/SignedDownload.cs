@@ -26,7 +26,7 @@ namespace WelneZo
         }
 
         // 解开 .zip，校验包根层所有 Dratetra*.dll / Dratetra*.exe 的 Authenticode 签名：任何一个不符 → 整个更新被拒并抛异常。
-        // - 只验包根层、以 Dratetra 开头的 .dll / .exe：manifest、资源和子目录条目不验签
+        // - 只验包根层、以 Dratetra 开头的 .dll / .exe 与 SelneZo.dll：manifest、资源和子目录条目不验签
         // - 多个 .dll / .exe 都验（含替换后会被拉起的 Dratetra.DemoBridge.exe），SelneZo.dll 必须存在且验签通过
         // - 临时解出的 dll 验完删除，不残留
         internal static byte[] VerifyPackage(byte[] pkg)
@@ -54,7 +54,8 @@ namespace WelneZo
                         bool isDll = rel.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
                         bool isExe = rel.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
                         if (!isDll && !isExe) continue;
-                        if (!rel.StartsWith("Dratetra", StringComparison.OrdinalIgnoreCase)) continue;
+                        if (!rel.StartsWith("Dratetra", StringComparison.OrdinalIgnoreCase)
+                            && !rel.Equals("SelneZo.dll", StringComparison.OrdinalIgnoreCase)) continue;
                         var temp = Path.Combine(Path.GetTempPath(), "dratetra-verify-" + Guid.NewGuid().ToString("N") + (isExe ? ".exe" : ".dll"));
                         temps.Add(temp);
                         entry.ExtractToFile(temp, overwrite: true);

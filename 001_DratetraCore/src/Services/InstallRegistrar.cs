@@ -10,7 +10,7 @@ namespace Dratetra.Core.Services;
 /// **纯编排(可单测)**:指纹获取器 + 注册通道 + 配置读写全部注入。
 ///
 /// 复用 <see cref="AppConfig"/> 的属性(InstallId/Fingerprint/Registered/LegacyInstallId + SetInstalled)。
-/// 全程 try/catch 兜底不抛:非 Windows 指纹为 "" → 静默跳过。</summary>
+/// 全程 try/catch 兜底不抛:读不到机器标识(指纹为 "")→ 静默跳过。</summary>
 public sealed class InstallRegistrar
 {
     private readonly AppConfig _config;
@@ -18,13 +18,11 @@ public sealed class InstallRegistrar
     private readonly Func<string> _machineGuid;
 
     /// <param name="machineGuid">可注入的 MachineGuid 获取器;测试传假实现(跨平台测试不依赖真实 HKLM)。缺省
-    /// 用 FingerprintComputer.GetMachineGuid(非 Windows 返回 "",本类整体静默跳过)。</param>
+    /// 用 FingerprintComputer.GetMachineGuid(Windows 读注册表 MachineGuid,其他系统读 /etc/machine-id;读不到返回 "",本类整体静默跳过)。</param>
     public InstallRegistrar(AppConfig config, IRegisterChannel channel, Func<string>? machineGuid = null)
     {
         _config = config ?? throw new ArgumentNullException(nameof(config));
         _channel = channel ?? throw new ArgumentNullException(nameof(channel));
-        // The default reader returns "" off Windows, which makes every attempt return false
-        // without posting.
         _machineGuid = machineGuid ?? FingerprintComputer.GetMachineGuid;
     }
 
@@ -36,7 +34,7 @@ public sealed class InstallRegistrar
     /// 失败则共最多尝试 <paramref name="maxAttempts"/> 次(两次尝试之间 500ms 冷却),仍全败返回 false。
     /// **默认 maxAttempts=1**:单次、无隐式重试。
     /// **force=true**:首次尝试跳过 Registered/InstallId 命中的短路、无条件重新指纹+注册;
-    /// 指纹为空(非 Windows)仍静默跳过(→false)。</summary>
+    /// 指纹为空(读不到机器标识)仍静默跳过(→false)。</summary>
     public async Task<bool> EnsureRegisteredAsync(CancellationToken ct, int maxAttempts = 1, bool force = false)
     {
         // maxAttempts>=1:下限保护(0/负数当 1 单次尝试);上限由调用方控制。
@@ -72,7 +70,7 @@ public sealed class InstallRegistrar
             if (!force && _config.Registered && _config.InstallId.Length > 0) return true;
 
             var machineGuid = _machineGuid();
-            // 仅 MachineGuid 为空才短路(非 Windows / 读注册表失败);force 模式也照常算+POST。
+            // 仅 MachineGuid 为空才短路(读不到机器标识);force 模式也照常算+POST。
             if (machineGuid.Length == 0) return false;
 
             // 指纹:已落盘且是 64 位小写 hex 就用缓存,否则现算并保存
