@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Security.Cryptography;
-using Dratetra.Core.Core;
 using Dratetra.Core.Services;
 
 namespace SelneZo

@@ -14,10 +14,6 @@ namespace SelneZo
     // 可折叠为圆形图标，点击图标展开恢复。
     public sealed class AifForm : Form
     {
-        // 预加载对应架构的 WebView2Loader.dll。
-        [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
-        private static extern IntPtr LoadLibrary(string path);
-
         private readonly WebView2 _web = new WebView2 { Dock = DockStyle.Fill };
         // AI 对话会话（历史存 ai-history.json）；关窗时通知会话。
         private AiChatSession _chat;
@@ -116,7 +112,7 @@ namespace SelneZo
                 // Any interop failure, such as the host being unavailable, falls through to the
                 // catch and returns false.
                 IntPtr h = new IntPtr(Globals.ThisAddIn.App.Hwnd);
-                if (h != IntPtr.Zero && GetWindowRect(h, out RECT rc))
+                if (h != IntPtr.Zero && GetHostWindowRect(h, out RECT rc))
                 {
                     int rw = rc.Right - rc.Left, rh = rc.Bottom - rc.Top;
                     // A minimized window sits at about -32000, so the -10000 bound and the 200px
@@ -134,6 +130,22 @@ namespace SelneZo
 
         [DllImport("user32.dll")]
         private static extern bool GetWindowRect(IntPtr hWnd, out RECT rect);
+
+        // user32 exists only on Windows; elsewhere the host window is a WinForms control in this
+        // process, so its screen bounds come from the control itself.
+        private static bool GetHostWindowRect(IntPtr h, out RECT rc)
+        {
+            try { return GetWindowRect(h, out rc); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
+            {
+                rc = default(RECT);
+                Control c = Control.FromHandle(h);
+                if (c == null) return false;
+                Rectangle b = c.Parent == null ? c.Bounds : c.RectangleToScreen(c.ClientRectangle);
+                rc = new RECT { Left = b.Left, Top = b.Top, Right = b.Right, Bottom = b.Bottom };
+                return true;
+            }
+        }
 
         [StructLayout(LayoutKind.Sequential)]
         private struct RECT { public int Left, Top, Right, Bottom; }
@@ -240,7 +252,7 @@ namespace SelneZo
                 // WebView2 Loader 按架构分目录（WebView2Loader64|32）：
                 // 预加载对应架构 Loader。WebView2 运行时本身随系统已装，Loader 只是胶水。
                 string loaderSub = Environment.Is64BitProcess ? "WebView2Loader64" : "WebView2Loader32";
-                LoadLibrary(Path.Combine(baseDir, loaderSub, "WebView2Loader.dll"));
+                MallFormV2.TryLoadLibrary(Path.Combine(baseDir, loaderSub, "WebView2Loader.dll"));
                 // 进程级单例（与 MallFormV2 共用环境，不重复建环境引发 ERROR_INVALID_STATE）
                 if (MallFormV2.SharedEnv == null)
                 {

@@ -156,7 +156,7 @@ namespace SelneZo
                           .Append(FormatCategory.Describe(fmt ?? "", hasF));
                     }
                     catch { continue; }
-                    finally { if (data != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(data); }
+                    finally { if (data != null && System.Runtime.InteropServices.Marshal.IsComObject(data)) System.Runtime.InteropServices.Marshal.ReleaseComObject(data); }
                 }
                 return sb.Length > 0 ? "格式类型：" + sb : "";
             }

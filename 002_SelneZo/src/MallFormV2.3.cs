@@ -1,15 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using MetalAutomation.Excel.Models;
-using MetalAutomation.Excel.Services;
 using Excel = Microsoft.Office.Interop.Excel;
 using Label = System.Windows.Forms.Label;
 using Dratetra.Core.Algorithms;
 using Dratetra.Core.Common;
-using Dratetra.Core.Informatization;
-using Dratetra.Core.Security.Authentication;
-using Dratetra.SmartLatex;
 
 namespace SelneZo
 {

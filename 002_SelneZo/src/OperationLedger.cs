@@ -141,7 +141,7 @@ namespace SelneZo
             var b = new StringBuilder();
             try
             {
-                string dir = MallForm.ModulesDir;
+                string dir = MallFormV2.ModulesDir;
                 // Names of subfolders of the modules folder, or an empty list when it does not
                 // exist.
                 string[] mods = System.IO.Directory.Exists(dir)

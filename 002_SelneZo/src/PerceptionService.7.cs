@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools.Ribbon;
 using System.Windows.Forms;
 using System.Text;
 using System.Linq;

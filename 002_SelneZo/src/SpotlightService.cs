@@ -74,6 +74,29 @@ namespace SelneZo
             catch (Exception ex) { ThisAddIn.SafeLog("SPOTLIGHT cleanup failed: " + ex.Message); }
         }
 
+        private static void Enable()
+        {
+            Application app = Globals.ThisAddIn.App;
+            if (app == null) return;
+            _enabled = true;
+            app.SheetSelectionChange += OnSelectionChange;
+            app.SheetActivate += OnSheetActivate;
+            Worksheet sheet = ActiveSheet(app);
+            FollowSheet(sheet);
+            Recalculate(sheet);
+            ThisAddIn.SafeLog("SPOTLIGHT enabled");
+        }
+
+        private static void Unsubscribe(Application app)
+        {
+            try
+            {
+                app.SheetSelectionChange -= OnSelectionChange;
+                app.SheetActivate -= OnSheetActivate;
+            }
+            catch (Exception ex) { ThisAddIn.SafeLog("SPOTLIGHT unsubscribe failed: " + ex.Message); }
+        }
+
         private static void OnSelectionChange(object sh, Range target)
         {
             if (!_enabled) return;

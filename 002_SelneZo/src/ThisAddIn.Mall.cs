@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using Microsoft.Office.Tools;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Dratetra.Core.Abstractions;
@@ -40,6 +39,13 @@ namespace SelneZo
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "LoadLibrary")]
         private static extern IntPtr LoadLibrary(string path);
+
+        /// <summary>LoadLibrary where kernel32 exists; elsewhere (Mono on Linux) there is no loader to preload.</summary>
+        internal static IntPtr TryLoadLibrary(string path)
+        {
+            try { return LoadLibrary(path); }
+            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) { return IntPtr.Zero; }
+        }
 
         internal static CoreWebView2Environment SharedEnv;
 
@@ -134,7 +140,7 @@ namespace SelneZo
                 // Preloads the loader matching the process bitness from the add-in folder before
                 // the environment is created. Only the handle result is logged, and failure is not
                 // fatal here.
-                IntPtr libHandle = LoadLibrary(loaderDll);
+                IntPtr libHandle = TryLoadLibrary(loaderDll);
                 log = "baseDir=" + baseDir + " is64=" + Environment.Is64BitProcess
                     + " loader=" + loaderDll + " handle=" + (libHandle == IntPtr.Zero ? "0" : "ok");
                 string userDataFolder = Directory.Exists(@"C:\DratetraOffice")

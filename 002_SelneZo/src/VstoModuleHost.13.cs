@@ -6,7 +6,6 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Dratetra.Core.Abstractions;
 using Dratetra.Core.Common;
-using Dratetra.Core.Contracts;
 using Dratetra.Core.Modules;
 using Excel = Microsoft.Office.Interop.Excel;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Dratetra.Core.Abstractions;
 using Dratetra.Core.Common;
-using Dratetra.Core.Features.TableIdentify;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace SelneZo

@@ -5,7 +5,6 @@ using System.Threading;
 using Dratetra.Core;
 using Dratetra.Core.Abstractions;
 using Dratetra.Core.Common;
-using Dratetra.Core.Platform;
 using Dratetra.Core.Services;
 
 namespace SelneZo

@@ -2,14 +2,7 @@ using System;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
 using Dratetra.Core.Abstractions;
-using Dratetra.Core.App;
-using Dratetra.Core.Cells;
-using Dratetra.Core.Charts;
 using Dratetra.Core.Common;
-using Dratetra.Core.Formatting;
-using Dratetra.Core.Formulas;
-using Dratetra.Core.Pivot;
-using Dratetra.Core.Ranges;
 
 namespace SelneZo
 {

@@ -1,0 +1,98 @@
+// Stand-in for Excel's main window: a plain WinForms grid of the active sheet where cells can be selected, edited, double-clicked and right-clicked.
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Microsoft.Office.Interop.Excel
+{
+    internal sealed class ExcelWindow : Form
+    {
+        private const int ShownRows = 200, ShownCols = 52;
+        private readonly Application _app;
+        private readonly DataGridView _grid = new DataGridView { Dock = DockStyle.Fill, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersWidth = 60 };
+        private bool _filling;
+
+        public ExcelWindow(Application app)
+        {
+            _app = app;
+            Text = "Excel"; Size = new Size(1000, 700);
+            for (int c = 1; c <= ShownCols; c++) _grid.Columns.Add(A1.ColName(c), A1.ColName(c));
+            _grid.Rows.Add(ShownRows);
+            for (int r = 0; r < ShownRows; r++) _grid.Rows[r].HeaderCell.Value = (r + 1).ToString();
+            Controls.Add(_grid);
+            _grid.SelectionChanged += (s, e) => { if (!_filling) SelectFromGrid(); };
+            _grid.CellEndEdit += (s, e) => { var ws = Sheet; if (ws != null) ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)].Value2 = _grid[e.ColumnIndex, e.RowIndex].Value; };
+            _grid.CellMouseDown += (s, e) =>
+            {
+                var ws = Sheet;
+                if (ws == null || e.RowIndex < 0 || e.ColumnIndex < 0 || e.Button != MouseButtons.Right) return;
+                _app.RightClick(ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)]);
+            };
+            _grid.CellMouseDoubleClick += (s, e) =>
+            {
+                var ws = Sheet;
+                if (ws == null || e.RowIndex < 0 || e.ColumnIndex < 0) return;
+                if (_app.DoubleClick(ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)])) _grid.EndEdit();
+                else _grid.BeginEdit(true);
+            };
+            _grid.EditMode = DataGridViewEditMode.EditOnF2;
+            Refresh();
+        }
+
+        private Worksheet Sheet => _app.ActiveWorkbook?.ActiveSheetInternal;
+
+        public override void Refresh()
+        {
+            if (IsDisposed) return;
+            if (InvokeRequired) { BeginInvoke((Action)Refresh); return; }
+            var ws = Sheet;
+            Text = ws == null ? "Excel" : ws.Book.Name + " - " + ws.Name;
+            _filling = true;
+            try
+            {
+                for (int r = 0; r < ShownRows; r++)
+                    for (int c = 0; c < ShownCols; c++)
+                    {
+                        var d = ws?.Get(r + 1, c + 1);
+                        var cell = _grid[c, r];
+                        cell.Value = d == null ? "" : d.Formula ?? Values.Display(d);
+                        cell.Style.BackColor = d?.Fill is double f ? ColorTranslator.FromOle((int)f) : Color.Empty;
+                    }
+            }
+            finally { _filling = false; }
+            ShowSelection();
+            base.Refresh();
+        }
+
+        public void ShowSelection()
+        {
+            if (IsDisposed) return;
+            if (InvokeRequired) { BeginInvoke((Action)ShowSelection); return; }
+            var sel = Sheet?.Selection;
+            if (sel == null) return;
+            _filling = true;
+            try
+            {
+                _grid.ClearSelection();
+                foreach (var a in sel.Areas_)
+                    for (int r = a.R1; r <= Math.Min(a.R2, ShownRows); r++)
+                        for (int c = a.C1; c <= Math.Min(a.C2, ShownCols); c++) _grid[c - 1, r - 1].Selected = true;
+            }
+            finally { _filling = false; }
+        }
+
+        private void SelectFromGrid()
+        {
+            var ws = Sheet;
+            if (ws == null || _grid.SelectedCells.Count == 0) return;
+            int r1 = int.MaxValue, c1 = int.MaxValue, r2 = 0, c2 = 0;
+            foreach (DataGridViewCell cell in _grid.SelectedCells)
+            {
+                r1 = Math.Min(r1, cell.RowIndex + 1); c1 = Math.Min(c1, cell.ColumnIndex + 1);
+                r2 = Math.Max(r2, cell.RowIndex + 1); c2 = Math.Max(c2, cell.ColumnIndex + 1);
+            }
+            ws.Selection = new Range(ws, new[] { new Rect(r1, c1, r2, c2) });
+            _app.RaiseSelection(ws, ws.Selection);
+        }
+    }
+}
