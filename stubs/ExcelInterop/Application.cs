@@ -51,7 +51,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Selection => ActiveWorkbook?.ActiveSheetInternal?.Selection;
         public Sheets Worksheets => (ActiveWorkbook ?? throw Com.Fail("没有打开的工作簿")).Worksheets;
 
-        public RangeAccessor Range => new RangeAccessor(ActiveWorkbook?.ActiveSheetInternal ?? throw Com.Fail("没有活动工作表"), null);
+        public RangeAccessor Range => new RangeAccessor(ActiveWorkbook?.ActiveSheetInternal ?? throw Com.Fail("没有活动工作表"));
         public Range get_Range(object Cell1, object Cell2 = null) => Range[Cell1, Cell2];
 
         /// <summary>Handle of the Excel window (a plain WinForms window showing the active sheet).</summary>

@@ -11,21 +11,12 @@ namespace Microsoft.Office.Interop.Excel
 {
     internal enum RangeKind { Cells, Rows, Columns }
 
-    /// <summary>Indexed property Range[Cell1, Cell2] of a sheet, application or range.</summary>
+    /// <summary>Indexed property Range[Cell1, Cell2] of a sheet or of the application (its active sheet).</summary>
     public sealed class RangeAccessor
     {
-        private readonly Worksheet _sheet; private readonly Range _within;
-        internal RangeAccessor(Worksheet sheet, Range within) { _sheet = sheet; _within = within; }
-        public Range this[object Cell1, object Cell2 = null]
-        {
-            get
-            {
-                if (_within == null) return _sheet.Resolve(Cell1, Cell2);
-                var rel = new Worksheet(_sheet.Book, "").Resolve(Cell1, Cell2);
-                var b = _within.Bounds;
-                return new Range(_sheet, rel.Areas_.Select(a => new Rect(a.R1 + b.R1 - 1, a.C1 + b.C1 - 1, a.R2 + b.R1 - 1, a.C2 + b.C1 - 1)).ToArray());
-            }
-        }
+        private readonly Worksheet _sheet;
+        internal RangeAccessor(Worksheet sheet) { _sheet = sheet; }
+        public Range this[object Cell1, object Cell2 = null] => _sheet.Resolve(Cell1, Cell2);
     }
 
     /// <summary>Indexed property Address[RowAbsolute, ColumnAbsolute, ReferenceStyle, External, RelativeTo]; also usable as the plain address string.</summary>
@@ -119,14 +110,9 @@ namespace Microsoft.Office.Interop.Excel
         {
             bool ra = Com.Flag(RowAbsolute, true), ca = Com.Flag(ColumnAbsolute, true);
             string s = string.Join(",", Areas_.Select(a => A1.Format(a, ra, ca)));
-            if (Com.Flag(External, false))
-            {
-                string name = Sheet.Name;
-                string q = Regex.IsMatch(name, @"^[\w\u4e00-\u9fff]+$") ? name : "'" + name.Replace("'", "''") + "'";
-                s = "[" + Sheet.Book.Name + "]" + q + "!" + s;
-                if (q.StartsWith("'")) s = "'[" + Sheet.Book.Name + "]" + name.Replace("'", "''") + "'!" + string.Join(",", Areas_.Select(a => A1.Format(a, ra, ca)));
-            }
-            return s;
+            if (!Com.Flag(External, false)) return s;
+            string prefix = "[" + Sheet.Book.Name + "]" + Sheet.Name;
+            return (Regex.IsMatch(prefix, @"^[\w.\[\]\u4e00-\u9fff]+$") ? prefix : "'" + prefix.Replace("'", "''") + "'") + "!" + s;
         }
 
         /// <summary>Default member Item[RowIndex, ColumnIndex].</summary>
@@ -306,7 +292,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private static readonly Regex A1Ref = new Regex(@"(?<![A-Za-z_\d!.""])(\$?)([A-Z]{1,3})(\$?)(\d{1,7})(?![\d(A-Za-z_])", RegexOptions.Compiled);
-        private static readonly Regex R1C1Ref = new Regex(@"R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z(])", RegexOptions.Compiled);
+        private static readonly Regex R1C1Ref = new Regex(@"(?<![A-Za-z_\d])R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z(])", RegexOptions.Compiled);
 
         private static string ToR1C1(CellData d, int row, int col)
         {
@@ -635,7 +621,7 @@ namespace Microsoft.Office.Interop.Excel
             if (keys.Count == 0) keys.Add((a.C1, Order1 == XlSortOrder.xlDescending));
             var rows = Enumerable.Range(first, Math.Max(0, a.R2 - first + 1))
                 .Select(r => Enumerable.Range(a.C1, a.Cols).Select(c => Sheet.Get(r, c)).ToArray()).ToList();
-            var sorted = rows.Select((cells, i) => (cells, i)).OrderBy(x => 0).ToList();
+            var sorted = rows.Select((cells, i) => (cells, i)).ToList();
             sorted.Sort((x, y) =>
             {
                 foreach (var (col, desc) in keys)

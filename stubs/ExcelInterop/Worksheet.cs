@@ -82,7 +82,7 @@ namespace Microsoft.Office.Interop.Excel
         public PageSetup PageSetup { get; } = new PageSetup();
         public bool ProtectContents { get; private set; }
 
-        public RangeAccessor Range => new RangeAccessor(this, null);
+        public RangeAccessor Range => new RangeAccessor(this);
         public Range get_Range(object Cell1, object Cell2 = null) => Resolve(Cell1, Cell2);
         public Range Cells => new Range(this, new[] { new Rect(1, 1, A1.MaxRows, A1.MaxCols) });
         public Range Rows => new Range(this, new[] { new Rect(1, 1, A1.MaxRows, A1.MaxCols) }, RangeKind.Rows);
@@ -269,12 +269,10 @@ namespace Microsoft.Office.Interop.Excel
             if (n > 0 && at > 1)
             {
                 // New lines take the formats of the line before them (xlFormatFromLeftOrAbove).
-                for (int cross = lo; cross <= hi && cross <= (rows ? A1.MaxCols : A1.MaxRows); cross++)
+                foreach (var kv in StoredIn(rows ? new Rect(at - 1, lo, at - 1, hi) : new Rect(lo, at - 1, hi, at - 1)).ToList())
                 {
-                    if (hi - lo > 20000 && !Store.ContainsKey(rows ? A1.Key(at - 1, cross) : A1.Key(cross, at - 1))) continue;
-                    var src = rows ? Get(at - 1, cross) : Get(cross, at - 1);
-                    if (src == null) continue;
-                    for (int k = 0; k < n; k++) Store[rows ? A1.Key(at + k, cross) : A1.Key(cross, at + k)] = src.FormatOnly();
+                    int cross = rows ? A1.KeyCol(kv.Key) : A1.KeyRow(kv.Key);
+                    for (int k = 0; k < n && at + k <= max; k++) Store[rows ? A1.Key(at + k, cross) : A1.Key(cross, at + k)] = kv.Value.FormatOnly();
                 }
             }
 
