@@ -262,6 +262,7 @@ namespace SelneZo
                 if (!fres.Success) { push("执行失败：" + TrimError(fres.Message), "error"); return; }
                 push("已执行「" + feature + "」", "ok");
             } else if (action == "write_value") {
+                var writeOp = new RangeSnapshotOperation("AI 写入", target);
                 FeatureResult wr = RunWriteValue(target, value ?? "", out Microsoft.Office.Interop.Excel.Range wroteRange);
                 OperationLedger.Record("write_value", "", range, value ?? "", wr.Message);
                 if (wr.Status == FeatureStatus.Blocked) { push("执行失败：" + wr.Message, "error"); return; }
@@ -277,6 +278,7 @@ namespace SelneZo
                 // Polishing failures are swallowed so that a successful write still produces its
                 // receipt.
                 try { ApplyAutoPolish(wroteRange); } catch { }
+                AppAssembly.Undo.Record(writeOp.CaptureAfter());
                 // A cell-by-cell write reports its own message as the written value. Otherwise the
                 // receipt echoes the requested value.
                 string originalWrittenValue = wr.Message.StartsWith("逐格写入") ? wr.Message : (value ?? "");

@@ -1,6 +1,8 @@
 // Stand-in for Excel's main window: a plain WinForms grid of the active sheet where cells can be selected, edited, double-clicked and right-clicked.
 using System;
 using System.Drawing;
+using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace Microsoft.Office.Interop.Excel
@@ -60,8 +62,64 @@ namespace Microsoft.Office.Interop.Excel
                     }
             }
             finally { _filling = false; }
+            PaintConditions(ws);
             ShowSelection();
             base.Refresh();
+        }
+
+        /// <summary>Fills the shown cells where an expression conditional format holds for the active cell (CELL("row"), CELL("col")).</summary>
+        private void PaintConditions(Worksheet ws)
+        {
+            if (ws == null) return;
+            var active = ws.Selection?.Areas_[0] ?? new Rect(1, 1, 1, 1);
+            foreach (var fc in ws.Conditions.Where(f => f.Type == (int)XlFormatConditionType.xlExpression && f.FillColor != null))
+                foreach (var a in fc.Areas)
+                    for (int r = a.R1; r <= Math.Min(a.R2, ShownRows); r++)
+                        for (int c = a.C1; c <= Math.Min(a.C2, ShownCols); c++)
+                        {
+                            string f = fc.F1.TrimStart('=').Replace(" ", "").ToUpperInvariant().Replace("CELL(\"ROW\")", active.R1.ToString())
+                                .Replace("CELL(\"COL\")", active.C1.ToString()).Replace("ROW()", r.ToString()).Replace("COLUMN()", c.ToString());
+                            int i = 0;
+                            try { if (Expr(f, ref i) != 0) _grid[c - 1, r - 1].Style.BackColor = ColorTranslator.FromOle((int)fc.FillColor.Value); }
+                            catch (Exception) { }
+                        }
+        }
+
+        // The conditional-format expressions the add-in writes: numbers, + -, = <> < > <= >=, OR, AND, MOD.
+        private static double Expr(string s, ref int i)
+        {
+            double v = Sum(s, ref i);
+            foreach (var op in new[] { "<>", "<=", ">=", "=", "<", ">" })
+                if (string.CompareOrdinal(s, i, op, 0, op.Length) == 0)
+                {
+                    i += op.Length;
+                    double w = Sum(s, ref i);
+                    return (op == "=" ? v == w : op == "<>" ? v != w : op == "<" ? v < w : op == ">" ? v > w : op == "<=" ? v <= w : v >= w) ? 1 : 0;
+                }
+            return v;
+        }
+
+        private static double Sum(string s, ref int i)
+        {
+            double v = Atom(s, ref i);
+            while (i < s.Length && (s[i] == '+' || s[i] == '-')) { char op = s[i++]; double w = Atom(s, ref i); v = op == '+' ? v + w : v - w; }
+            return v;
+        }
+
+        private static double Atom(string s, ref int i)
+        {
+            foreach (var fn in new[] { "OR(", "AND(", "MOD(" })
+                if (string.CompareOrdinal(s, i, fn, 0, fn.Length) == 0)
+                {
+                    i += fn.Length;
+                    var args = new System.Collections.Generic.List<double> { Expr(s, ref i) };
+                    while (s[i] == ',') { i++; args.Add(Expr(s, ref i)); }
+                    i++;
+                    return fn == "OR(" ? (args.Any(x => x != 0) ? 1 : 0) : fn == "AND(" ? (args.All(x => x != 0) ? 1 : 0) : args[0] - args[1] * Math.Floor(args[0] / args[1]);
+                }
+            int start = i;
+            while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
+            return double.Parse(s.Substring(start, i - start), CultureInfo.InvariantCulture);
         }
 
         public void ShowSelection()

@@ -181,7 +181,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public string Formula1 => F1;
         public Interior Interior => new Interior(this);
-        public void Delete() => Sheet.Conditions.Remove(this);
+        public void Delete() { Sheet.Conditions.Remove(this); Sheet.Book.Application.RefreshWindow(); }
     }
 
     public class FormatConditions : IEnumerable

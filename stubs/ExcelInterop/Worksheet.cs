@@ -110,7 +110,7 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Buttons(object Index = null) => new Buttons(this);
 
         public void Activate() => Book.ActivateSheet(this);
-        public void Calculate() { }
+        public void Calculate() => Book.Application.RefreshWindow();
 
         public void Delete()
         {
