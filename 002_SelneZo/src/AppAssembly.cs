@@ -24,6 +24,16 @@ namespace SelneZo
             _l0Uploader = l0Uploader;
         }
 
+        /// <summary>加载项卸载时：停止并释放上传器。</summary>
+        internal static void StopUploaders()
+        {
+            var uploader = _uploader;
+            var l0 = _l0Uploader;
+            SetUploaders(null, null);
+            try { uploader?.Dispose(); } catch { }
+            try { l0?.Dispose(); } catch { }
+        }
+
         /// <summary>立即在后台上传遥测（不等定时器）；未同意遥测时没有上传器，什么也不做。</summary>
         public static void FlushTelemetryNow()
         {

@@ -18,8 +18,6 @@ namespace SelneZo
     {
         private static readonly object LogGate = new object();
         private static readonly StartupProbe Probe;
-        private TelemetryUploader _uploader;
-        private L0Uploader _l0Uploader;
 
         static ThisAddIn()
         {
@@ -66,11 +64,11 @@ namespace SelneZo
                 if (cfg.TelemetryEnabled)
                 {
                     var registrar = new InstallRegistrar(cfg, new HttpRegisterChannel(cfg.ServerUrl, "register"), null);
-                    _uploader = new TelemetryUploader(LogsDir(), new HttpTransport(cfg.ServerUrl), registrar: registrar);
-                    _l0Uploader = new L0Uploader(LogsDir(), new L0HttpTransport(cfg.ServerUrl, () => registrar.InstallId), null, () => registrar.InstallId);
-                    _uploader.Start();
-                    _l0Uploader.Start();
-                    AppAssembly.SetUploaders(_uploader, _l0Uploader);
+                    var uploader = new TelemetryUploader(LogsDir(), new HttpTransport(cfg.ServerUrl), registrar: registrar);
+                    var l0Uploader = new L0Uploader(LogsDir(), new L0HttpTransport(cfg.ServerUrl, () => registrar.InstallId), null, () => registrar.InstallId);
+                    uploader.Start();
+                    l0Uploader.Start();
+                    AppAssembly.SetUploaders(uploader, l0Uploader);
                 }
             }
             catch (Exception ex) { SafeLog("STARTUP telemetry FAIL " + ex.GetType().Name + ": " + ex.Message); }
@@ -92,10 +90,7 @@ namespace SelneZo
         {
             SafeLog("SHUTDOWN");
             SpotlightService.Cleanup();
-            AppAssembly.SetUploaders(null, null);
-            try { _uploader?.Dispose(); } catch { }
-            try { _l0Uploader?.Dispose(); } catch { }
-            _uploader = null; _l0Uploader = null;
+            AppAssembly.StopUploaders();
         }
 
         public IRibbonExtensibility CreateRibbonExtensibilityObject() => new DratetraRibbon();
