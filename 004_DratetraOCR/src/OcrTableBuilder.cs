@@ -116,7 +116,7 @@ namespace Dratetra.OCR
             double[] sizes = new double[bounds.Length - 1];
             for (int i = 0; i < sizes.Length; i++)
             {
-                sizes[i] = Math.Max(8.0, bounds[i + 1] - bounds[i]);
+                sizes[i] = Math.Max(OcrTableStructurer.MinCellPx, bounds[i + 1] - bounds[i]);
             }
 
             return sizes;

@@ -34,7 +34,7 @@ namespace Dratetra.OCR
         private const double MaxFontPt = 48.0;
 
         /// <summary>列宽/行高的最小值（像素）。</summary>
-        private const double MinCellPx = 8.0;
+        internal const double MinCellPx = 8.0;
 
         public static OcrTableLayout Build(IList<OcrTextBox> boxes, int imageWidth, int imageHeight, Func<int, int, int, int, double> redRatio)
         {
