@@ -23,18 +23,18 @@ namespace Microsoft.Office.Interop.Excel
             for (int r = 0; r < ShownRows; r++) _grid.Rows[r].HeaderCell.Value = (r + 1).ToString();
             Controls.Add(_grid);
             _grid.SelectionChanged += (s, e) => { if (!_filling) SelectFromGrid(); };
-            _grid.CellEndEdit += (s, e) => { var ws = Sheet; if (ws != null) ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)].Value2 = _grid[e.ColumnIndex, e.RowIndex].Value; };
+            _grid.CellEndEdit += (s, e) => { var ws = Sheet; if (ws != null) CellAt(ws, e.RowIndex, e.ColumnIndex).Value2 = _grid[e.ColumnIndex, e.RowIndex].Value; };
             _grid.CellMouseDown += (s, e) =>
             {
                 var ws = Sheet;
                 if (ws == null || e.RowIndex < 0 || e.ColumnIndex < 0 || e.Button != MouseButtons.Right) return;
-                _app.RightClick(ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)]);
+                _app.RightClick(CellAt(ws, e.RowIndex, e.ColumnIndex));
             };
             _grid.CellMouseDoubleClick += (s, e) =>
             {
                 var ws = Sheet;
                 if (ws == null || e.RowIndex < 0 || e.ColumnIndex < 0) return;
-                if (_app.DoubleClick(ws.Range[A1.ColName(e.ColumnIndex + 1) + (e.RowIndex + 1)])) _grid.EndEdit();
+                if (_app.DoubleClick(CellAt(ws, e.RowIndex, e.ColumnIndex))) _grid.EndEdit();
                 else _grid.BeginEdit(true);
             };
             _grid.EditMode = DataGridViewEditMode.EditOnF2;
@@ -42,6 +42,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private Worksheet Sheet => _app.ActiveWorkbook?.ActiveSheetInternal;
+        private static Range CellAt(Worksheet ws, int gridRow, int gridCol) => new Range(ws, new[] { new Rect(gridRow + 1, gridCol + 1, gridRow + 1, gridCol + 1) });
 
         public override void Refresh()
         {
@@ -73,16 +74,19 @@ namespace Microsoft.Office.Interop.Excel
             if (ws == null) return;
             var active = ws.Selection?.Areas_[0] ?? new Rect(1, 1, 1, 1);
             foreach (var fc in ws.Conditions.Where(f => f.Type == (int)XlFormatConditionType.xlExpression && f.FillColor != null))
+            {
+                string g = fc.F1.TrimStart('=').Replace(" ", "").ToUpperInvariant().Replace("CELL(\"ROW\")", active.R1.ToString())
+                    .Replace("CELL(\"COL\")", active.C1.ToString());
                 foreach (var a in fc.Areas)
                     for (int r = a.R1; r <= Math.Min(a.R2, ShownRows); r++)
                         for (int c = a.C1; c <= Math.Min(a.C2, ShownCols); c++)
                         {
-                            string f = fc.F1.TrimStart('=').Replace(" ", "").ToUpperInvariant().Replace("CELL(\"ROW\")", active.R1.ToString())
-                                .Replace("CELL(\"COL\")", active.C1.ToString()).Replace("ROW()", r.ToString()).Replace("COLUMN()", c.ToString());
+                            string f = g.Replace("ROW()", r.ToString()).Replace("COLUMN()", c.ToString());
                             int i = 0;
                             try { if (Expr(f, ref i) != 0) _grid[c - 1, r - 1].Style.BackColor = ColorTranslator.FromOle((int)fc.FillColor.Value); }
                             catch (Exception) { }
                         }
+            }
         }
 
         // The conditional-format expressions the add-in writes: numbers, + -, = <> < > <= >=, OR, AND, MOD.

@@ -284,15 +284,15 @@ namespace Microsoft.Office.Interop.Excel
                 wbPart.Workbook.Sheets?.Remove();
                 var stylesPart = wbPart.WorkbookStylesPart ?? wbPart.AddNewPart<WorkbookStylesPart>();
                 var styles = new StyleBuilder();
-                var sheets = new Sheets_();
+                var sheets = new List<Sheet>();
                 uint id = 1;
                 foreach (var ws in wb.SheetList)
                 {
                     var part = wbPart.AddNewPart<WorksheetPart>();
                     part.Worksheet = BuildSheet(ws, styles);
-                    sheets.Append(new Sheet { Name = ws.Name, SheetId = id++, Id = wbPart.GetIdOfPart(part), State = ws.Visible == XlSheetVisibility.xlSheetVisible ? null : (EnumValue<SheetStateValues>)SheetStateValues.Hidden });
+                    sheets.Add(new Sheet { Name = ws.Name, SheetId = id++, Id = wbPart.GetIdOfPart(part), State = ws.Visible == XlSheetVisibility.xlSheetVisible ? null : (EnumValue<SheetStateValues>)SheetStateValues.Hidden });
                 }
-                var sheetsEl = new X.Sheets(sheets.Items);
+                var sheetsEl = new X.Sheets(sheets);
                 var bookViews = wbPart.Workbook.BookViews ?? new BookViews(new WorkbookView());
                 var view = bookViews.GetFirstChild<WorkbookView>() ?? bookViews.AppendChild(new WorkbookView());
                 view.ActiveTab = (uint)Math.Max(0, wb.SheetList.IndexOf(wb.ActiveSheetInternal));
@@ -309,8 +309,6 @@ namespace Microsoft.Office.Interop.Excel
             }
             File.WriteAllBytes(path, ms.ToArray());
         }
-
-        private sealed class Sheets_ { public readonly List<Sheet> Items = new List<Sheet>(); public void Append(Sheet s) => Items.Add(s); }
 
         private static X.Worksheet BuildSheet(Worksheet ws, StyleBuilder styles)
         {
@@ -394,7 +392,8 @@ namespace Microsoft.Office.Interop.Excel
 
             public uint Index(CellData d)
             {
-                uint nf = BuiltInFormats.FirstOrDefault(p => p.Value == d.NumberFormat).Value != null ? BuiltInFormats.First(p => p.Value == d.NumberFormat).Key
+                var builtIn = BuiltInFormats.FirstOrDefault(p => p.Value == d.NumberFormat);
+                uint nf = builtIn.Value != null ? builtIn.Key
                     : _numFmts.TryGetValue(d.NumberFormat, out var id) ? id : _numFmts[d.NumberFormat] = (uint)(164 + _numFmts.Count);
                 uint font = Add(_fonts, _fontSrc, $"{d.Bold}{d.Italic}{d.Strikethrough}{d.Underline}{d.Superscript}{d.Subscript}{d.FontName}{d.FontSize}{d.FontColor}", d);
                 if (_fills.Count == 0) { _fills.Add("none"); _fillSrc.Add(null); _fills.Add("gray125"); _fillSrc.Add(null); }

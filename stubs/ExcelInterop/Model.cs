@@ -76,6 +76,8 @@ namespace Microsoft.Office.Interop.Excel
     {
         public const int MaxRows = 1048576, MaxCols = 16384;
         private static readonly Regex Part = new Regex(@"^\$?([A-Za-z]{1,3})?\$?(\d{1,7})?$", RegexOptions.Compiled);
+        /// <summary>An A1 reference inside a formula: $col, letters, $row, digits.</summary>
+        public static readonly Regex Ref = new Regex(@"(?<![A-Za-z_\d!.""])(\$?)([A-Z]{1,3})(\$?)(\d{1,7})(?![\d(A-Za-z_])", RegexOptions.Compiled);
 
         public static long Key(int r, int c) => ((long)r << 15) | (uint)c;
         public static int KeyRow(long k) => (int)(k >> 15);

@@ -212,19 +212,9 @@ namespace Microsoft.Office.Interop.Excel
             if (content) App.RaiseChange(Sheet, this);
         }
 
-        private object[,] Block(Func<CellData, object> f)
-        {
-            var a = A;
-            var arr = (object[,])Array.CreateInstance(typeof(object), new[] { a.Rows, a.Cols }, new[] { 1, 1 });
-            for (int r = a.R1; r <= a.R2; r++)
-                for (int c = a.C1; c <= a.C2; c++)
-                    arr[r - a.R1 + 1, c - a.C1 + 1] = f(Sheet.Get(r, c) ?? Worksheet.Blank);
-            return arr;
-        }
-
         private object Read(Func<CellData, object> f)
         {
-            return A.Count == 1 ? f(Sheet.Get(A.R1, A.C1) ?? Worksheet.Blank) : Block(f);
+            return A.Count == 1 ? f(Sheet.Get(A.R1, A.C1) ?? Worksheet.Blank) : BlockAt((d, r, c) => f(d ?? Worksheet.Blank));
         }
 
         /// <summary>Writes a scalar to every cell, or an array (any lower bounds) cell by cell; a one-row/one-column array repeats, the rest gets #N/A.</summary>
@@ -291,14 +281,13 @@ namespace Microsoft.Office.Interop.Excel
             return arr;
         }
 
-        private static readonly Regex A1Ref = new Regex(@"(?<![A-Za-z_\d!.""])(\$?)([A-Z]{1,3})(\$?)(\d{1,7})(?![\d(A-Za-z_])", RegexOptions.Compiled);
         private static readonly Regex R1C1Ref = new Regex(@"(?<![A-Za-z_\d])R(\[-?\d+\]|\d+)?C(\[-?\d+\]|\d+)?(?![A-Za-z(])", RegexOptions.Compiled);
 
         private static string ToR1C1(CellData d, int row, int col)
         {
             if (d == null) return "";
             if (d.Formula == null) return ConstantText(d);
-            return A1Ref.Replace(d.Formula, m =>
+            return A1.Ref.Replace(d.Formula, m =>
             {
                 int c = A1.ColNumber(m.Groups[2].Value), r = int.Parse(m.Groups[4].Value);
                 string rp = m.Groups[3].Value == "$" ? "R" + r : r == row ? "R" : "R[" + (r - row) + "]";
@@ -501,15 +490,18 @@ namespace Microsoft.Office.Interop.Excel
             return true;
         }
 
+        /// <summary>Whether an insert or delete of area a moves cells along rows (down/up) rather than columns: whole rows/columns decide, else Shift, else the area's shape.</summary>
+        private bool Vertical(Rect a, object shift, int verticalShift)
+            => a.EntireRows || Kind == RangeKind.Rows && !a.EntireCols ? true
+             : a.EntireCols || Kind == RangeKind.Columns ? false
+             : !Com.Given(shift) ? a.Cols >= a.Rows : Convert.ToInt32(shift) == verticalShift;
+
         public dynamic Insert(object Shift = null, object CopyOrigin = null)
         {
             if (Sheet.ProtectContents) throw Com.Fail("工作表受保护，无法插入");
             foreach (var a in Areas_.OrderByDescending(x => x.R1).ThenByDescending(x => x.C1))
             {
-                bool down = a.EntireRows || Kind == RangeKind.Rows && !a.EntireCols ? true
-                          : a.EntireCols || Kind == RangeKind.Columns ? false
-                          : !Com.Given(Shift) ? a.Cols >= a.Rows : Convert.ToInt32(Shift) == (int)XlInsertShiftDirection.xlShiftDown;
-                if (down) Sheet.Shift(true, a.R1, a.Rows, a.C1, a.C2);
+                if (Vertical(a, Shift, (int)XlInsertShiftDirection.xlShiftDown)) Sheet.Shift(true, a.R1, a.Rows, a.C1, a.C2);
                 else Sheet.Shift(false, a.C1, a.Cols, a.R1, a.R2);
             }
             App.RaiseChange(Sheet, this);
@@ -521,10 +513,7 @@ namespace Microsoft.Office.Interop.Excel
             if (Sheet.ProtectContents) throw Com.Fail("工作表受保护，无法删除");
             foreach (var a in Areas_.OrderByDescending(x => x.R1).ThenByDescending(x => x.C1))
             {
-                bool up = a.EntireRows || Kind == RangeKind.Rows && !a.EntireCols ? true
-                        : a.EntireCols || Kind == RangeKind.Columns ? false
-                        : !Com.Given(Shift) ? a.Cols >= a.Rows : Convert.ToInt32(Shift) == (int)XlDeleteShiftDirection.xlShiftUp;
-                if (up) Sheet.Shift(true, a.R1, -a.Rows, a.C1, a.C2);
+                if (Vertical(a, Shift, (int)XlDeleteShiftDirection.xlShiftUp)) Sheet.Shift(true, a.R1, -a.Rows, a.C1, a.C2);
                 else Sheet.Shift(false, a.C1, -a.Cols, a.R1, a.R2);
             }
             App.RaiseChange(Sheet, this);

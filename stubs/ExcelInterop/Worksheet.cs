@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -318,15 +317,13 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var kv in items) { int? k = map(kv.Key); if (k != null) d[k.Value] = kv.Value; }
         }
 
-        private static readonly Regex Ref = new Regex(@"(?<![A-Za-z_\d!.""])(\$?)([A-Z]{1,3})(\$?)(\d{1,7})(?![\d(A-Za-z_])", RegexOptions.Compiled);
-
         /// <summary>Moves same-sheet A1 references in formulas past a whole-row/column insert or delete, as Excel does; deleted targets become #REF!.</summary>
         private void AdjustFormulas(bool rows, int at, int n)
         {
             foreach (var cell in Store.Values)
             {
                 if (cell.Formula == null) continue;
-                cell.Formula = Ref.Replace(cell.Formula, m =>
+                cell.Formula = A1.Ref.Replace(cell.Formula, m =>
                 {
                     int col = A1.ColNumber(m.Groups[2].Value), row = int.Parse(m.Groups[4].Value);
                     int x = rows ? row : col;

@@ -31,7 +31,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
     {
-        internal CoreWebView2NewWindowRequestedEventArgs(string uri) { Uri = uri; }
         public string Uri { get; }
         public bool Handled { get; set; }
     }
@@ -47,7 +46,8 @@ namespace Microsoft.Web.WebView2.Core
         public IReadOnlyList<string> PushedScripts { get { lock (_pushed) return _pushed.ToArray(); } }
 
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+        /// <summary>No page here opens a new window, so this is never raised.</summary>
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested { add { } remove { } }
 
         public void Navigate(string uri)
         {
@@ -70,14 +70,6 @@ namespace Microsoft.Web.WebView2.Core
         {
             Changed?.Invoke("page> " + webMessageAsJson);
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(webMessageAsJson));
-        }
-
-        /// <summary>Opens a link as a page's window.open / target=_blank would; returns whether the host handled it.</summary>
-        public bool RequestNewWindow(string uri)
-        {
-            var e = new CoreWebView2NewWindowRequestedEventArgs(uri);
-            NewWindowRequested?.Invoke(this, e);
-            return e.Handled;
         }
     }
 }
