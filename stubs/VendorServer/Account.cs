@@ -45,18 +45,12 @@ namespace VendorServer
         }
 
         /// <summary>Email of the valid bearer session of the request; null without one.</summary>
-        public static string? SessionEmail(HttpListenerContext ctx)
-        {
-            string auth = ctx.Request.Headers["Authorization"] ?? "";
-            if (!auth.StartsWith("Bearer ", StringComparison.Ordinal)) return null;
-            lock (Sessions)
-                return Sessions.TryGetValue(auth.Substring(7).Trim(), out var s) && s.Expires > DateTime.UtcNow ? s.Email : null;
-        }
+        public static string? SessionEmail(HttpListenerContext ctx) => CurrentSession(ctx, out _)?.Email;
 
         /// <summary>Balance in cents from wallet.json (0 when absent).</summary>
         public static long Balance(ServerState st, string email)
         {
-            lock (st.Gate) return ReadWallet(st).TryGetValue(email, out long c) ? c : 0;
+            lock (st.Gate) return st.Load<Dictionary<string, long>>("wallet.json").TryGetValue(email, out long c) ? c : 0;
         }
 
         /// <summary>Takes cents from the wallet; false (nothing taken) when the balance is short.</summary>
@@ -64,21 +58,13 @@ namespace VendorServer
         {
             lock (st.Gate)
             {
-                var wallet = ReadWallet(st);
+                var wallet = st.Load<Dictionary<string, long>>("wallet.json");
                 balance = wallet.TryGetValue(email, out long c) ? c : 0;
                 if (balance < cents) return false;
                 wallet[email] = balance -= cents;
                 File.WriteAllText(st.PathOf("wallet.json"), JsonSerializer.Serialize(wallet));
                 return true;
             }
-        }
-
-        private static Dictionary<string, long> ReadWallet(ServerState st)
-        {
-            string path = st.PathOf("wallet.json");
-            return File.Exists(path)
-                ? JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(path)) ?? new Dictionary<string, long>()
-                : new Dictionary<string, long>();
         }
 
         private static void Login(HttpListenerContext ctx, ServerState st)
@@ -209,14 +195,17 @@ namespace VendorServer
                 + ",\"expires_at\":" + J(Iso(e.Expires)) + "}");
         }
 
-        private static bool TrySession(HttpListenerContext ctx, out string token, out Session s)
+        private static Session? CurrentSession(HttpListenerContext ctx, out string token)
         {
             string auth = ctx.Request.Headers["Authorization"] ?? "";
             token = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth.Substring(7).Trim() : "";
-            lock (Sessions)
-            {
-                if (Sessions.TryGetValue(token, out s!) && s.Expires > DateTime.UtcNow) return true;
-            }
+            lock (Sessions) return Sessions.TryGetValue(token, out var s) && s.Expires > DateTime.UtcNow ? s : null;
+        }
+
+        private static bool TrySession(HttpListenerContext ctx, out string token, out Session s)
+        {
+            s = CurrentSession(ctx, out token)!;
+            if (s != null) return true;
             ServerState.Reply(ctx, 401, "{\"error\":\"登录已过期，请重新登录。\"}");
             return false;
         }

@@ -38,7 +38,7 @@ namespace VendorServer
             if (install.Length == 0) { ServerState.Reply(ctx, 400, "{\"error\":\"missing_install_id\"}"); return; }
             lock (st.Gate)
             {
-                var q = Read(st);
+                var q = st.Load<Quota>("ai-quota.json");
                 ServerState.Reply(ctx, 200, "{\"used\":" + Used(q, install) + ",\"limit\":" + q.Limit + "}");
             }
         }
@@ -56,7 +56,7 @@ namespace VendorServer
             }
             lock (st.Gate)
             {
-                var q = Read(st);
+                var q = st.Load<Quota>("ai-quota.json");
                 long used = Used(q, install);
                 if (used >= q.Limit)
                 {
@@ -113,11 +113,5 @@ namespace VendorServer
         private static string Key(string install) => install + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
         private static long Used(Quota q, string install) => q.Used.TryGetValue(Key(install), out long n) ? n : 0;
-
-        private static Quota Read(ServerState st)
-        {
-            string path = st.PathOf("ai-quota.json");
-            return File.Exists(path) ? JsonSerializer.Deserialize<Quota>(File.ReadAllText(path)) ?? new Quota() : new Quota();
-        }
     }
 }

@@ -28,7 +28,7 @@ namespace VendorServer
             string id;
             lock (st.Gate)
             {
-                var all = Load(st);
+                var all = st.Load<Dictionary<string, Install>>("installs.json");
                 if (!all.TryGetValue(fp, out var inst))
                     all[fp] = inst = new Install { InstallId = Guid.NewGuid().ToString("N"), RegisteredAt = DateTime.UtcNow };
                 inst.Source = source;
@@ -38,15 +38,6 @@ namespace VendorServer
             }
             ServerState.Reply(ctx, 200, "{\"install_id\":\"" + id + "\"}");
             return true;
-        }
-
-        /// <summary>fingerprint → install; callers hold st.Gate.</summary>
-        public static Dictionary<string, Install> Load(ServerState st)
-        {
-            var f = st.PathOf("installs.json");
-            return File.Exists(f)
-                ? JsonSerializer.Deserialize<Dictionary<string, Install>>(File.ReadAllText(f)) ?? new Dictionary<string, Install>()
-                : new Dictionary<string, Install>();
         }
     }
 }

@@ -23,6 +23,13 @@ namespace VendorServer
 
         public string PathOf(params string[] parts) => Path.Combine(Dir, Path.Combine(parts));
 
+        /// <summary>Reads the JSON state file name of the folder; a new T when it is absent. Callers hold Gate.</summary>
+        public T Load<T>(string name) where T : new()
+        {
+            string path = PathOf(name);
+            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) ?? new T() : new T();
+        }
+
         public static bool Is(HttpListenerContext ctx, string method, string path) =>
             ctx.Request.HttpMethod == method && ctx.Request.Url.AbsolutePath == path;
 
