@@ -54,11 +54,7 @@ namespace Dratetra.Tests.Core
 
         public LoopbackServer(Func<HttpListenerRequest, string, (int status, byte[] body)> handler)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port;
+            Url = "http://127.0.0.1:" + FreePort();
             _listener.Prefixes.Add(Url + "/");
             _listener.Start();
             new Thread(() =>
@@ -77,6 +73,16 @@ namespace Dratetra.Tests.Core
         }
 
         public string Url { get; }
+
+        /// <summary>A port on 127.0.0.1 that is free right now.</summary>
+        public static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
 
         public static byte[] Text(string s) => Encoding.UTF8.GetBytes(s);
 

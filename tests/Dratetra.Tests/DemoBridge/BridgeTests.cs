@@ -24,10 +24,7 @@ namespace Dratetra.Tests.DemoBridge
             Environment.SetEnvironmentVariable("DRATETRA_PPT_OUT", Path.Combine(Root, "out"));
             OfficeCom.Factory = WpsStandIn.WpsApps.Create;
             Jobs = new JobManager(BridgeBuilder.Build);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = Dratetra.Tests.Core.LoopbackServer.FreePort();
             new HttpServer(Jobs, Port).Start();
         }
     }

@@ -24,10 +24,7 @@ namespace Dratetra.Tests.SelneZoUi
 
             public Gateway()
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                Url = "http://127.0.0.1:" + Dratetra.Tests.Core.LoopbackServer.FreePort();
                 _listener.Prefixes.Add(Url + "/");
                 _listener.Start();
                 new Thread(Serve) { IsBackground = true }.Start();

@@ -8,6 +8,14 @@ namespace Dratetra.Tests.SelneZoUi
     [CollectionDefinition("SelneZoUi", DisableParallelization = true)]
     public sealed class SelneZoUiCollection { }
 
+    /// <summary>A ribbon control as the host hands it to a callback.</summary>
+    internal sealed class RibbonControl : Microsoft.Office.Core.IRibbonControl
+    {
+        public string Id { get; set; } = "";
+        public string Tag { get; set; } = "";
+        public object Context => null;
+    }
+
     /// <summary>A fresh temporary LocalApplicationData (XDG_DATA_HOME) per test.</summary>
     internal sealed class TempHome : IDisposable
     {

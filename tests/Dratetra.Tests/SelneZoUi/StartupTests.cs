@@ -11,13 +11,6 @@ namespace Dratetra.Tests.SelneZoUi
     [Collection("SelneZoUi")]
     public sealed class StartupTests
     {
-        private sealed class Control : Microsoft.Office.Core.IRibbonControl
-        {
-            public string Id { get; set; } = "";
-            public string Tag { get; set; } = "";
-            public object Context => null;
-        }
-
         [Fact]
         public void Startup_SetsGlobals_RibbonCallbacksExist_AndUndoRedoAnAiClear()
         {
@@ -50,9 +43,9 @@ namespace Dratetra.Tests.SelneZoUi
                     ws.Range["A1"].Select();
                     MallFormV2.Execute("clear", "A1:B1", null, null, null, null, true, (t, k) => Assert.Equal("ok", k));
                     Assert.Null(ws.Range["A1"].Value2);
-                    ribbon.OnUndo(new Control { Id = "bUndo" });
+                    ribbon.OnUndo(new RibbonControl { Id = "bUndo" });
                     Assert.Equal("甲", (string)ws.Range["A1"].Value2);
-                    ribbon.OnRedo(new Control { Id = "bRedo" });
+                    ribbon.OnRedo(new RibbonControl { Id = "bRedo" });
                     Assert.Null(ws.Range["B1"].Value2);
                 }
                 finally

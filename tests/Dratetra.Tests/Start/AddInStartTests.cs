@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using Dratetra.Core.Modules;
 using Dratetra.Tests.SelneZo;
 using Dratetra.Tests.SelneZoUi;
-using Microsoft.Office.Core;
 using SelneZo;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -21,13 +20,6 @@ namespace Dratetra.Tests.Start
     [Collection("SelneZoUi")]
     public sealed class AddInStartTests
     {
-        private sealed class Control : IRibbonControl
-        {
-            public string Id { get; set; } = "";
-            public string Tag { get; set; } = "";
-            public object Context => null;
-        }
-
         private static AppDomain Load(TempHome home, CrossAppDomainDelegate run)
         {
             File.WriteAllText(home.DataFile("config.json"),
@@ -110,9 +102,9 @@ namespace Dratetra.Tests.Start
             var addIn = new ThisAddIn(app);
             addIn.Startup();
             var ribbon = (DratetraRibbon)addIn.CreateRibbonExtensibilityObject();
-            AppDomain.CurrentDomain.SetData("menu", ribbon.GetCatContent(new Control { Id = "bCat11" }));
-            using (new Answer("OK")) ribbon.OnCatItemClick(new Control { Id = "dyn_bCat11_sample.amount-cn", Tag = "sample.amount-cn" });
-            using (new Answer("OK")) ribbon.OnCatItemClick(new Control { Id = "dyn_bCat11_x", Tag = "sample.unknown" });
+            AppDomain.CurrentDomain.SetData("menu", ribbon.GetCatContent(new RibbonControl { Id = "bCat11" }));
+            using (new Answer("OK")) ribbon.OnCatItemClick(new RibbonControl { Id = "dyn_bCat11_sample.amount-cn", Tag = "sample.amount-cn" });
+            using (new Answer("OK")) ribbon.OnCatItemClick(new RibbonControl { Id = "dyn_bCat11_x", Tag = "sample.unknown" });
             AppDomain.CurrentDomain.SetData("B1", ws.Range["B1"].Value2);
             addIn.Shutdown();
         }

@@ -2,13 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Dratetra.Core.Services;
+using Dratetra.Tests.Core;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using SelneZo;
@@ -142,10 +141,7 @@ namespace Dratetra.Tests.Vendor
                 SampleDll = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Dratetra.SampleModule.dll");
                 File.Copy(SampleDll, Path.Combine(StateDir, "mall", "Dratetra.SampleModule.dll"));
                 File.WriteAllText(Path.Combine(StateDir, "users.txt"), Email + "|" + Password + "|爱丽丝\n");
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                string port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
-                probe.Stop();
+                string port = LoopbackServer.FreePort().ToString();
                 Url = "http://127.0.0.1:" + port;
                 // A process of its own: the OCR engine it loads and its sessions stay out of this test process.
                 string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VendorServer.exe");
