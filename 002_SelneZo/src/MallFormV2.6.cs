@@ -138,6 +138,9 @@ namespace SelneZo
                 if (type == "run") { RunModule(msg.Get("path")); return; }
                 if (type == "uninstall") { UninstallModule(msg.Get("name"), msg.Get("path")); return; }
                 if (type == "openWebsite") { OpenWebsite(); return; }
+                if (type == "login") { Login(msg.Get("email"), msg.Get("password")); return; }
+                if (type == "logout") { Logout(); return; }
+                if (type == "account") { ShowAccount(); return; }
                 if (type == "getManual") { GetManualAsync(msg.Get("file")); return; }
                 if (type == "execAction")
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
@@ -351,6 +352,76 @@ namespace SelneZo
                 return "https://portal.example";
             }
         }
+
+        // ---- 账号：登录 / 退出 / 账号状态 ----
+
+        // 本窗口已看过的本机联动版本号（窗口存活期间有效）。
+        private long _linkRevision;
+
+        private async void Login(string email, string password)
+        {
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password)) { PushState("请输入邮箱和密码", "error"); return; }
+            PushState("正在登录…", "busy");
+            try
+            {
+                var result = await AccountApi.LoginAsync(email.Trim(), password, CancellationToken.None);
+                if (!result.Ok) { PushState("登录失败：" + result.Error, "error"); return; }
+                SaveSession(result);
+                // 联动只发往本机后端，尽力而为；记下自己发布的版本，免得再把它当成网页端登录。
+                var link = await AccountApi.PublishLinkAsync(result.Token, "login", CancellationToken.None);
+                if (link.Ok) _linkRevision = Math.Max(_linkRevision, link.Revision);
+                PushState("已登录：" + result.DisplayName + "（" + result.Email + "）", "ok");
+            }
+            catch (Exception ex) { PushState("登录失败：" + TrimError(ex.Message), "error"); }
+        }
+
+        private async void Logout()
+        {
+            var session = AccountSessionStore.Load();
+            try
+            {
+                if (session != null)
+                {
+                    // 先发布联动（要用仍有效的令牌），再撤销服务器会话。
+                    var link = await AccountApi.PublishLinkAsync(session.Token, "logout", CancellationToken.None);
+                    if (link.Ok) _linkRevision = Math.Max(_linkRevision, link.Revision);
+                    await AccountApi.LogoutAsync(session.Token, CancellationToken.None);
+                }
+            }
+            catch (Exception ex) { ThisAddIn.SafeLog("MALL logout EX " + ex.Message); }
+            AccountSessionStore.Clear();
+            PushState("已退出登录", "ok");
+        }
+
+        // 先应用本机联动（网页端登录换成本地会话，退出则清掉），再推送账号、会员与余额。
+        private async void ShowAccount()
+        {
+            try
+            {
+                var link = await AccountApi.PullLinkAsync(_linkRevision, CancellationToken.None);
+                if (link.Ok && link.Revision > _linkRevision)
+                {
+                    _linkRevision = link.Revision;
+                    if (link.Action == "login" && !link.Stale && link.Code.Length > 0)
+                    {
+                        var exchanged = await AccountApi.ExchangeHandoffAsync(link.Code, CancellationToken.None);
+                        if (exchanged.Ok) SaveSession(exchanged);
+                    }
+                    else if (link.Action == "logout") AccountSessionStore.Clear();
+                }
+                var session = AccountSessionStore.Load();
+                if (session == null) { PushState("未登录", "account"); return; }
+                var p = await AccountApi.FetchProfileAsync(session.Token, CancellationToken.None);
+                if (p.NeedsLogin) { AccountSessionStore.Clear(); PushState("未登录", "account"); return; }
+                if (!p.Ok) { PushState("账号信息获取失败：" + p.Error, "error"); return; }
+                PushState(p.DisplayName + "（" + p.Email + "） · 套餐 " + p.Plan + " · " + (p.MemberActive ? "会员有效" : "会员未开通")
+                    + " · " + (p.BalanceCents < 0 ? "余额未知" : "余额 " + (p.BalanceCents / 100m).ToString("0.##") + " 元"), "account");
+            }
+            catch (Exception ex) { PushState("账号信息获取失败：" + TrimError(ex.Message), "error"); }
+        }
+
+        private static void SaveSession(AccountLoginResult r) =>
+            AccountSessionStore.Save(new AccountSession { Token = r.Token, Email = r.Email ?? "", DisplayName = r.DisplayName ?? "", ExpiresAt = r.ExpiresAt ?? "" });
 
         private static string Sha256Hex(string path)
         {

@@ -23,7 +23,13 @@ internal static class Program
             switch (args[0])
             {
                 case "amount":
-                    Console.WriteLine(new AmountCnEngine().ToCn(decimal.Parse(args[1], System.Globalization.CultureInfo.InvariantCulture)));
+                    if (!decimal.TryParse(args[1], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal amount))
+                    {
+                        Console.Error.WriteLine("not a number: " + args[1]);
+                        return 1;
+                    }
+
+                    Console.WriteLine(new AmountCnEngine().ToCn(amount));
                     return 0;
                 case "native":
                     var place = NativePlaceEngine.Extract(args[1]);

@@ -80,6 +80,8 @@ namespace Dratetra.Tests.Vendor
 
         public string Data(string name) => Path.Combine(S.Root, "DratetraOffice", name);
 
+        public string Log() => Logs(S.Root);
+
         public void Ui(Action action) => S.UiForm.Invoke(action);
 
         public T Ui<T>(Func<T> fn) => (T)S.UiForm.Invoke(fn);
