@@ -367,9 +367,7 @@ namespace SelneZo
                 var result = await AccountApi.LoginAsync(email.Trim(), password, CancellationToken.None);
                 if (!result.Ok) { PushState("登录失败：" + result.Error, "error"); return; }
                 SaveSession(result);
-                // 联动只发往本机后端，尽力而为；记下自己发布的版本，免得再把它当成网页端登录。
-                var link = await AccountApi.PublishLinkAsync(result.Token, "login", CancellationToken.None);
-                if (link.Ok) _linkRevision = Math.Max(_linkRevision, link.Revision);
+                await PublishLinkAsync(result.Token, "login");
                 PushState("已登录：" + result.DisplayName + "（" + result.Email + "）", "ok");
             }
             catch (Exception ex) { PushState("登录失败：" + TrimError(ex.Message), "error"); }
@@ -383,8 +381,7 @@ namespace SelneZo
                 if (session != null)
                 {
                     // 先发布联动（要用仍有效的令牌），再撤销服务器会话。
-                    var link = await AccountApi.PublishLinkAsync(session.Token, "logout", CancellationToken.None);
-                    if (link.Ok) _linkRevision = Math.Max(_linkRevision, link.Revision);
+                    await PublishLinkAsync(session.Token, "logout");
                     await AccountApi.LogoutAsync(session.Token, CancellationToken.None);
                 }
             }
@@ -418,6 +415,13 @@ namespace SelneZo
                     + " · " + (p.BalanceCents < 0 ? "余额未知" : "余额 " + (p.BalanceCents / 100m).ToString("0.##") + " 元"), "account");
             }
             catch (Exception ex) { PushState("账号信息获取失败：" + TrimError(ex.Message), "error"); }
+        }
+
+        // 联动只发往本机后端，尽力而为；记下自己发布的版本，免得 ShowAccount 再把它当成网页端的联动。
+        private async Task PublishLinkAsync(string token, string action)
+        {
+            var link = await AccountApi.PublishLinkAsync(token, action, CancellationToken.None);
+            if (link.Ok) _linkRevision = Math.Max(_linkRevision, link.Revision);
         }
 
         private static void SaveSession(AccountLoginResult r) =>
