@@ -115,7 +115,7 @@ namespace Dratetra.Core.Diagnostics
                     {
                         Type = ex.GetType().Name,
                         Message = ex.Message ?? "",
-                        StackTop = TopFrames(),
+                        StackTop = TopFrames(ex),
                         InnerChain = BuildInnerChain(ex),
                         Trail = RecentTrail(),
                     },
@@ -131,11 +131,11 @@ namespace Dratetra.Core.Diagnostics
         }
 
         /// <summary>栈顶框架 — 跳过 async/state machine 框架(System.* + `<>` / `d__` / MoveNext), 保留业务方法名, 最多 10 个。</summary>
-        private static string[] TopFrames()
+        private static string[] TopFrames(Exception ex)
         {
-            // This captures the stack of the catch site inside the proxy, not the exception's own
-            // trace; frames are filtered below to reach business methods.
-            var trace = new StackTrace(fNeedFileInfo: true);
+            // This reads the exception's own trace, where it arose; frames are filtered below to
+            // reach business methods.
+            var trace = new StackTrace(ex, fNeedFileInfo: true);
             var frames = trace.GetFrames();
             if (frames == null || frames.Length == 0) return System.Array.Empty<string>();
             var list = new List<string>();
