@@ -161,8 +161,8 @@ public static class AiWriteValue
         var t = s.Trim();
         // Anything of 16 or more characters stays text, as beyond about 15 significant digits a
         // double loses precision. A multi-character value starting with "0", such as "007", also
-        // stays text. A lone "0" becomes a number, but "0.5" stays text.
-        if (t.Length > 0 && t.Length < 16 && (t.Length <= 1 || t[0] != '0')
+        // stays text. A lone "0" becomes a number, and so does a decimal such as "0.5".
+        if (t.Length > 0 && t.Length < 16 && (t.Length <= 1 || t[0] != '0' || t[1] == '.')
             && double.TryParse(t, NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
             return d;
         // The untrimmed original is returned, so spaces around non-numeric text are kept.

@@ -71,6 +71,7 @@ namespace Dratetra.Tests.Core
             Assert.Contains("不一致", why);
             Assert.Equal("a\"b\\c\nd中", AiWriteValue.JsonUnescape("a\\\"b\\\\c\\nd\\u4e2d"));
             Assert.Equal("12345678901234567", AiWriteValue.ClassifyCellValue("12345678901234567"));
+            Assert.Equal(0.5, AiWriteValue.ClassifyCellValue("0.5"));
         }
 
         [Fact]
