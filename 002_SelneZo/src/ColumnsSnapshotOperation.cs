@@ -47,12 +47,17 @@ namespace SelneZo
                 if (!RangeMatrix.Equivalent(leading, expected))
                     throw new DratetraException("该区域已被手动修改，无法安全撤销（历史已保留）。");
             }
-            // Inserts as many whole columns as were deleted, starting at the block's first column;
-            // values are then written back over the full block, so their original positions come
-            // from _colsData.
-            _sheet.Range[A1Range.ColumnLetter(_firstCol) + _firstRow + ":"
-                + A1Range.ColumnLetter(_firstCol + _deletedCols.Length - 1) + _lastRow]
-                .EntireColumn.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
+            // Inserts one whole column at each deleted offset, lowest first, so surviving columns
+            // shift back to their original positions; values are then written back over the full
+            // block, so their original positions come from _colsData.
+            var ins = (int[])_deletedCols.Clone();
+            System.Array.Sort(ins);
+            foreach (var d in ins)
+            {
+                var l = A1Range.ColumnLetter(_firstCol + d);
+                _sheet.Range[l + _firstRow + ":" + l + _lastRow]
+                    .EntireColumn.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
+            }
             var target = Resolve();
             if (_numberFormat != null) target.NumberFormat = _numberFormat;
             // Number format is set before the values so they are written into the restored format;

@@ -115,6 +115,13 @@ namespace Dratetra.Tests.SelneZo
             Book.Undo(); Book.Undo();
             Assert.Equal(("r1", 1.0), (b.V("A1"), b.V("B1")));
             Assert.False((bool)b.R("A1").MergeCells);
+
+            var cols = new Book().Rows("A1", new object[] { "a", "b", "c" });
+            cols.R("A1").Interior.Color = 255;
+            cols.Host("A1:C1").DeleteColumns(new[] { 1 });
+            Assert.Equal("c", cols.V("B1"));
+            Book.Undo();
+            Assert.Equal(("b", 255.0), (cols.V("B1"), (double)cols.R("A1").Interior.Color));
         }
 
         [Fact]
