@@ -124,7 +124,7 @@ namespace SelneZo
             try
             {
                 object c = r.Interior.Color;
-                if (c == null) return false;
+                if (c == null || c is DBNull) return false;
                 color = Convert.ToInt32(c);
                 return true;
             }

@@ -13,14 +13,10 @@ namespace Microsoft.Office.Interop.Excel
         internal Interior(FormatCondition fc) { _fc = fc; }
         private static readonly (int index, int bgr)[] Palette = { (1, 0x000000), (2, 0xFFFFFF), (3, 0x0000FF), (4, 0x00FF00), (5, 0xFF0000), (6, 0x00FFFF), (7, 0xFF00FF), (8, 0xFFFF00) };
 
-        /// <summary>BGR number; 16777215 when there is no fill; null when the cells differ.</summary>
+        /// <summary>BGR number; 16777215 when there is no fill; DBNull (Excel's Null) when the cells differ.</summary>
         public dynamic Color
         {
-            get
-            {
-                if (_fc != null) return _fc.FillColor ?? 16777215.0;
-                object v = _r.Uniform(d => d.Fill ?? 16777215.0); return v is DBNull ? null : v;
-            }
+            get => _fc != null ? _fc.FillColor ?? 16777215.0 : _r.Uniform(d => d.Fill ?? 16777215.0);
             set
             {
                 double? v = value == null || Convert.ToInt64(value) == -4142 ? (double?)null : Convert.ToDouble(value);

@@ -60,6 +60,9 @@ namespace Dratetra.Tests.SelneZo
             Assert.Equal(("新", "旧1", "旧2"), (b.V("A1"), b.V("A2"), b.V("A3")));
             Book.Undo(); Book.Undo();
             Assert.Equal(("旧1", "旧2"), (b.V("A1"), b.V("A2")));
+            host.WriteRangeAvoidOverwriteColored("D1", new object[,] { { "n1", "n2" } }, "#FF0000", false);
+            b.R("E1").Interior.Color = 0xFF0000;
+            Assert.Throws<DratetraException>(() => AppAssembly.Undo.Undo());   // a recoloured cell reads as a hand edit
 
             b.Ws.Rows[2].Hidden = true;
             host = b.Host("A1:A4");
