@@ -62,9 +62,10 @@ namespace SelneZo
                     var lastRow = Math.Min(_first + _count - 1, lastUsedRow);
                     if (lastRow < _first) return true;
                     var range = _sheet.Range[_sheet.Cells[_first, 1], _sheet.Cells[lastRow, lastUsedCol]];
-                    // A lone cell yields a scalar rather than object[,], so a one-cell span is
-                    // reported empty without its value being checked.
-                    if (!(range.Value2 is object[,] vals)) return true;
+                    // A lone cell yields a scalar rather than object[,], so a one-cell span has
+                    // that scalar value checked directly.
+                    var raw = range.Value2;
+                    if (!(raw is object[,] vals)) return raw == null || string.IsNullOrWhiteSpace(raw.ToString());
                     foreach (var v in vals)
                     {
                         if (v != null && !string.IsNullOrWhiteSpace(v.ToString()))
@@ -76,7 +77,8 @@ namespace SelneZo
                     var lastCol = Math.Min(_first + _count - 1, lastUsedCol);
                     if (lastCol < _first) return true;
                     var range = _sheet.Range[_sheet.Cells[1, _first], _sheet.Cells[lastUsedRow, lastCol]];
-                    if (!(range.Value2 is object[,] vals)) return true;
+                    var raw = range.Value2;
+                    if (!(raw is object[,] vals)) return raw == null || string.IsNullOrWhiteSpace(raw.ToString());
                     foreach (var v in vals)
                     {
                         if (v != null && !string.IsNullOrWhiteSpace(v.ToString()))

@@ -119,6 +119,12 @@ namespace Dratetra.Tests.SelneZo
             Assert.Equal(("r1", 1.0), (b.V("A1"), b.V("B1")));
             Assert.False((bool)b.R("A1").MergeCells);
 
+            var one = new Book().Rows("A1", new object[] { "x" }, new object[] { "y" });
+            one.Host("A2").InsertLines(true, 1);
+            one.R("A2").Value2 = "typed";
+            Assert.Throws<DratetraException>(() => AppAssembly.Undo.Undo());
+            Assert.Equal("typed", one.V("A2"));
+
             var cols = new Book().Rows("A1", new object[] { "a", "b", "c" });
             cols.R("A1").Interior.Color = 255;
             cols.Host("A1:C1").DeleteColumns(new[] { 1 });
