@@ -21,8 +21,11 @@ namespace SelneZo
         {
             Description = description;
             _sheet = sheet;
-            // A null list becomes empty, making Undo and Redo do nothing.
-            _firstRows = firstRows1Based ?? new int[0];
+            // A null list becomes empty, making Undo and Redo do nothing. Callers pass ascending
+            // starts as they stood before the insert; each block ends up shifted down by the
+            // blocks inserted above it, so {3, 10} with count 2 is kept as {3, 12}.
+            _firstRows = (int[])firstRows1Based?.Clone() ?? new int[0];
+            for (int i = 0; i < _firstRows.Length; i++) _firstRows[i] += i * count;
             _count = count;
             _isRows = isRows;
         }
@@ -55,10 +58,10 @@ namespace SelneZo
 
         public void Redo()
         {
-            // Descending order for the same reason: inserting at a higher position leaves lower
-            // starts unchanged. Example: starts {3, 10} with count 2 insert at 10 first, then at
-            // 3, ending at rows 3-4 and 12-13.
-            for (int i = _firstRows.Length - 1; i >= 0; i--)
+            // Ascending order: each stored start is the block's final position, so inserting
+            // lower blocks first lets later starts land where Undo expects. Example: starts
+            // {3, 12} with count 2 insert at 3 first, then at 12, ending at rows 3-4 and 12-13.
+            for (int i = 0; i < _firstRows.Length; i++)
             {
                 int first = _firstRows[i];
                 if (_isRows)

@@ -104,6 +104,10 @@ namespace Dratetra.Tests.SelneZo
             Assert.Equal(("r1", null, "r2"), (b.V("A1"), b.V("A2"), b.V("A4")));
             Book.Undo();
             Assert.Equal("r2", b.V("A2"));
+            host.InsertRowsAt(new[] { 2, 3 }, 1);
+            Assert.Equal(("r2", "r3"), (b.V("A3"), b.V("A5")));
+            Book.Undo(); Book.Redo(); Book.Undo();
+            Assert.Equal(("r2", "r3"), (b.V("A2"), b.V("A3")));
 
             host.DeleteRows(new[] { 1 });
             Assert.Equal("r3", b.V("A2"));
