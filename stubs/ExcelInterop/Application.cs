@@ -43,6 +43,7 @@ namespace Microsoft.Office.Interop.Excel
         public Window ActiveWindow { get; }
         public WorksheetFunction WorksheetFunction { get; } = new WorksheetFunction();
         public bool Interactive { get; set; } = true;
+        public Microsoft.Office.Core.CommandBars CommandBars => new Microsoft.Office.Core.CommandBars(() => _window != null && !_window.IsDisposed && _window.Editing);
         public bool DisplayAlerts { get; set; } = true;
         public XlCutCopyMode CutCopyMode { get => Clipboard == null ? 0 : XlCutCopyMode.xlCopy; set { if (value == 0) Clipboard = null; } }
 

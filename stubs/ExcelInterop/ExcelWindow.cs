@@ -42,6 +42,7 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         private Worksheet Sheet => _app.ActiveWorkbook?.ActiveSheetInternal;
+        internal bool Editing => _grid.IsCurrentCellInEditMode;
         private static Range CellAt(Worksheet ws, int gridRow, int gridCol) => new Range(ws, new[] { new Rect(gridRow + 1, gridCol + 1, gridRow + 1, gridCol + 1) });
 
         public override void Refresh()

@@ -1,4 +1,4 @@
-// Stand-in for Microsoft.Office.Core's ribbon callbacks contract (the host program calls these; no Office here).
+// Stand-in for Microsoft.Office.Core's ribbon callbacks contract (the host program calls these; no Office here) and its command bars.
 namespace Microsoft.Office.Core
 {
     public interface IRibbonExtensibility
@@ -17,5 +17,13 @@ namespace Microsoft.Office.Core
     {
         void Invalidate();
         void InvalidateControl(string ControlID);
+    }
+
+    /// <summary>Excel's built-in commands, asked only whether one is enabled: none is while a cell of the window is being edited.</summary>
+    public class CommandBars
+    {
+        private readonly System.Func<bool> _editing;
+        internal CommandBars(System.Func<bool> editing) { _editing = editing; }
+        public bool GetEnabledMso(string idMso) => !_editing();
     }
 }
