@@ -27,9 +27,10 @@ namespace SelneZo
                     else if (FmtSnap.TryGetValue("R|" + kind, out snap))
                         prev = snap;
 
-                    // Default values such as 0, none, white and General count as "no format", so
-                    // only a real earlier format sets hadFormat.
-                    if (prev.Length > 0 && prev != "0" && prev != "none" && prev != "无" && prev != "白色" && prev != "General")
+                    // Default values such as 0, none, white, General and a black font colour count
+                    // as "no format", so only a real earlier format sets hadFormat.
+                    if (prev.Length > 0 && prev != "0" && prev != "none" && prev != "无" && prev != "白色" && prev != "General"
+                        && !(kind == "fontcolor" && prev == ColorName(0)))
                     {
                         hadFormat = true;
                         break;
