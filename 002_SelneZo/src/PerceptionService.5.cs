@@ -107,11 +107,9 @@ namespace SelneZo
                     return "工作表概况：" + (ws != null ? ws.Name : "") + "，暂无内容";
 
                 // 输出结构与设计定稿一致：【工作表】首行 → 数据预览 → 统计 → 类型分布。
-                var range = (Excel.Range)used.Cells[used.Rows.Count, used.Columns.Count];
-                // Despite the name, this takes the address of the used area's last cell and
-                // prefixes "A1:", so a used area that starts below or right of A1 is still
-                // reported as beginning at A1; the row and column counts come from used itself.
-                string addr = "A1:" + Convert.ToString(range.Address).Replace("$", ""); // used 绝对坐标 → 干净作答范围
+                // The address is taken from the whole used area, so it starts where the data
+                // starts and matches the row and column counts that come from used itself.
+                string addr = Convert.ToString(used.Address).Replace("$", ""); // used 绝对坐标 → 干净作答范围
                 string sheet = "工作表概况：" + ws.Name + "，已用区域 " + addr + "（" + used.Rows.Count + " 行 × " + used.Columns.Count + " 列）";
 
                 string preview = BuildPreview(used, used.Cells.Count, 10, 12);
