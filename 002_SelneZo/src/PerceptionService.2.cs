@@ -83,7 +83,7 @@ namespace SelneZo
                     Excel.Range sel = app.Selection as Excel.Range;
                     if (sel != null)
                         SnapshotSelection(sel, sheetName, sel.Address[Type.Missing, Type.Missing,
-                                          Excel.XlReferenceStyle.xlA1], sel.Cells.Count);
+                                          Excel.XlReferenceStyle.xlA1], Convert.ToInt64(sel.CountLarge));
                 }
                 catch { }
             }

@@ -41,7 +41,9 @@ namespace SelneZo
                 // reports the event with an empty sheet name.
                 try { sheetName = target.Worksheet == null ? "" : target.Worksheet.Name; } catch { sheetName = ""; }
                 string addr = target.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
-                int rows = target.Rows.Count, cols = target.Columns.Count, cells = target.Cells.Count;
+                int rows = target.Rows.Count, cols = target.Columns.Count;
+                long cellsLarge = Convert.ToInt64(target.CountLarge, CultureInfo.InvariantCulture);
+                int cells = cellsLarge > int.MaxValue ? int.MaxValue : (int)cellsLarge;
                 bool isMulti = cells > 1;
                 string preview = BuildPreview(target, cells, 6, 4);
 
