@@ -748,6 +748,14 @@ namespace SelneZo
 
                 object uniformFormat = range.NumberFormat;
                 string formatText = uniformFormat as string;
+                string[,] formatCells = null;
+                if (formatText == null)
+                {
+                    formatCells = RangeRestorePlan.NormalizeFormats(
+                        uniformFormat as Array, values.GetLength(0), values.GetLength(1))
+                        ?? CaptureFormatMatrix(range, values.GetLength(0), values.GetLength(1));
+                }
+
                 foreach (var source in plan.Runs)
                 {
                     var target = range.Cells[source.Row + 1, source.Col + 1]
@@ -764,6 +772,10 @@ namespace SelneZo
                             if (formatText == "@")
                             {
                                 target.NumberFormat = "General";
+                            }
+                            else if (formatText == null)
+                            {
+                                ApplyRunNumberFormat(target, source, formatCells);
                             }
                             break;
                     }
