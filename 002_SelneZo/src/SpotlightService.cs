@@ -16,7 +16,7 @@ namespace SelneZo
         /// </summary>
         private static bool _enabled;
         /// <summary>
-        /// Name of the sheet that last received a rule, compared ordinally; reset to empty so the
+        /// Workbook and name of the sheet that last received a rule, compared ordinally; reset to empty so the
         /// next event always reapplies.
         /// </summary>
         private static string _lastSheetName = "";
@@ -49,10 +49,11 @@ namespace SelneZo
             int removed = 0;
             try
             {
-                // Only sheets in this collection are cleaned; a failure on one aborts the loop and
+                // Only worksheets of open workbooks are cleaned; a failure on one aborts the loop and
                 // later sheets keep their rules.
-                foreach (Worksheet sheet in app.Worksheets)
-                    removed += RemoveFromSheet(sheet);
+                foreach (Workbook book in app.Workbooks)
+                    foreach (Worksheet sheet in book.Worksheets)
+                        removed += RemoveFromSheet(sheet);
             }
             catch (Exception ex) { ThisAddIn.SafeLog("SPOTLIGHT disable failed: " + ex.Message); }
             ThisAddIn.SafeLog("SPOTLIGHT disabled, rules removed: "
@@ -129,7 +130,7 @@ namespace SelneZo
         private static void FollowSheet(Worksheet worksheet)
         {
             if (worksheet == null) return;
-            string name = SheetName(worksheet);
+            string name = OwnerBookName(worksheet) + "!" + SheetName(worksheet);
             // The rule is rebuilt once per sheet change, not on every selection; same-sheet moves
             // only recalculate.
             if (string.Equals(name, _lastSheetName, StringComparison.Ordinal)) return;
@@ -199,6 +200,17 @@ namespace SelneZo
         {
             try { return app.ActiveSheet as Worksheet; }
             catch { return null; }
+        }
+
+        private static string OwnerBookName(Worksheet worksheet)
+        {
+            if (worksheet == null) return "";
+            try
+            {
+                Workbook book = worksheet.Parent as Workbook;
+                return book == null ? "" : (book.FullName ?? "");
+            }
+            catch { return ""; }
         }
 
         private static string SheetName(Worksheet worksheet)
