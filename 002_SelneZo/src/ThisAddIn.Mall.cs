@@ -243,6 +243,7 @@ namespace SelneZo
                 // already resolved from the incoming range.
                 if (!string.IsNullOrEmpty(actionId) && PendingConfirms.TryRemove(actionId, out pend)) {
                     action = pend.Action; range = pend.Range; value = pend.Value; feature = pend.Feature; arg = pend.Arg; condition = pend.Condition;
+                    target = app.Range[range];
                 }
             }
             if (action == "fmt") {

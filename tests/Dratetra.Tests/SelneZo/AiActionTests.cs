@@ -108,6 +108,10 @@ namespace Dratetra.Tests.SelneZo
             Assert.Null(b.V("A2"));
             Book.Undo();
             Assert.Equal(("甲", 10.0), (b.V("A2"), b.V("B3")));
+            string id0 = b.Exec("clear", "A2")[0].text;
+            Assert.Equal("ok", b.Exec("clear", "A3", confirmed: true, actionId: id0).Single().kind);   // the pending id replays its own range
+            Assert.Equal((null, "乙"), (b.V("A2"), b.V("A3")));
+            Book.Undo();
 
             string id = b.Exec("fmt", "A1:B4", feature: "dedup", arg: "{\"cols\":[\"B\"]}")[0].text;
             MallFormV2.CancelDestructive((t, k) => Assert.Contains("dedup", t), id);
