@@ -33,13 +33,18 @@ namespace SelneZo
                 // partly merged range returns a non-bool value, so it skips the fast path and
                 // falls through to the per-cell scan.
                 bool merged = (mc is bool && (bool)mc) || (mc is int && (int)mc != 0);
-                // A fully merged range yields exactly one address, its merge area, without
+                // A range that is exactly one merged area yields that single address without
                 // touching individual cells.
-                if (merged) return new[] { (string)r.MergeArea.Address };
+                if (merged)
+                {
+                    var area = (string)r.MergeArea.Address;
+                    if (string.Equals(area, (string)r.Address, StringComparison.OrdinalIgnoreCase))
+                        return new[] { area };
+                }
             }
             catch { }
             // The 50,000-cell cap applies only to the per-cell scan, which makes one COM call per
-            // cell. A fully merged range of any size has already returned above.
+            // cell. A range that is a single merged area of any size has already returned above.
             if (r.Cells.Count > 50000)
                 throw new DratetraException("合并区读取区域超过 5 万格，请缩小区域后重试。");
             // Every cell inside a merged area reports the same MergeArea address. The set drops
