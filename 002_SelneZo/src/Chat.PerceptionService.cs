@@ -112,9 +112,9 @@ namespace SelneZo
                       .Append(" ")
                       .Append(ColorName((long)interior.Color, "无填充"))
                       .Append("|")
-                      .Append(ColorName((long)font.Color, "默认字色"))
+                      .Append(font.Color is DBNull ? "默认字色" : ColorName((long)font.Color, "默认字色"))
                       .Append("|")
-                      .Append(font.Bold ? "加粗" : "不加粗");
+                      .Append(font.Bold is bool && font.Bold ? "加粗" : "不加粗");
                 }
                 // If no cells were sampled, just the prefix is returned.
                 return "格式概览：" + sb;

@@ -39,8 +39,8 @@ namespace SelneZo
                     {
                         dynamic cell = target.Cells[r, c];
                         var iName = ColorName((long)cell.Interior.Color, "无填充");
-                        var fName = ColorName((long)cell.Font.Color, "默认字色");
-                        var bold = (bool)cell.Font.Bold;
+                        var fName = cell.Font.Color is DBNull ? "默认字色" : ColorName((long)cell.Font.Color, "默认字色");
+                        var bold = cell.Font.Bold is bool && (bool)cell.Font.Bold;
                         // A cell produces a line only if it has a fill, a non-default font colour,
                         // or bold; a cell with all three defaults is counted in neither anom nor
                         // the list.

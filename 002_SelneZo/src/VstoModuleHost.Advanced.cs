@@ -67,15 +67,17 @@ namespace SelneZo
                     bool isNum = val is double || val is float || val is decimal || val is int || val is long || val is short || val is byte;
                     double num = isNum ? Convert.ToDouble(val) : 0;
                     string fmt = Convert.ToString(cell.NumberFormat) ?? "";
-                    // Throws if the range mixes bold and non-bold text, since Font.Bold then
-                    // returns null.
-                    bool bold = Convert.ToBoolean(cell.Font.Bold);
+                    // Font.Bold returns null if the range mixes bold and non-bold text; that
+                    // counts as not bold.
+                    object boldObj = cell.Font.Bold;
+                    bool bold = boldObj is bool && (bool)boldObj;
                     string fillHex = "";
                     object ci = cell.Interior.ColorIndex;
                     // ColorIndex == -4142（xlColorIndexNone）→ 视为无底色，返空串
                     if (ci != null && Convert.ToInt32(ci) != -4142)
                         fillHex = OleColorToHex(Convert.ToInt32(cell.Interior.Color));
-                    string fontHex = OleColorToHex(Convert.ToInt32(cell.Font.Color));
+                    object fc = cell.Font.Color;
+                    string fontHex = (fc == null || fc is DBNull) ? "" : OleColorToHex(Convert.ToInt32(fc));
                     list.Add(new CellFormatInfo(addr, text, num, isNum, fmt, bold, fillHex, fontHex));
                 }
             }
