@@ -252,8 +252,6 @@ namespace Dratetra.OCR
             int lineTwips, bool fixedLine, int firstLineTwips)
         {
             body.Append("<w:p><w:pPr>");
-            if (!string.IsNullOrEmpty(align))
-                body.Append("<w:jc w:val=\"").Append(align).Append("\"/>");
             body.Append("<w:spacing w:before=\"").Append(TwipsFromPt(beforePt))
                 .Append("\" w:after=\"").Append(TwipsFromPt(afterPt)).Append("\"");
             // A line value of 0 or less leaves line spacing unset. With "auto", 240 means single
@@ -271,6 +269,8 @@ namespace Dratetra.OCR
             if (firstLineTwips > 0)
                 body.Append("<w:ind w:firstLine=\"").Append(firstLineTwips)
                     .Append("\" w:firstLineChars=\"200\"/>");
+            if (!string.IsNullOrEmpty(align))
+                body.Append("<w:jc w:val=\"").Append(align).Append("\"/>");
             body.Append("</w:pPr><w:r><w:rPr>")
                 .Append(FontRunProps(fontPt, fontFamily, bold))
                 .Append("</w:rPr><w:t xml:space=\"preserve\">")
@@ -314,8 +314,9 @@ namespace Dratetra.OCR
 
             // Auto table width combined with fixed layout means the gridCol widths below decide
             // the column sizes.
-            body.Append("<w:tbl><w:tblPr><w:tblW w:w=\"0\" w:type=\"auto\"/><w:tblLayout w:type=\"fixed\"/>");
+            body.Append("<w:tbl><w:tblPr><w:tblW w:w=\"0\" w:type=\"auto\"/>");
             AppendTableBorders(body, style.Border);
+            body.Append("<w:tblLayout w:type=\"fixed\"/>");
             body.Append("</w:tblPr><w:tblGrid>");
             var gridWidths = new int[cols];
             int gridTotal = 0;
