@@ -1070,7 +1070,7 @@ namespace Dratetra.OCR
                         if (boxes[i].CenterY > top && boxes[i].CenterY < bottom)
                         {
                             bandBoxes.Add(boxes[i]);
-                            used[i] = true;
+                            used[i] = targetRows.Count >= 2;
                         }
                     }
 
@@ -1082,7 +1082,7 @@ namespace Dratetra.OCR
                     }
                 }
 
-                // Boxes never inside any band go to the row under their own centre.
+                // Boxes not placed by a merged band go to the row under their own centre.
                 for (int i = 0; i < boxes.Count; i++)
                 {
                     if (used[i]) continue;
