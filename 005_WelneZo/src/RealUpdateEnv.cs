@@ -24,7 +24,7 @@ namespace WelneZo
             // 该目录不存在时回退到公共目录 C:\Users\Public\DratetraOffice\vsto（老的 per-machine 安装）。
             var perUser = Path.Combine(la, "Programs", "DratetraOffice", "vsto");
             var publicDir = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+                Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ?? "",
                 "Public", "DratetraOffice", "vsto");
             _vstoDir = Directory.Exists(perUser) ? perUser : publicDir;
         }
@@ -166,6 +166,7 @@ namespace WelneZo
                     bool onLoad = false; DateTime lastTs = DateTime.MinValue;
                     for (int i = staticIdx; i < lines.Length; i++)
                     {
+                        if (i > staticIdx && lines[i].Contains("\"step\":\"StaticCtor\"")) break;   // 下一个会话开始
                         if (lines[i].Contains("\"step\":\"OnLoad\"")) { onLoad = true; break; }
                         var ts = LineTime(lines[i]);
                         if (ts > lastTs) lastTs = ts;
