@@ -16,6 +16,8 @@ namespace SelneZo
     /// against the active sheet. Data-processing modules are resolved via
     /// <see cref="FeatureRouter.Execute"/> with this instance as the host, and their results
     /// are written back over the selection that was captured when the module launched.
+    /// VSTO 模式下的外壳实现。
+    /// Core 模块通过 IDratetraHost 与外壳通信，本类是 VSTO 对接点。
     /// </summary>
     internal sealed partial class VstoModuleHost : IDratetraHost
     {
