@@ -7,7 +7,7 @@ using Dratetra.Core.Services;
 namespace SelneZo
 {
     /// <summary>
-    /// P4：云端识别进度窗口。
+    /// 云端识别进度窗口。
     /// 显示后立即开始识别，完成、取消或失败后以 DialogResult.OK 关闭。
     /// </summary>
     internal sealed class CloudOcrProgressForm : Form

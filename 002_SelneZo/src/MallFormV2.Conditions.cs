@@ -135,7 +135,7 @@ namespace SelneZo
             return SortHeuristics.LooksLikeHeader(keyValues[0], rest);
         }
 
-        // 2026-05-07: NUM_FORMAT 参数解析辅助 —— 把 A/B/AA/BC 这种 Excel 列字母转 0-based 列号
+        // 参数解析辅助 —— 把 A/B/AA/BC 这种 Excel 列字母转 0-based 列号
         // 例 "A" → 0, "Z" → 25, "AA" → 26, "BC" → 54；非法字符抛 FormatException
         private static int ColLetterToIndex(string letter)
         {
@@ -154,7 +154,7 @@ namespace SelneZo
             return n - 1; // 0-based
         }
 
-        // 2026-05-07: NUM_FORMAT cols 参数解析辅助 —— "[A, B]" / "[A,B]" / "[ A , B ]" 都行
+        // cols 参数解析辅助 —— "[A, B]" / "[A,B]" / "[ A , B ]" 都行
         // 返回 1-based 列号列表
         private static List<int> ParseColLetters(string rawArray)
         {

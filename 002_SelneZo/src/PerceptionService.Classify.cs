@@ -106,7 +106,7 @@ namespace SelneZo
                 if (used == null || used.Cells.Count <= 1)
                     return "工作表概况：" + (ws != null ? ws.Name : "") + "，暂无内容";
 
-                // 输出结构与设计定稿一致：【工作表】首行 → 数据预览 → 统计 → 类型分布。
+                // 输出结构：【工作表】首行 → 数据预览 → 统计 → 类型分布。
                 // The address is taken from the whole used area, so it starts where the data
                 // starts and matches the row and column counts that come from used itself.
                 string addr = Convert.ToString(used.Address).Replace("$", ""); // used 绝对坐标 → 干净作答范围

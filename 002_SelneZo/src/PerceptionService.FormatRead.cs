@@ -7,7 +7,7 @@ using Dratetra.Core;
 namespace SelneZo
 {
     /// <summary>
-    /// 新架构·阶段C（Perception.Read）：range_read + workbook_map 搬 C#、同款契约。
+    /// Perception.Read：range_read + workbook_map 的 C# 实现，沿用同一契约。
     /// range_read：地址 / 维度 / 值预览 / 公式 / 校验列（=[a]*100%）更新检查 ——全走 COM
     ///（cells.Value2/Formula 为 1-基 object[r,c]，嵌套数组以 && 二维索引 arrv[j,i] 访问）。
     /// workbook_map：工作簿地图 / 工作表地图的"约定俗成"自动识别 + 触碰文件，场景区/指标区识别并落盘 sheet_map.json。

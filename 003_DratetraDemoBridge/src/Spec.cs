@@ -59,7 +59,7 @@ namespace Dratetra.DemoBridge
         public string Note = "";
     }
 
-    /// <summary>一份办公 P1 产物的完整描述。</summary>
+    /// <summary>一份办公产物的完整描述。</summary>
     internal sealed class Spec
     {
         public string Pick = "";

@@ -5,7 +5,7 @@ using System.Diagnostics;
 namespace Dratetra.Core.Diagnostics
 {
     /// <summary>
-    /// 启动耗时探针（issue-121 阶段三）— 冷启动每一步落盘 {与 issue-030 JSONL 同格式, startup-*.jsonl}。
+    /// 启动耗时探针 — 冷启动每一步落盘 {与 JsonlEventWriter 的按天 JSONL 同格式, startup-*.jsonl}。
     /// 步骤名由宿主传入（与 StartupSteps 1:1 校验 — 该清单属于外壳, 不在 Core）,
     /// Core 只负责记账: 计时 + 落盘 + {LastReachedStep}。
     /// 落盘是背景诊断职能, 绝不可阻塞启动 — _writer 内部已异步串行写入。

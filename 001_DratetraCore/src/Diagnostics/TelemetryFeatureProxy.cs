@@ -12,7 +12,7 @@ using Dratetra.Core.Services;
 namespace Dratetra.Core.Diagnostics
 {
     /// <summary>
-    /// 功能执行遥测装饰器（issue-121 阶段四）— 包 FeatureRegistry 返回的 IFeature, 埋 op/err 线时序。
+    /// 功能执行遥测装饰器 — 包 FeatureRegistry 返回的 IFeature, 埋 op/err 线时序。
     /// <para>包装 IFeature 即可拦截 ExecuteAsync(object, ct) — 真实线时序。</para>
     /// <para>op 含 Mode（调用时的 context 类型名作上下文）, err 含 StackTop/InnerChain/Trail——
     /// 报错 JSONL Trail 可复用同一份事件流尾部。</para>

@@ -3,7 +3,7 @@ using Dratetra.Core.Common;
 namespace Dratetra.Core.Recipe;
 
 /// <summary>
-/// A1 选区地址（如 A1、A1:D10）解析与归一化（DESIGN.md §9.3，M3.0）。纯计算、完全跨平台。
+/// A1 选区地址（如 A1、A1:D10）解析与归一化。纯计算、完全跨平台。
 /// 归一化为整型行列区间（1-based），供 apply_recipe 的跳过条件等校验「选区实际 rows/cols 与
 /// 配方 scope 一致」。
 /// </summary>
@@ -17,7 +17,7 @@ public sealed record A1Range(int FirstRow, int LastRow, int FirstCol, int LastCo
     private const int MaxCol = 16384;
 
     /// <summary>
-    /// 解析 A1 地址。支持 2 种形态（DESIGN.md §9.3）：
+    /// 解析 A1 地址。支持 2 种形态：
     /// 单格 <c>A1</c> → A1:A1；区域 <c>A1:D10</c> → 第 1 行~第 10 行、A~D 列。
     /// 非法抛 <see cref="DratetraException"/>。
     /// </summary>

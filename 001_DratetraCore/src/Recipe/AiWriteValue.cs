@@ -4,13 +4,13 @@ using System.Text;
 namespace Dratetra.Core.Recipe;
 
 /// <summary>
-/// AI 写入 value 的解析与分类工具（AI-2 的 @value 解释器）：把 AI 端的 value 文本转成写入计划。
+/// AI 写入 value 的解析与分类工具（@value 解释器）：把 AI 端的 value 文本转成写入计划。
 /// 外壳平台无关、可在 Windows TUnit 覆盖。
 /// </summary>
 public static class AiWriteValue
 {
     /// <summary>
-    /// 按 AI-2 的 @value 规则拆分值：多值（含 TAB 或以 <c>[</c> 开头且能解析出至少 1 个元素的 JSON 数组文本）
+    /// 按 @value 规则拆分值：多值（含 TAB 或以 <c>[</c> 开头且能解析出至少 1 个元素的 JSON 数组文本）
     /// 按元素拆分；单值 → 单元素数组。空字符串 → <c>[""]</c>（缩格式/清空）。
     /// </summary>
     public static string[] SplitWriteParts(string value)
@@ -42,7 +42,7 @@ public static class AiWriteValue
 
     /// <summary>
     /// 按构型把元素数组摆成写入网格：1×N 横向（元素数 ≤ cols）或 N×1 纵向（元素数 ≤ rows）；否则返回 null（承载方用 MISMATCH）。
-    /// AI-2.3 形状判定用。
+    /// 形状判定用。
     /// </summary>
     public static object?[,]? BuildWriteGrid(string[] parts, int rows, int cols)
     {
@@ -68,7 +68,7 @@ public static class AiWriteValue
     }
 
     /// <summary>
-    /// 把 AI 的 <c>write[].value</c> 转成写入网格并分类（DESIGN.md §9.4 value 语法）。
+    /// 把 AI 的 <c>write[].value</c> 转成写入网格并分类（按 value 语法）。
     /// 外壳平台无关（纯输出 + 规则），可在 Windows TUnit 覆盖。
     /// </summary>
     public static WriteGridKind TryBuildWriteGrid(string value, int rows, int cols,
@@ -80,7 +80,7 @@ public static class AiWriteValue
         var text = value ?? "";
         var trimmed = text.Trim();
 
-        // 二维 `[[..], [..]]`（AI-2.4）
+        // 二维 `[[..], [..]]`
         if (trimmed.Length >= 2 && trimmed[0] == '[' && trimmed[^1] == ']')
         {
             var items = ParseArrayText(trimmed);

@@ -4,10 +4,10 @@ using Dratetra.Core.Common;
 namespace Dratetra.Core.Recipe;
 
 /// <summary>
-/// 锚点解析（DESIGN.md §9.3.2 / M3.0）：把 <c>@selection</c> 系锚点 + 选区地址解析为绝对区域地址。
+/// 锚点解析：把 <c>@selection</c> 系锚点 + 选区地址解析为绝对区域地址。
 /// 成员：<c>@selection</c>（= selection）/ <c>@selection.row(N)</c>（N=1 首行，越界回报）/
 /// <c>@selection.col(N)</c>（N=1 首列）/ <c>@selection.below</c>（选区末行之下）。
-/// 不识别的锚点（如 <c>@cell(D6)</c>）视为非法（XE.1）。
+/// 不识别的锚点（如 <c>@cell(D6)</c>）视为非法。
 /// </summary>
 public static class AnchorResolver
 {
@@ -19,7 +19,7 @@ public static class AnchorResolver
         new(@"^@selection(\.(row|col)\((\d+)\)|\.below)?$", RegexOptions.Compiled);
 
     /// <summary>
-    /// 锚点文本校验（装配期形状检查，DESIGN.md §9.3.2）：<c>@selection</c> 系成员
+    /// 锚点文本校验（装配期形状检查）：<c>@selection</c> 系成员
     /// （<c>@selection</c> / <c>@selection.row(N)</c>(N≥1) / <c>@selection.col(N)</c> / <c>@selection.below</c>）合法；
     /// 其余含 <c>@cell(...)</c>、非法括号语法、<c>@selection.row(0)</c>/<c>(-1)</c> 均 false。不依赖任何选区上下文。
     /// </summary>
@@ -35,8 +35,8 @@ public static class AnchorResolver
     }
 
     /// <summary>
-    /// 解析锚点为绝对 A1 地址。选区 <paramref name="selectionAddress"/> 为 A1 地址（DESIGN.md §9.3.2）。
-    /// 非法锚点或 N 越界抛 <see cref="DratetraException"/>——承载方 catch 后回报（XE.1）。
+    /// 解析锚点为绝对 A1 地址。选区 <paramref name="selectionAddress"/> 为 A1 地址。
+    /// 非法锚点或 N 越界抛 <see cref="DratetraException"/>——承载方 catch 后回报。
     /// </summary>
     public static string Resolve(string anchor, string selectionAddress)
     {

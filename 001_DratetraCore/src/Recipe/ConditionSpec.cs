@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace Dratetra.Core.Recipe;
 
 /// <summary>
-/// apply_recipe 的 AI-4 筛选条件解析与匹配（DESIGN.md M5.3b）。
+/// apply_recipe 的筛选条件解析与匹配。
 /// condition 人话写法 = JSON 对象 <c>{"field":"D","op":"==","value":"..."}</c>；
 /// field 为列字母（对应数据范围内的列序，A = 范围首列），
 /// op 用 C# 风格（==、!=、&gt;、&lt;、&gt;=、&lt;=、contains、empty、not_empty）。

@@ -5,11 +5,11 @@ using System.Text;
 
 namespace Dratetra.Core.Services;
 
-/// <summary>install 指纹计算(PLAN §3.1):指纹=SHA256(HKLM\SOFTWARE\Microsoft\Cryptography MachineGuid + salt),
+/// <summary>install 指纹计算:指纹=SHA256(HKLM\SOFTWARE\Microsoft\Cryptography MachineGuid + salt),
 /// salt 固定常量。非 Windows 以系统 machine id(/etc/machine-id)代替 MachineGuid;读取失败一律返回 ""。</summary>
 public static class FingerprintComputer
 {
-    /// <summary>盐(PLAN §3.1 固定算法常量)。Compute=SHA256(MachineGuid + Salt) → 64 hex。</summary>
+    /// <summary>盐(固定算法常量)。Compute=SHA256(MachineGuid + Salt) → 64 hex。</summary>
     public const string Salt = "dratetra-office.install.v1";
 
     // HKLM 根 = 0x80000002。声明为 readonly static(IntPtr 做不成编译期 const)。

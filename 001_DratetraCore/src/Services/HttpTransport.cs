@@ -10,7 +10,7 @@ namespace Dratetra.Core.Services;
 /// <summary>遥测传输:多端点「先主后备」 POST 到端点 url(请求体 = JSON 行数组,不含换行),
 /// 响应 {"confirmed":N}。任一端点失败(网络不通/非 200)就试下一个,全部失败抛出 → 事件留队列原地重传。
 /// <see cref="AppConfig.ServerUrl"/> 可为逗号分隔的候选端点串(<see cref="EndpointList.Parse"/>);
-/// 构造时解析一次后复用(单端点 == 改造前)。</summary>
+/// 构造时解析一次后复用(单端点时与单值 ServerUrl 行为相同)。</summary>
 public sealed class HttpTransport : ITransport
 {
     /// <summary>

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Dratetra.Core.Services;
 
-/// <summary>install_id 确保注册编排(PLAN §3.1):EnsureRegistered = 算/缓存指纹 → Register → 落盘。
+/// <summary>install_id 确保注册编排:EnsureRegistered = 算/缓存指纹 → Register → 落盘。
 /// **纯编排(可单测)**:指纹获取器 + 注册通道 + 配置读写全部注入。
 ///
 /// 复用 <see cref="AppConfig"/> 的属性(InstallId/Fingerprint/Registered/LegacyInstallId + SetInstalled)。
