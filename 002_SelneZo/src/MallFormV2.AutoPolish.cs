@@ -64,7 +64,7 @@ namespace SelneZo
                             // The column is only ever widened: the target is the larger of the
                             // current width, 8.375, and the needed characters plus 2. For example,
                             // a need of 10 on a width of 8.43 gives 12.
-                            double want = Math.Max(Math.Max(w, 8.375), (double)(need + 2));
+                            double want = Math.Max(Math.Max(w, AutoPolishPlan.BaseColWidth), (double)(need + AutoPolishPlan.ColWidthPadding));
                             if (want > w) colRef.ColumnWidth = want;
                         }
                     }
@@ -99,8 +99,8 @@ namespace SelneZo
                     }
                 }
             }
-            try { target.Font.Name = "宋体"; } catch { }
-            try { target.Font.Size = 11d; } catch { }
+            try { target.Font.Name = AutoPolishPlan.DefaultFontName; } catch { }
+            try { target.Font.Size = AutoPolishPlan.DefaultFontSize; } catch { }
             try
             {
                 target.HorizontalAlignment = Microsoft.Office.Interop.Excel.XlHAlign.xlHAlignCenter;
@@ -113,7 +113,7 @@ namespace SelneZo
             {
                 // The shading is applied after the font and alignment, and only to the first row
                 // of the range.
-                try { target.Rows[1].Interior.Color = 15386293.0; } catch { }
+                try { target.Rows[1].Interior.Color = AutoPolishPlan.HeaderFillColor; } catch { }
             }
             Microsoft.Office.Interop.Excel.XlBordersIndex[] bis = new Microsoft.Office.Interop.Excel.XlBordersIndex[6]
             {
@@ -133,7 +133,7 @@ namespace SelneZo
                     Microsoft.Office.Interop.Excel.Border border = target.Borders[whichBorder];
                     border.LineStyle = Microsoft.Office.Interop.Excel.XlLineStyle.xlContinuous;
                     border.Weight = Microsoft.Office.Interop.Excel.XlBorderWeight.xlThin;
-                    border.Color = 0.0;
+                    border.Color = AutoPolishPlan.BorderColor;
                 }
                 catch
                 {
@@ -156,7 +156,7 @@ namespace SelneZo
                         rowRef.AutoFit();
                         object hv2 = rowRef.RowHeight;
                         double newH = hv2 is double d2 ? d2 : 0.0;
-                        double autoH = Math.Max(27.0, newH + 6.0);
+                        double autoH = Math.Max(AutoPolishPlan.BaseRowHeight, newH + AutoPolishPlan.RowHeightPadding);
                         rowRef.RowHeight = Math.Max(autoH, oldH);
                     }
                 }

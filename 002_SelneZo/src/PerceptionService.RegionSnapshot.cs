@@ -27,13 +27,13 @@ namespace SelneZo
                     SnapInto(r, now, "valign", () => r.VerticalAlignment is int vz ? VAlignName(vz) : null, deep);
                     SnapInto(r, now, "strike", () => r.Font.Strikethrough is bool sk ? (sk ? "1" : "0") : null, deep);
                     SnapInto(r, now, "underline",
-                        () => r.Font.Underline is int ul ? (ul == -4142 ? "0" : "1") : null, deep);
+                        () => r.Font.Underline is int ul ? (ul == (int)Excel.XlUnderlineStyle.xlUnderlineStyleNone ? "0" : "1") : null, deep);
                     SnapInto(r, now, "superscript",
                         () => r.Font.Superscript is bool ss ? (ss ? "1" : "0") : null, deep);
                     SnapInto(r, now, "subscript",
                         () => r.Font.Subscript is bool sb ? (sb ? "1" : "0") : null, deep);
                     SnapInto(r, now, "borders",
-                        () => r.Borders.LineStyle is int le ? (le == -4142 ? "0" : "1") : null, deep);
+                        () => r.Borders.LineStyle is int le ? (le == (int)Excel.XlLineStyle.xlLineStyleNone ? "0" : "1") : null, deep);
                     SnapInto(r, now, "condfmt",
                         () => r.FormatConditions.Count > 0 ? "1" : "0", deep);
                 }
@@ -98,10 +98,10 @@ namespace SelneZo
                         "halign" => cell.HorizontalAlignment is int h ? AlignName(h) : "",
                         "valign" => cell.VerticalAlignment is int vz ? VAlignName(vz) : "",
                         "strike" => cell.Font.Strikethrough is bool st ? (st ? "1" : "0") : "",
-                        "underline" => cell.Font.Underline is int ulv ? (ulv == -4142 ? "0" : "1") : "",
+                        "underline" => cell.Font.Underline is int ulv ? (ulv == (int)Excel.XlUnderlineStyle.xlUnderlineStyleNone ? "0" : "1") : "",
                         "superscript" => cell.Font.Superscript is bool ssc ? (ssc ? "1" : "0") : "",
                         "subscript" => cell.Font.Subscript is bool sbc ? (sbc ? "1" : "0") : "",
-                        "borders" => cell.Borders.LineStyle is int ble ? (ble == -4142 ? "0" : "1") : "",
+                        "borders" => cell.Borders.LineStyle is int ble ? (ble == (int)Excel.XlLineStyle.xlLineStyleNone ? "0" : "1") : "",
                         "condfmt" => cell.FormatConditions.Count > 0 ? "1" : "0",
                         _ => "",
                     };

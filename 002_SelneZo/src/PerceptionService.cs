@@ -215,12 +215,12 @@ namespace SelneZo
                 SnapAttr(target, "halign", () => { var v = target.HorizontalAlignment; return v is int ? AlignName((int)v) : null; });
                 SnapAttr(target, "valign", () => { var v = target.VerticalAlignment; return v is int ? VAlignName((int)v) : null; });
                 SnapAttr(target, "strike", () => { var v = target.Font.Strikethrough; return v is bool ? ((bool)v ? "1" : "0") : null; });
-                // Underline and border styles are compared against -4142; any other integer is
-                // stored as "1".
-                SnapAttr(target, "underline", () => { var v = target.Font.Underline; return v is int ? ((int)v == -4142 ? "0" : "1") : null; });
+                // Underline and border styles are compared against their None value (-4142); any
+                // other integer is stored as "1".
+                SnapAttr(target, "underline", () => { var v = target.Font.Underline; return v is int ? ((int)v == (int)Excel.XlUnderlineStyle.xlUnderlineStyleNone ? "0" : "1") : null; });
                 SnapAttr(target, "superscript", () => { var v = target.Font.Superscript; return v is bool ? ((bool)v ? "1" : "0") : null; });
                 SnapAttr(target, "subscript", () => { var v = target.Font.Subscript; return v is bool ? ((bool)v ? "1" : "0") : null; });
-                SnapAttr(target, "borders", () => { var v = target.Borders.LineStyle; return v is int ? ((int)v == -4142 ? "0" : "1") : null; });
+                SnapAttr(target, "borders", () => { var v = target.Borders.LineStyle; return v is int ? ((int)v == (int)Excel.XlLineStyle.xlLineStyleNone ? "0" : "1") : null; });
                 SnapAttr(target, "condfmt", () => { var c = target.FormatConditions.Count; return c > 0 ? "1" : "0"; });
             }
 

@@ -74,7 +74,7 @@ namespace SelneZo
                     string fillHex = "";
                     object ci = cell.Interior.ColorIndex;
                     // ColorIndex == -4142（xlColorIndexNone）→ 视为无底色，返空串
-                    if (ci != null && Convert.ToInt32(ci) != -4142)
+                    if (ci != null && Convert.ToInt32(ci) != (int)Excel.XlColorIndex.xlColorIndexNone)
                         fillHex = OleColorToHex(Convert.ToInt32(cell.Interior.Color));
                     object fc = cell.Font.Color;
                     string fontHex = (fc == null || fc is DBNull) ? "" : OleColorToHex(Convert.ToInt32(fc));

@@ -210,16 +210,16 @@ namespace Dratetra.DemoBridge
             Rect(slide, 0, 0, W, H, fill: DeckStyle.Bg);
             Rect(slide, 0, 0, 10, H, fill: DeckStyle.Green);
             Rect(slide, 10, 0, 4, H, fill: DeckStyle.Gold);
-            Txt(slide, 770, 34, 150, 26, "云帆办公", 13, DeckStyle.Green, bold: true, align: 2);
+            Txt(slide, 770, 34, 150, 26, "云帆办公", 13, DeckStyle.Green, bold: true, align: AlignRight);
             HLine(slide, 770, 64, 150, DeckStyle.Gold, 1.2);
 
             string title = spec.Title;
             // The font steps down as the title gets longer: 40 up to 12 characters, 34 up to 18,
             // and 28 beyond that.
             int tSize = title.Length <= 12 ? 40 : title.Length <= 18 ? 34 : 28;
-            Txt(slide, 64, 118, 832, 72, title, tSize, DeckStyle.Ink, bold: true, align: 0);
+            Txt(slide, 64, 118, 832, 72, title, tSize, DeckStyle.Ink, bold: true, align: AlignLeft);
             if (spec.Subtitle.Length > 0)
-                Txt(slide, 64, 196, 832, 30, spec.Subtitle, 16, DeckStyle.Muted, align: 0);
+                Txt(slide, 64, 196, 832, 30, spec.Subtitle, 16, DeckStyle.Muted, align: AlignLeft);
             HLine(slide, 64, 238, 120, DeckStyle.Gold, 2.5);
             if (spec.Meta.Length > 0)
                 Txt(slide, 64, 252, 832, 24, spec.Meta, 11, DeckStyle.Muted);
@@ -280,7 +280,7 @@ namespace Dratetra.DemoBridge
                 var c = DeckStyle.MixColors[i % DeckStyle.MixColors.Length];
                 Rect(slide, 540, ry + 6, 14, 14, fill: c);
                 Txt(slide, 566, ry, 200, 26, spec.Mix[i].Label, 14, DeckStyle.Ink);
-                Txt(slide, 766, ry, 90, 26, FmtNum(spec.Mix[i].Value) + "%", 15, c, bold: true, align: 2);
+                Txt(slide, 766, ry, 90, 26, FmtNum(spec.Mix[i].Value) + "%", 15, c, bold: true, align: AlignRight);
                 HLine(slide, 540, ry + rowH - 6, 350, DeckStyle.Border, 0.6);
             }
         }
@@ -364,12 +364,12 @@ namespace Dratetra.DemoBridge
         {
             Rect(slide, 0, 0, W, H, fill: DeckStyle.Bg);
             Rect(slide, 0, 532, W, 8, fill: DeckStyle.Green);
-            Txt(slide, 0, 168, W, 48, spec.Title, 28, DeckStyle.Ink, bold: true, align: 1);
+            Txt(slide, 0, 168, W, 48, spec.Title, 28, DeckStyle.Ink, bold: true, align: AlignCenter);
             HLine(slide, 420, 236, 120, DeckStyle.Gold, 2);
-            Txt(slide, 0, 258, W, 28, "— 完 —", 16, DeckStyle.Muted, align: 1);
+            Txt(slide, 0, 258, W, 28, "— 完 —", 16, DeckStyle.Muted, align: AlignCenter);
             if (spec.Closing.Length > 0)
-                Txt(slide, 120, 300, 720, 48, spec.Closing, 12, DeckStyle.Muted, align: 1);
-            Txt(slide, 0, 470, W, 24, "云帆办公 · 小企业智能办公系统 · " + today, 10, DeckStyle.Muted, align: 1);
+                Txt(slide, 120, 300, 720, 48, spec.Closing, 12, DeckStyle.Muted, align: AlignCenter);
+            Txt(slide, 0, 470, W, 24, "云帆办公 · 小企业智能办公系统 · " + today, 10, DeckStyle.Muted, align: AlignCenter);
         }
 
         // 显式文本框：内边距清零、不自动调整大小；多行文本改为顶端锚定并手动垂直居中。

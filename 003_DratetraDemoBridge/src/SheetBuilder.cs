@@ -278,7 +278,7 @@ namespace Dratetra.DemoBridge
                 {
                     // The one colour is applied to all borders of the range at once.
                     object bs = OfficeCom.Get(rng, "Borders");
-                    OfficeCom.Set(bs, "LineStyle", 1);
+                    OfficeCom.Set(bs, "LineStyle", XlContinuous);
                     OfficeCom.Set(bs, "Weight", 1);
                     OfficeCom.Set(bs, "Color", border.Value);
                 }

@@ -644,7 +644,7 @@ namespace Dratetra.OCR
 
         private static void AppendCell(StringBuilder body, string text, int gridSpan, bool verticalMerge,
                                        string vMergeValue, double fontPt, bool center,
-                                       string fontFamily = "宋体", bool bold = false,
+                                       string fontFamily = DefaultFontFamily, bool bold = false,
                                        string fill = "", string align = null,
                                        bool wrap = true, bool headerBottomBorder = false)
         {
@@ -706,7 +706,7 @@ namespace Dratetra.OCR
         }
 
         private static string FontRunProps(double fontPt,
-                                           string fontFamily = "宋体",
+                                           string fontFamily = DefaultFontFamily,
                                            bool bold = false)
         {
             string family = string.IsNullOrWhiteSpace(fontFamily)

@@ -13,7 +13,7 @@ public sealed class AppConfig
     public string InstallId { get; set; } = "";
     public string Fingerprint { get; set; } = "";
     public string LegacyInstallId { get; set; } = "";
-    public string MallServerUrl { get; set; } = "https://203.0.113.10:8443/modules";
+    public string MallServerUrl { get; set; } = DefaultMallServerUrl;
     public bool TelemetryEnabled { get; set; } = false;
     public bool Registered { get; set; } = false;
     public bool BypassSignatureCheck { get; set; } = false;

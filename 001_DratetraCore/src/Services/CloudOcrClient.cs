@@ -286,7 +286,7 @@ namespace Dratetra.Core.Services
                 // and 119000 ms used, the GET gets 1000 ms.
                 int remaining = maxPollMilliseconds - (int)sw.ElapsedMilliseconds;
                 var req = new HttpRequestMessage(HttpMethod.Get,
-                    _baseUrl + "/api/ocr/analyze/" + Uri.EscapeDataString(requestId));
+                    _baseUrl + AnalyzePath + "/" + Uri.EscapeDataString(requestId));
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                 using var perPollCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 perPollCts.CancelAfter(remaining);
