@@ -266,7 +266,7 @@ namespace SelneZo
                 // Must be awaited before CoreWebView2 is touched below.
                 await _web.EnsureCoreWebView2Async(MallFormV2.SharedEnv);
                 // 新建 AI 会话（对话历史存 ai-history.json）
-                _chat = new AiChatSession(new Action<string, string>(PushJs), "ai-history.json");
+                _chat = new AiChatSession(PushJs, "ai-history.json");
                 // 关默认右键菜单、接收页面消息、以 AI 模式打开本地 mall/index.html
                 RunOnUi(() => { _web.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false; _web.CoreWebView2.WebMessageReceived += (s, e) => HandleMessage(e.WebMessageAsJson); _web.CoreWebView2.Navigate(new Uri(Path.Combine(baseDir, "mall", "index.html")).AbsoluteUri + "?mode=ai&v=" + VersionInfo.ProductVersion); });
             }

@@ -27,9 +27,8 @@ namespace SelneZo
                 bool hasSubRange = !string.IsNullOrEmpty(subRange);
                 if (!hasSubRange)
                 {
-                    string head = addr;
                     string preview = BuildPreview(sel);
-                    string body = string.IsNullOrEmpty(preview) ? head : head + "\n" + preview;
+                    string body = string.IsNullOrEmpty(preview) ? addr : addr + "\n" + preview;
                     string overview = FormatOverview(sel);
                     if (!string.IsNullOrEmpty(overview)) body += "\n" + overview;
                     string typeOvr = FormatTypeOverview(sel);
@@ -73,8 +72,7 @@ namespace SelneZo
                 // The sub-range path returns only the address and value preview, without the
                 // colour or format-type lines.
                 string subRangeText = BuildPreview(((Microsoft.Office.Interop.Excel._Worksheet)sel.Worksheet).get_Range(subRange, System.Type.Missing));
-                string subRangeBody = string.IsNullOrEmpty(subRangeText) ? subRange : subRange + "\n" + subRangeText;
-                return subRangeBody;
+                return string.IsNullOrEmpty(subRangeText) ? subRange : subRange + "\n" + subRangeText;
             }
             catch (Exception ex)
             {
@@ -168,7 +166,7 @@ namespace SelneZo
         {
             try
             {
-                var rng = ((Microsoft.Office.Interop.Excel._Application)Globals.ThisAddIn.App).get_Range(rangeAddr, System.Type.Missing) as Microsoft.Office.Interop.Excel.Range;
+                var rng = ((Microsoft.Office.Interop.Excel._Application)Globals.ThisAddIn.App).get_Range(rangeAddr, System.Type.Missing);
                 if (rng == null) return "";
                 long cells = (long)rng.Cells.Count;
                 // The preview is sampled at 6 and 4, with the total cell count passed in.

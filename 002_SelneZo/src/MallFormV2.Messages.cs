@@ -34,7 +34,7 @@ namespace SelneZo
             target.ClearContents();
             try
             {
-                var ws = (Worksheet)target.Worksheet;
+                var ws = target.Worksheet;
                 // colEnd is the last used column, counted from the sheet's first column. Example:
                 // UsedRange starting at column 3 with 5 columns gives colEnd 7, so columns 1 to 7
                 // are checked.
@@ -100,7 +100,7 @@ namespace SelneZo
                 // / 5000 = 4. The long cast keeps the product from overflowing.
                 if (capR * (long)capC > 20000) capC = Math.Max(1, 20000 / capR);
                 string capAddr = new Dratetra.Core.Recipe.A1Range(who.FirstRow, who.FirstRow + capR - 1, who.FirstCol, who.FirstCol + capC - 1).ToString();
-                var rng = (Range)Globals.ThisAddIn.App.Range[capAddr, Type.Missing];
+                var rng = Globals.ThisAddIn.App.Range[capAddr, Type.Missing];
                 if (rng == null) { push("执行失败：找不到选区 " + range, "error"); return; }
                 object[,] data = ReadRangeValues(rng);
                 string receipt = Recipe.ReceiptText.BuildQueryReceipt(capAddr, data.GetLength(0), data.GetLength(1), data);

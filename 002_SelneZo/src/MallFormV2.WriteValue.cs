@@ -53,8 +53,7 @@ namespace SelneZo
 
         internal static FeatureResult RunWriteValue(Range target, string value)
         {
-            Range writtenRange;
-            return RunWriteValue(target, value, out writtenRange);
+            return RunWriteValue(target, value, out _);
         }
 
         /// <summary>把值写入选区：可拆成表格时逐格写入，否则整体写入单一值；非公式文本设为文本格式。</summary>

@@ -63,7 +63,7 @@ namespace SelneZo
             // 新建：在当前工作表之后新建空白工作表（由 Excel 自动命名）。
             if (what == "sheet.add") { target.Worksheet.Application.Worksheets.Add(Type.Missing, target.Worksheet); return FeatureResult.Ok(""); }
             // ---- 重命名 ----
-            if (what == "sheet.rename") { if (string.IsNullOrWhiteSpace(color)) return FeatureResult.Fail("新表名缺失（arg=表名）"); var nn = color.Trim(); try { ((Microsoft.Office.Interop.Excel.Worksheet)target.Worksheet).Name = nn; return FeatureResult.Ok("工作表已重命名为「" + nn + "」"); } catch (Exception e) { return FeatureResult.Fail("重命名失败：" + e.Message); } }
+            if (what == "sheet.rename") { if (string.IsNullOrWhiteSpace(color)) return FeatureResult.Fail("新表名缺失（arg=表名）"); var nn = color.Trim(); try { target.Worksheet.Name = nn; return FeatureResult.Ok("工作表已重命名为「" + nn + "」"); } catch (Exception e) { return FeatureResult.Fail("重命名失败：" + e.Message); } }
             // 排序：arg = {"key","order","hasHeader"}；无合并单元格且非日期文本列时直接交给 Excel 排序，否则走合并单元格安全排序。
             if (what == "sort") {
                 var sg = JsonValue.Parse(color ?? "");
@@ -157,7 +157,7 @@ namespace SelneZo
                 if (added > 0) { int avail = target.Worksheet.Columns.Count - target.Column - target.Columns.Count + 1;
                     if (added > avail) return FeatureResult.Fail("分列结果超出工作表右边界（需向右 " + added + " 列，仅剩 " + avail + " 列）——请缩小分列范围或先插入空列"); }
                 var splitUndo = AppAssembly.Undo;
-                var splitOp = new RangeSnapshotOperation("分列", added > 0 ? target.Resize[target.Rows.Count, target.Columns.Count + added] : (Microsoft.Office.Interop.Excel.Range)target);
+                var splitOp = new RangeSnapshotOperation("分列", added > 0 ? target.Resize[target.Rows.Count, target.Columns.Count + added] : target);
                 foreach (var c0 in datCols) {
                     dynamic colR = target.Columns[c0];
                     colR.TextToColumns(Destination: colR.Cells[1, 1], DataType: XlTextParsingType.xlDelimited, TextQualifier: XlTextQualifier.xlTextQualifierDoubleQuote, Tab: tab, Semicolon: delim == ";", Comma: delim == ",", Space: delim == " ", Other: custom, OtherChar: custom ? delim : Type.Missing);   // 原位分列，数据向右覆盖相邻列

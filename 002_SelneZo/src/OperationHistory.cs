@@ -59,7 +59,7 @@ namespace SelneZo
         {
             // Only values are compared. A hand edit that changes only formats or formulas, while
             // keeping the same displayed values, is not detected.
-            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(_range), (object[,])expected.Values))
+            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(_range), expected.Values))
                 throw new DratetraException("该区域已被手动修改，无法安全撤销（历史已保留）。");
         }
     }
@@ -104,7 +104,7 @@ namespace SelneZo
 
         private void EnsureUnchanged(RangeSnapshotData expected, string action)
         {
-            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(_range), (object[,])expected.Values))
+            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(_range), expected.Values))
                 throw new DratetraException($"该区域已被手动修改，无法安全{action}（历史已保留）。");
         }
 
@@ -112,7 +112,7 @@ namespace SelneZo
         {
             RangeIo.Restore(_range, data);
             if (formulas == null) return;
-            var values = (object[,])data.Values;
+            var values = data.Values;
             // Rows and columns are clamped to both the snapshot and the current range. A resized
             // range then writes only the overlapping cells.
             int rows = Math.Min(values.GetLength(0), _range.Rows.Count);
@@ -205,7 +205,7 @@ namespace SelneZo
             // deleted there is nothing to compare, so the check is skipped.
             int expectedRows = _rowCount - _deletedRows.Length;
             if (expectedRows > 0 && !RangeMatrix.Equivalent(SliceRows(current, expectedRows),
-                    ExcludeRows((object[,])_snapshot.Values, _deletedRows)))
+                    ExcludeRows(_snapshot.Values, _deletedRows)))
                 throw new DratetraException("该区域已被手动修改，无法安全撤销（历史已保留）。");
             // 按升序插回被删行，使每行回到原位置
             var ascending = (int[])_deletedRows.Clone();
@@ -230,7 +230,7 @@ namespace SelneZo
 
         public void Redo()
         {
-            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(Resolve()), (object[,])_snapshot.Values))
+            if (!RangeMatrix.Equivalent(RangeIo.NormalizeValues(Resolve()), _snapshot.Values))
                 throw new DratetraException("该区域已被手动修改，无法安全重做（历史已保留）。");
             // 按降序删行，避免前面的删除让后面的行号错位
             var descending = (int[])_deletedRows.Clone();

@@ -22,7 +22,7 @@ namespace SelneZo
                 var app = Globals.ThisAddIn.App;
                 var target = app.Range[rangeAddr, Type.Missing];
                 if (target == null) return "执行失败：找不到选区 " + rangeAddr;
-                var total = (int)target.Cells.Count;
+                var total = target.Cells.Count;
                 // This is checked before any per-cell COM reads, so a 100x100 selection (10000
                 // cells) is refused without touching a single cell.
                 if (total > 5000) return "执行失败：格式读取上限 5000 格（当前 " + total + " 格），请缩小范围或分批读";

@@ -368,7 +368,7 @@ namespace SelneZo
                 // FillBlankOutputs may return null, and then the raw output is used unchanged.
                 // Filling blanks from the originals lets neighbouring cells join longer runs of
                 // one kind.
-                var sourceOutput = (object[,])RangeBulkPlan.FillBlankOutputs(output, originals)
+                var sourceOutput = RangeBulkPlan.FillBlankOutputs(output, originals)
                     ?? output;
 
                 stage = "plan";
@@ -656,7 +656,7 @@ namespace SelneZo
         {
             // Values can have non-zero lower bounds, as from Value2, so every index below is
             // offset by GetLowerBound.
-            int cells = ((object[,])data.Values).GetLength(0) * ((object[,])data.Values).GetLength(1);
+            int cells = data.Values.GetLength(0) * data.Values.GetLength(1);
             var sw = cells >= 1000 ? Stopwatch.StartNew() : null;
             string path = "cell";
             int runs = 0;
@@ -664,7 +664,7 @@ namespace SelneZo
             try
             {
                 // A fully blank snapshot: clear contents only.
-                if (IsAllNull((object[,])data.Values))
+                if (IsAllNull(data.Values))
                 {
                     path = "clear";
                     range.ClearContents();
@@ -672,9 +672,9 @@ namespace SelneZo
                 else if (range.Count == 1)
                 {
                     path = "single";
-                    RestoreCell(range, ((object[,])data.Values)[((object[,])data.Values).GetLowerBound(0), ((object[,])data.Values).GetLowerBound(1)]);
+                    RestoreCell(range, data.Values[data.Values.GetLowerBound(0), data.Values.GetLowerBound(1)]);
                 }
-                else if (TryBulkRestore(range, (object[,])data.Values))
+                else if (TryBulkRestore(range, data.Values))
                 {
                     path = "bulk";
                 }
@@ -683,21 +683,21 @@ namespace SelneZo
                     path = "whole";
                     formatsApplied = true;
                 }
-                else if (TryRunRestore(range, (object[,])data.Values, out runs))
+                else if (TryRunRestore(range, data.Values, out runs))
                 {
                     path = "run";
                 }
                 else
                 {
-                    int oRow0 = ((object[,])data.Values).GetLowerBound(0);
-                    int oCol0 = ((object[,])data.Values).GetLowerBound(1);
-                    int rows = Math.Min(((object[,])data.Values).GetLength(0), range.Rows.Count);
-                    int cols = Math.Min(((object[,])data.Values).GetLength(1), range.Columns.Count);
+                    int oRow0 = data.Values.GetLowerBound(0);
+                    int oCol0 = data.Values.GetLowerBound(1);
+                    int rows = Math.Min(data.Values.GetLength(0), range.Rows.Count);
+                    int cols = Math.Min(data.Values.GetLength(1), range.Columns.Count);
                     for (int r = 0; r < rows; r++)
                     {
                         for (int c = 0; c < cols; c++)
                         {
-                            RestoreCell(range.Cells[r + 1, c + 1], ((object[,])data.Values)[r + oRow0, c + oCol0]);
+                            RestoreCell(range.Cells[r + 1, c + 1], data.Values[r + oRow0, c + oCol0]);
                         }
                     }
                 }
@@ -982,8 +982,7 @@ namespace SelneZo
                     formats = ConstantFormatMatrix(data.NumberFormat ?? "General", rows, cols);
                 }
 
-                string[,] restoreFormats = formats;
-                AssignFormats(range, restoreFormats);
+                AssignFormats(range, formats);
                 range.Value2 = rows == 1 && cols == 1
                     ? shape[0, 0]
                     : shape;

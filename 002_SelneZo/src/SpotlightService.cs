@@ -106,7 +106,7 @@ namespace SelneZo
                 Worksheet targetSheet = null;
                 // Reading Worksheet from a stale range can throw; a null sheet makes FollowSheet
                 // and Recalculate no-ops.
-                try { if (target != null) targetSheet = target.Worksheet as Worksheet; }
+                try { if (target != null) targetSheet = target.Worksheet; }
                 catch { }
                 FollowSheet(targetSheet);
                 // CELL("row") and CELL("col") follow the active cell only after recalculation, so

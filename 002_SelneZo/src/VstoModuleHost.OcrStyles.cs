@@ -150,7 +150,7 @@ namespace SelneZo
             {
                 if (String.IsNullOrWhiteSpace(a1Address))
                     return FeatureResult.Fail("写入地址为空，无法写回结果。");
-                Range topLeft = (Range)sheet.Range[a1Address.Replace("$", ""), Type.Missing];
+                Range topLeft = sheet.Range[a1Address.Replace("$", ""), Type.Missing];
                 int rows = output.GetLength(0);
                 int cols = output.GetLength(1);
                 Range intended = topLeft.Offset[

@@ -23,7 +23,7 @@ namespace SelneZo
         public string[] GetMergedAreas(string a1Range)
         {
             Range r;
-            try { r = (Range)_sheet.Range[a1Range]; }
+            try { r = _sheet.Range[a1Range]; }
             catch (System.Runtime.InteropServices.COMException ex) { throw new DratetraException(ComMessage("读取区域失败", ex)); }
             // 整块已合并：返回整块（O(1)，快速路径）
             try
@@ -74,7 +74,7 @@ namespace SelneZo
                 throw new DratetraException("字形参数无效（0=取消，1=上标，2=下标）。");
             Range r;
             int n;
-            try { r = (Range)_sheet.Range[a1Range]; }
+            try { r = _sheet.Range[a1Range]; }
             catch (System.Runtime.InteropServices.COMException ex) { throw new DratetraException(ComMessage("读取区域失败", ex)); }
             n = r.Cells.Count;
             if (n > 200000) throw new DratetraException("区域超过 20 万格，请缩小区域后重试。");

@@ -68,8 +68,7 @@ namespace SelneZo
             AppAssembly.Undo.Record(snap);
             range.Formula = arr;
             snap.CaptureAfter();
-            object back = range.Formula;
-            var backArr = back as object[,];
+            var backArr = range.Formula as object[,];
             for (int r = 0; r < nr; r++)
                 for (int c = 0; c < nc; c++)
                 {

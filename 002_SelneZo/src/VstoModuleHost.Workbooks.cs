@@ -491,7 +491,7 @@ public FeatureResult ToggleZebraFill(string a1Range, int step, bool byRow, strin
                     : ZebraRules.BuildFormula(a1Range, step, byRow);
                 Excel.FormatCondition fc = targetRange.FormatConditions.Add(
                     Excel.XlFormatConditionType.xlExpression, Type.Missing, formula);
-                ((Excel.Interior)fc.Interior).Color = bgr;
+                fc.Interior.Color = bgr;
             }
             catch (System.Runtime.InteropServices.COMException cex)
             {

@@ -81,7 +81,7 @@ namespace SelneZo
                 string range = step.Range;
                 if (string.IsNullOrEmpty(range) || range.Length > 60)
                     return FeatureResult.Fail("执行失败：选区地址无效");
-                Excel.Range target = (Excel.Range)app.get_Range(range, Type.Missing);
+                Excel.Range target = app.get_Range(range, Type.Missing);
                 if (target == null) return FeatureResult.Fail("执行失败：找不到选区 " + range);
                 if (target.Cells.Count > 100000)
                     return FeatureResult.Fail("执行失败：选区过大（" + target.Cells.Count + " 格，上限 10 万），请缩小范围");
@@ -117,7 +117,7 @@ namespace SelneZo
             if (answer != DialogResult.OK) return null; // user cancelled
             try
             {
-                Excel.Range used = (Excel.Range)_sheet.UsedRange;
+                Excel.Range used = _sheet.UsedRange;
                 string range = used.Rows.Count + " 行 x " + used.Columns.Count + " 列";
                 used.Clear();
                 return range; // "N 行 x M 列"
@@ -225,9 +225,9 @@ namespace SelneZo
                 int nCols = output == null ? 0 : output.GetLength(1);
                 if (nRows < 1 || nCols < 1) return FeatureResult.Fail("没有可写入的数据。");
                 string addr = a1Address.Replace("$", "");
-                Excel.Range target = (Excel.Range)ws.Range[addr];
+                Excel.Range target = ws.Range[addr];
                 Excel.Range endCell = target.get_Offset(nRows - 1, nCols - 1);
-                Excel.Range spot = (Excel.Range)ws.Range[target, endCell];
+                Excel.Range spot = ws.Range[target, endCell];
                 double existing = ws.Application.WorksheetFunction.CountA(spot);
                 if (existing == 0) return WriteRangeCore(ws, a1Address, output); // 目标区域为空,无需插入
                 if (nRows > 1000) return FeatureResult.Fail("目标区域已有数据，且结果超过 1000 行，无法自动插入空行；请改选空白的目标位置。");
@@ -259,9 +259,9 @@ namespace SelneZo
                 int nCols = output == null ? 0 : output.GetLength(1);
                 if (nRows < 1 || nCols < 1) return FeatureResult.Fail("没有可写入的数据。");
                 string addr = a1Address.Replace("$", "");
-                Excel.Range target = (Excel.Range)ws.Range[addr];
+                Excel.Range target = ws.Range[addr];
                 Excel.Range endCell = target.get_Offset(nRows - 1, nCols - 1);
-                Excel.Range spot = (Excel.Range)ws.Range[target, endCell];
+                Excel.Range spot = ws.Range[target, endCell];
                 double existing = ws.Application.WorksheetFunction.CountA(spot);
                 if (existing == 0) return WriteRangeCore(ws, a1Address, output); // 目标区域为空,无需插入
                 if (nCols > 1000) return FeatureResult.Fail("目标区域已有数据，且结果超过 1000 列，无法自动插入空列；请改选空白的目标位置。");

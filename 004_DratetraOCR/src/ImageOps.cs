@@ -675,7 +675,6 @@ namespace Dratetra.OCR
                         yIdx[k] = Numeric.Clamp(y0 - 1 + k, 0, srcH - 1);
                     }
 
-                    int d0 = (dBase + dx) * 3;
                     for (int c = 0; c < 3; c++)
                     {
                         double sum = 0;
@@ -692,7 +691,7 @@ namespace Dratetra.OCR
 
                         // The cubic weights can overshoot past 0 or 255 near edges, so the result
                         // is clamped before the byte cast.
-                        dstData[d0 + c] = (byte)Numeric.Clamp(Math.Round(sum), 0, 255);
+                        dstData[d + c] = (byte)Numeric.Clamp(Math.Round(sum), 0, 255);
                     }
                 }
             });

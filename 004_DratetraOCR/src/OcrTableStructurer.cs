@@ -65,7 +65,7 @@ namespace Dratetra.OCR
             {
                 // Left headers are header-row boxes that are not day labels and lie left of the
                 // first day. Each one defines a left column.
-                if (!IsDateLabel(box.Text) && box.CenterX < (double)dates[0].CenterX)
+                if (!IsDateLabel(box.Text) && box.CenterX < dates[0].CenterX)
                 {
                     leftHeaders.Add(box);
                 }
@@ -110,7 +110,7 @@ namespace Dratetra.OCR
             List<RowCluster> leftRows = new List<RowCluster>();
             foreach (RowCluster candidate in rows)
             {
-                if (candidate.CenterY < (double)headerRow.CenterY)
+                if (candidate.CenterY < headerRow.CenterY)
                 {
                     leftRows.Add(candidate);
                 }
@@ -168,7 +168,7 @@ namespace Dratetra.OCR
             {
                 // Boxes whose centre is within the header row's vertical extent belong to the
                 // header and are excluded from data rows.
-                if (box.CenterY <= (double)headerRow.MaxY)
+                if (box.CenterY <= headerRow.MaxY)
                 {
                     continue;
                 }
@@ -324,7 +324,7 @@ namespace Dratetra.OCR
             List<RowCluster> leftCaptions = new List<RowCluster>();
             foreach (RowCluster candidate in rows)
             {
-                if (candidate.CenterY < (double)header.Row.CenterY)
+                if (candidate.CenterY < header.Row.CenterY)
                 {
                     leftCaptions.Add(candidate);
                 }
@@ -342,7 +342,7 @@ namespace Dratetra.OCR
             {
                 // Key boxes must lie below the header and inside the key column's pixel bounds,
                 // with the right edge exclusive.
-                if (box.CenterY > (double)header.Row.MaxY && box.CenterX >= (double)columnBounds[keyColumn] && box.CenterX < (double)columnBounds[keyColumn + 1])
+                if (box.CenterY > header.Row.MaxY && box.CenterX >= (double)columnBounds[keyColumn] && box.CenterX < (double)columnBounds[keyColumn + 1])
                 {
                     keyBoxes.Add(box);
                 }
@@ -403,7 +403,7 @@ namespace Dratetra.OCR
 
             foreach (OcrTextBox box in kept)
             {
-                if (box.CenterY <= (double)header.Row.MaxY)
+                if (box.CenterY <= header.Row.MaxY)
                 {
                     continue;
                 }
@@ -1238,7 +1238,7 @@ namespace Dratetra.OCR
                 int count = 0;
                 foreach (OcrTextBox box in boxes)
                 {
-                    if (box.CenterY > (double)headerRow.MaxY && box.CenterX >= (double)bounds[column] && box.CenterX < (double)bounds[column + 1])
+                    if (box.CenterY > headerRow.MaxY && box.CenterX >= bounds[column] && box.CenterX < bounds[column + 1])
                     {
                         count++;
                     }
@@ -1261,7 +1261,7 @@ namespace Dratetra.OCR
             List<OcrTextBox> result = new List<OcrTextBox>();
             foreach (OcrTextBox box in boxes)
             {
-                if (box.CenterY > (double)headerRow.MaxY && box.CenterX >= (double)bounds[column] && box.CenterX < (double)bounds[column + 1])
+                if (box.CenterY > headerRow.MaxY && box.CenterX >= bounds[column] && box.CenterX < bounds[column + 1])
                 {
                     result.Add(box);
                 }

@@ -294,8 +294,7 @@ namespace WelneZo
             {
                 var cfg = AppConfig.Load();
 
-                var logLine = DaemonEventLines.Heartbeat(cfg.InstallId, DateTime.UtcNow);
-                new JsonlEventWriter(_logsDir, "ops-").AppendRaw(logLine);
+                new JsonlEventWriter(_logsDir, "ops-").AppendRaw(DaemonEventLines.Heartbeat(cfg.InstallId, DateTime.UtcNow));
             }
             catch { /* best-effort */ }
         }

@@ -189,8 +189,7 @@ public static class NativePlaceEngine
 
         if (IsIdCard(value))
         {
-            var prefix = value.Substring(0, 2);
-            var province = ProvinceByPrefix.TryGetValue(prefix, out var p) ? p : "";
+            var province = ProvinceByPrefix.TryGetValue(value.Substring(0, 2), out var p) ? p : "";
 
             var city = CityByPrefix.TryGetValue(value.Substring(0, 4), out var c) ? c : "";
             if (city.Length == 0 && IsMunicipality(province))

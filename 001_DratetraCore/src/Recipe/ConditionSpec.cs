@@ -51,8 +51,7 @@ public sealed class ConditionSpec
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
                 throw new FormatException("condition 必须是 JSON 对象");
-            var rawField = RequireString(root, "field");
-            var field = NormalizeField(rawField);
+            var field = NormalizeField(RequireString(root, "field"));
             var op = RequireString(root, "op").Trim();
             // The op is trimmed but case-sensitive. "Contains" or "EMPTY" are rejected.
             if (Array.IndexOf(KnownOps, op) < 0)
