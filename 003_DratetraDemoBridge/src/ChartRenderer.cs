@@ -50,15 +50,15 @@ namespace Dratetra.DemoBridge {
             using (var line = new Pen(DeckStyle.Green, 5f) { LineJoin = LineJoin.Round })
             using (var dot = new SolidBrush(DeckStyle.Gold)) {
                 Prepare(g);
-                var right1 = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
+                var rightAlign = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center };
                 var center = new StringFormat { Alignment = StringAlignment.Center };
                 for (int k = 0; k <= 4; k++) {
                     double v = min + (max - min) * k / 4;
                     float y = py(v);
                     g.DrawLine(grid, left, y, w - right, y);
-                    g.DrawString(Num(v), font, muted, new RectangleF(0, y - 20, left - 14, 40), right1);
+                    g.DrawString(Num(v), font, muted, new RectangleF(0, y - 20, left - 14, 40), rightAlign);
                 }
-                g.DrawString(t.Unit, font, muted, new RectangleF(0, 8, left - 14, 40), right1);
+                g.DrawString(t.Unit, font, muted, new RectangleF(0, 8, left - 14, 40), rightAlign);
                 var pts = Enumerable.Range(0, n).Select(i => new PointF(px(i), py(t.Values[i]))).ToArray();
                 var area = pts.Concat(new[] { new PointF(pts[n - 1].X, py(min)), new PointF(pts[0].X, py(min)) }).ToArray();
                 using (var fill = new SolidBrush(Color.FromArgb(48, DeckStyle.Green))) g.FillPolygon(fill, area);
@@ -81,7 +81,7 @@ namespace Dratetra.DemoBridge {
             using (var g = Graphics.FromImage(bmp))
             using (var sep = new Pen(DeckStyle.Bg, 4f))
             using (var font = new Font(FontName, 34f, FontStyle.Bold, GraphicsUnit.Pixel))
-            using (var ink = new SolidBrush(DeckStyle.Green)) {
+            using (var greenBrush = new SolidBrush(DeckStyle.Green)) {
                 Prepare(g);
                 float start = -90f;
                 for (int i = 0; i < spec.Mix.Count; i++) {
@@ -93,7 +93,7 @@ namespace Dratetra.DemoBridge {
                 }
                 float hole = d * 0.56f;
                 using (var bg = new SolidBrush(DeckStyle.Bg)) g.FillEllipse(bg, (w - hole) / 2, (h - hole) / 2, hole, hole);
-                g.DrawString("构成", font, ink, new RectangleF(0, 0, w, h),
+                g.DrawString("构成", font, greenBrush, new RectangleF(0, 0, w, h),
                     new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
                 bmp.Save(path, ImageFormat.Png);
             }

@@ -114,19 +114,19 @@ namespace Dratetra.DemoBridge
         private static string TryExportPdf(object presentation, string pdfPath)
         {
             if (TrySavePdf(presentation, pdfPath)) return pdfPath;
-            string wd = OutputPaths.WorkDir();
+            string workDir = OutputPaths.WorkDir();
             // If the target folder already is the work directory, a retry there would repeat the
             // same failure, so the export gives up and returns null.
             if (string.Equals((System.IO.Path.GetDirectoryName(pdfPath) ?? "").TrimEnd('\\', '/'),
-                              wd.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                              workDir.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                 return null;
             // The fallback file gets a unique name in the work directory, so it never overwrites
             // an existing file.
-            var fb = OutputPaths.UniquePath(System.IO.Path.Combine(wd, System.IO.Path.GetFileName(pdfPath)));
-            if (TrySavePdf(presentation, fb))
+            var fallbackPath = OutputPaths.UniquePath(System.IO.Path.Combine(workDir, System.IO.Path.GetFileName(pdfPath)));
+            if (TrySavePdf(presentation, fallbackPath))
             {
-                Log.Write("[deck] PDF 改存本地工作目录：" + fb);
-                return fb;
+                Log.Write("[deck] PDF 改存本地工作目录：" + fallbackPath);
+                return fallbackPath;
             }
             return null;
         }
@@ -294,15 +294,15 @@ namespace Dratetra.DemoBridge
             int nc = cols.Count;
             const int maxRows = 13;
             var rows = td.Rows.Take(maxRows).ToList();
-            int[] cw = new int[nc];
+            int[] colWidths = new int[nc];
             // The first column gets 26% of the 848-pt width when there are four or more columns,
             // and 32% otherwise.
-            cw[0] = (int)(848.0 * (nc >= 4 ? 0.26 : 0.32));
-            int rest = (848 - cw[0]) / (nc - 1);
-            for (int c = 1; c < nc; c++) cw[c] = rest;
+            colWidths[0] = (int)(848.0 * (nc >= 4 ? 0.26 : 0.32));
+            int rest = (848 - colWidths[0]) / (nc - 1);
+            for (int c = 1; c < nc; c++) colWidths[c] = rest;
             // The last column takes whatever integer division left over, so the columns always add
             // up to exactly 848. For 4 columns that gives 220, 209, 209 and 210.
-            cw[nc - 1] = 848 - cw.Take(nc - 1).Sum();
+            colWidths[nc - 1] = 848 - colWidths.Take(nc - 1).Sum();
             // The header plus the shown rows must fit in 372 pt, with a cap of 30 per row. With
             // the full 13 rows, 372/14 gives 26.
             int rowH = Math.Min(30, 372 / (rows.Count + 1));
@@ -310,9 +310,9 @@ namespace Dratetra.DemoBridge
             int x = 56;
             for (int c = 0; c < nc; c++)
             {
-                Rect(slide, x, 100, cw[c], rowH, fill: DeckStyle.Green, line: DeckStyle.Green, lw: 0.6);
-                Txt(slide, x + 6, 100, cw[c] - 12, rowH, cols[c], fs, DeckStyle.White, bold: true);
-                x += cw[c];
+                Rect(slide, x, 100, colWidths[c], rowH, fill: DeckStyle.Green, line: DeckStyle.Green, lw: 0.6);
+                Txt(slide, x + 6, 100, colWidths[c] - 12, rowH, cols[c], fs, DeckStyle.White, bold: true);
+                x += colWidths[c];
             }
             for (int r = 0; r < rows.Count; r++)
             {
@@ -321,12 +321,12 @@ namespace Dratetra.DemoBridge
                 x = 56;
                 for (int c = 0; c < nc; c++)
                 {
-                    Rect(slide, x, ry, cw[c], rowH, fill: fill, line: DeckStyle.Border, lw: 0.5);
+                    Rect(slide, x, ry, colWidths[c], rowH, fill: fill, line: DeckStyle.Border, lw: 0.5);
                     // A row shorter than the header is padded with empty cells, so the grid stays
                     // rectangular.
                     string cell = c < rows[r].Count ? rows[r][c] : "";
-                    Txt(slide, x + 6, ry, cw[c] - 12, rowH, cell, fs, DeckStyle.Ink);
-                    x += cw[c];
+                    Txt(slide, x + 6, ry, colWidths[c] - 12, rowH, cell, fs, DeckStyle.Ink);
+                    x += colWidths[c];
                 }
             }
             if (td.Rows.Count > maxRows)
@@ -472,10 +472,10 @@ namespace Dratetra.DemoBridge
                     // The image is fitted inside the box without distortion. For example, a
                     // 1600×600 image (ratio 2.667) in an 840×380 box (ratio 2.21) is limited by
                     // width and becomes 840×315, moved down by 32.5.
-                    double box = w / h, img2 = (double)pw / ph;
+                    double boxRatio = w / h, imageRatio = (double)pw / ph;
                     int fw, fh;
-                    if (img2 > box) { fw = (int)w; fh = (int)(w / img2); }
-                    else { fh = (int)h; fw = (int)(h * img2); }
+                    if (imageRatio > boxRatio) { fw = (int)w; fh = (int)(w / imageRatio); }
+                    else { fh = (int)h; fw = (int)(h * imageRatio); }
                     x += (w - fw) / 2.0; y += (h - fh) / 2.0; w = fw; h = fh;
                 }
                 OfficeCom.Call(OfficeCom.Get(slide, "Shapes"), "AddPicture",
@@ -527,11 +527,11 @@ namespace Dratetra.DemoBridge
             Txt(slide, x, y, d, d, label, fs, DeckStyle.White, bold: true, align: AlignCenter);
         }
 
-        private static void Header(object slide, string sec, string title, string chartsDir)
+        private static void Header(object slide, string sectionNo, string title, string chartsDir)
         {
             Pic(slide, System.IO.Path.Combine(chartsDir, "accent_bar.png"), 18, 12, 7, 30);
             Rich(slide, 32, 10, 630, 34, new[] {
-                (sec + "  ", DeckStyle.Green, true),
+                (sectionNo + "  ", DeckStyle.Green, true),
                 (title, DeckStyle.Green, true),
             }, 25);
             Shape(slide, RoundRectShape, 872, 14, 22, 22, DeckStyle.BlueM);

@@ -29,7 +29,7 @@ namespace Dratetra.DemoBridge
         private static readonly int StripeBg = OutputPaths.Bgr(247, 250, 246);
         private static readonly int NoteBg = OutputPaths.Bgr(245, 247, 244);
         private static readonly int Muted = OutputPaths.Bgr(100, 112, 104);
-        private static readonly int BorderC = OutputPaths.Bgr(205, 214, 208);
+        private static readonly int BorderColor = OutputPaths.Bgr(205, 214, 208);
 
         public static BuildResult Build(Spec spec, ProgressFn progress)
         {
@@ -45,8 +45,8 @@ namespace Dratetra.DemoBridge
                              new TableData { Columns = new List<string> { "项目", "数值" }, Rows = new List<List<string>>() };
             // The detail table spans 2 to 6 columns: fewer columns still merge A:B, more are
             // clipped, so 9 columns give last = "F".
-            int colsN = Math.Max(2, Math.Min(6, data.Columns.Count));
-            string last = ColLetter(colsN);
+            int colCount = Math.Max(2, Math.Min(6, data.Columns.Count));
+            string last = ColLetter(colCount);
 
             // ---- 重命名工作表 ----
             try
@@ -60,8 +60,8 @@ namespace Dratetra.DemoBridge
             // ---- 设置默认字体 ----
             try
             {
-                object cells0 = OfficeCom.Get(ws, "Cells");
-                OfficeCom.Set(OfficeCom.Get(cells0, "Font"), "Name", Font);
+                object allCells = OfficeCom.Get(ws, "Cells");
+                OfficeCom.Set(OfficeCom.Get(allCells, "Font"), "Name", Font);
             }
             catch { }
 
@@ -114,13 +114,13 @@ namespace Dratetra.DemoBridge
             // and row 4 otherwise.
             row += 1;
             int headerRow = row;
-            // Every header cell is written here, even past colsN, while data rows below stop at
-            // colsN; with 8 columns, G and H get headers but no data.
+            // Every header cell is written here, even past colCount, while data rows below stop at
+            // colCount; with 8 columns, G and H get headers but no data.
             for (int c = 1; c <= data.Columns.Count; c++)
             {
                 object cel = Cell(ws, headerRow, c);
                 OfficeCom.Set(cel, "Value", data.Columns[c - 1]);
-                StyleRange(cel, size: 10.5, bold: true, color: TitleFg, fill: TitleBg, halign: XlCenter, border: BorderC);
+                StyleRange(cel, size: 10.5, bold: true, color: TitleFg, fill: TitleBg, halign: XlCenter, border: BorderColor);
             }
             RowHeight(ws, headerRow, 24);
 
@@ -128,10 +128,10 @@ namespace Dratetra.DemoBridge
             for (int r = 0; r < rows.Count; r++)
             {
                 int rr = headerRow + 1 + r;
-                for (int c = 1; c <= colsN; c++)
+                for (int c = 1; c <= colCount; c++)
                 {
-                    // Short rows are padded with empty strings up to colsN; extra cells beyond
-                    // colsN are dropped.
+                    // Short rows are padded with empty strings up to colCount; extra cells beyond
+                    // colCount are dropped.
                     object v = c - 1 < rows[r].Count ? OutputPaths.CellValue(rows[r][c - 1]) : "";
                     object cel = Cell(ws, rr, c);
                     OfficeCom.Set(cel, "Value", v);
@@ -139,7 +139,7 @@ namespace Dratetra.DemoBridge
                     // given a thousands format; everything else is stored as text via "@".
                     bool numeric = v is long || v is double;
                     StyleRange(cel, size: 10, halign: numeric ? XlRight : XlLeft,
-                        fill: (r % 2 == 1 ? StripeBg : (int?)null), border: BorderC);
+                        fill: (r % 2 == 1 ? StripeBg : (int?)null), border: BorderColor);
                     try { OfficeCom.Set(cel, "NumberFormat", numeric ? @"#,##0.##" : "@"); } catch { }
                 }
             }
@@ -161,7 +161,7 @@ namespace Dratetra.DemoBridge
                     object ir = Range(ws, "A" + row + ":" + last + row);
                     OfficeCom.CallVoid(ir, "Merge");
                     OfficeCom.Set(Cell(ws, row, 1), "Value", (i + 1) + ". " + spec.Insights[i]);
-                    StyleRange(ir, size: 10.5, color: HeadFg, fill: NoteBg, halign: XlLeft, wrap: true, border: BorderC);
+                    StyleRange(ir, size: 10.5, color: HeadFg, fill: NoteBg, halign: XlLeft, wrap: true, border: BorderColor);
                     RowHeight(ws, row, 26);
                     row++;
                 }
@@ -180,10 +180,10 @@ namespace Dratetra.DemoBridge
                     if (x.Note.Length > 0) s += "（" + x.Note + "）";
                     parts.Add(s);
                 }
-                object srN = Range(ws, "A" + row + ":" + last + row);
-                OfficeCom.CallVoid(srN, "Merge");
+                object sourcesRange = Range(ws, "A" + row + ":" + last + row);
+                OfficeCom.CallVoid(sourcesRange, "Merge");
                 OfficeCom.Set(Cell(ws, row, 1), "Value", "数据来源：" + string.Join("；", parts));
-                StyleRange(srN, size: 9, color: Muted, halign: XlLeft, wrap: true);
+                StyleRange(sourcesRange, size: 9, color: Muted, halign: XlLeft, wrap: true);
                 RowHeight(ws, row, 24);
                 row++;
             }
@@ -199,8 +199,8 @@ namespace Dratetra.DemoBridge
             // ---- 6) 列宽、冻结标题行 ----
             try
             {
-                for (int c = 1; c <= colsN; c++)
-                    OfficeCom.Set(OfficeCom.GetAt(ws, "Columns", c), "ColumnWidth", colsN <= 3 ? 22 : 16);
+                for (int c = 1; c <= colCount; c++)
+                    OfficeCom.Set(OfficeCom.GetAt(ws, "Columns", c), "ColumnWidth", colCount <= 3 ? 22 : 16);
             }
             catch { }
             try
