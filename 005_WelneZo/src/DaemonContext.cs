@@ -91,11 +91,11 @@ namespace WelneZo
                 // count as ready.
                 if (onLoad.HasValue && onLoad.Value >= _startedAt.AddSeconds(-5)) return; // ready
                 var last = onLoad.HasValue ? onLoad.Value.ToString("yyyy-MM-dd HH:mm:ss.fff") : "none";
-                var manifestSig = "report-only|no-onload-since:" + _startedAt.ToString("yyyy-MM-dd HH:mm:ss.fff")
+                var detail = "report-only|no-onload-since:" + _startedAt.ToString("yyyy-MM-dd HH:mm:ss.fff")
                                 + "|last-onload:" + last;
                 new JsonlEventWriter(_logsDir, "ops-")
                     .AppendRaw(DaemonEventLines.SentinelSuspect(
-                        AppConfig.Load().InstallId, manifestSig, DateTime.UtcNow));
+                        AppConfig.Load().InstallId, detail, DateTime.UtcNow));
                 try { _uploader.FlushAsync().GetAwaiter().GetResult(); }
                 catch { /* best-effort */ }
                 // L0 通道也刷一次。
@@ -187,10 +187,10 @@ namespace WelneZo
                 // Both the empty server and every failure are logged as Skipped rather than
                 // thrown, so one cycle's error never stops the timer.
                 if (cfg.ServerUrl.Length == 0) { LogPdfUpdateOutcome(UpdateOutcome.Skipped, "no-server"); return; }
-                var folder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                var stateDir = Path.Combine(folder, "DratetraOffice");
+                var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                var stateDir = Path.Combine(localAppData, "DratetraOffice");
                 // vsto\pdf\ 即运行面 pdf 目录
-                var pdfEnv = new PdfUpdateEnv(Path.Combine(folder, "Programs", "DratetraOffice", "vsto"), stateDir);
+                var pdfEnv = new PdfUpdateEnv(Path.Combine(localAppData, "Programs", "DratetraOffice", "vsto"), stateDir);
                 string manifestJson, url;
                 manifestJson = EndpointTry.FirstSuccess(
                     UpdateChecker.BuildPdfCheckUrls(cfg.ServerUrl, cfg.InstallId, pdfEnv.InstalledVersion()),

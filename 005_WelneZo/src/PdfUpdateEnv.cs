@@ -125,16 +125,16 @@ namespace WelneZo
             if (ts == DateTime.MinValue) return false;
             // A running engine is treated as transient, so no failure is reported while it lives.
             if (IsHostRunning()) return false;
-            var att = PdfStartupMarker.TryRead(_attemptMarker);
+            var attempt = PdfStartupMarker.TryRead(_attemptMarker);
             // Attempts at or before the replace time belong to the old version and are ignored.
-            if (att == null || att.Utc <= ts) return false;
+            if (attempt == null || attempt.Utc <= ts) return false;
             var ok = PdfStartupMarker.TryRead(_okMarker);
             // An ok marker only counts when it is newer than the replace and matches the installed
             // version; an old version's ok cannot mask the new one.
             if (ok != null && ok.Utc > ts && VersionsEqual(ok.Version, InstalledVersion())) return false;
             // Example: replaced 10:00, attempt 10:01, now 10:05 gives 4 min, not failed yet; at
             // 10:06 it is failed.
-            return _utcNow() - att.Utc >= CrashWindow;
+            return _utcNow() - attempt.Utc >= CrashWindow;
         }
 
         public void RestoreBackup()
@@ -178,9 +178,9 @@ namespace WelneZo
                 // Any read or IO error means "not quarantined", so a bad quarantine file never
                 // blocks updates permanently.
                 if (string.IsNullOrEmpty(stateDir)) return false;
-                var qf = Path.Combine(stateDir, "pdf-update-quarantine.txt");
-                if (!File.Exists(qf)) return false;
-                return VersionsEqual(File.ReadAllText(qf).Trim(), version);
+                var quarantineFile = Path.Combine(stateDir, "pdf-update-quarantine.txt");
+                if (!File.Exists(quarantineFile)) return false;
+                return VersionsEqual(File.ReadAllText(quarantineFile).Trim(), version);
             }
             catch { return false; }
         }

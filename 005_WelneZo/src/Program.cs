@@ -21,11 +21,11 @@ namespace WelneZo
             // is already running.
             if (args != null && Array.IndexOf(args, "--handshake") >= 0)
             {
-                bool? tc = null;
+                bool? telemetryConsent = null;
                 // If both flags are given, --telemetry-consent wins.
-                if (Array.IndexOf(args, "--telemetry-consent") >= 0) tc = true;
-                else if (Array.IndexOf(args, "--telemetry-off") >= 0) tc = false;
-                Environment.ExitCode = HandshakeRunner.Run(tc);
+                if (Array.IndexOf(args, "--telemetry-consent") >= 0) telemetryConsent = true;
+                else if (Array.IndexOf(args, "--telemetry-off") >= 0) telemetryConsent = false;
+                Environment.ExitCode = HandshakeRunner.Run(telemetryConsent);
                 return;
             }
 

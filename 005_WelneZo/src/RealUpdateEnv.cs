@@ -16,13 +16,13 @@ namespace WelneZo
 
         public RealUpdateEnv()
         {
-            var la = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            _logsDir = Path.Combine(la, "DratetraOffice", "logs");
-            _stateFile = Path.Combine(la, "DratetraOffice", "update-state.txt");
-            _backupDir = Path.Combine(la, "DratetraOffice", "update-backup");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            _logsDir = Path.Combine(localAppData, "DratetraOffice", "logs");
+            _stateFile = Path.Combine(localAppData, "DratetraOffice", "update-state.txt");
+            _backupDir = Path.Combine(localAppData, "DratetraOffice", "update-backup");
             // per-user 安装的 VSTO 文件落 %LocalAppData%\Programs\DratetraOffice\vsto；
             // 该目录不存在时回退到公共目录 C:\Users\Public\DratetraOffice\vsto（老的 per-machine 安装）。
-            var perUser = Path.Combine(la, "Programs", "DratetraOffice", "vsto");
+            var perUser = Path.Combine(localAppData, "Programs", "DratetraOffice", "vsto");
             var publicDir = Path.Combine(
                 Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) ?? "",
                 "Public", "DratetraOffice", "vsto");
