@@ -576,13 +576,13 @@ namespace Dratetra.OCR
         /// Greedy CTC decoding: argmax per step, collapse repeats, drop blanks. Score is the mean
         /// probability of kept characters, 0 when none are kept.
         /// </summary>
-        RecItem DecodeCtc(float[] probs, int offset, int t, int classes)
+        RecItem DecodeCtc(float[] probs, int offset, int timesteps, int classes)
         {
             var text = new StringBuilder();
             var scoreSum = 0.0;
             var kept = 0;
             var previous = -1;
-            for (var step = 0; step < t; step++)
+            for (var step = 0; step < timesteps; step++)
             {
                 var start = offset + step * classes;
                 // Strict ">" keeps the lowest class on ties, like NumPy argmax.

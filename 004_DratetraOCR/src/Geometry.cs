@@ -116,27 +116,27 @@ namespace Dratetra.OCR
         }
 
         /// <summary>
-        /// 由最小外接矩形得到 4 顶点并返回 sside（短边长度）。
+        /// 由最小外接矩形得到 4 顶点并返回 shortSide（短边长度）。
         /// </summary>
-        public static PointD[] GetMiniBoxes(PointD[] rectCorners, double rectWidth, double rectHeight, out double sside)
+        public static PointD[] GetMiniBoxes(PointD[] rectCorners, double rectWidth, double rectHeight, out double shortSide)
         {
             // Needs exactly four corners; the two smallest-X points form the left side, the other
             // two the right side.
-            PointD[] smallestX = rectCorners.OrderBy(p => p.X).ToArray();
+            PointD[] byX = rectCorners.OrderBy(p => p.X).ToArray();
             int idx1, idx2, idx3, idx4;
             // On each side the point with the larger Y comes later, giving order top-left,
             // top-right, bottom-right, bottom-left in image coordinates where Y grows downward.
-            if (smallestX[1].Y > smallestX[0].Y) { idx1 = 0; idx4 = 1; } else { idx1 = 1; idx4 = 0; }
-            if (smallestX[3].Y > smallestX[2].Y) { idx2 = 2; idx3 = 3; } else { idx2 = 3; idx3 = 2; }
-            PointD[] box = { smallestX[idx1], smallestX[idx2], smallestX[idx3], smallestX[idx4] };
-            sside = Math.Min(rectWidth, rectHeight);
+            if (byX[1].Y > byX[0].Y) { idx1 = 0; idx4 = 1; } else { idx1 = 1; idx4 = 0; }
+            if (byX[3].Y > byX[2].Y) { idx2 = 2; idx3 = 3; } else { idx2 = 3; idx3 = 2; }
+            PointD[] box = { byX[idx1], byX[idx2], byX[idx3], byX[idx4] };
+            shortSide = Math.Min(rectWidth, rectHeight);
             return box;
         }
 
         /// <summary>
         /// 检测框的"快速评分"：框内像素概率的平均值。
         /// </summary>
-        public static double BoxScoreFast(float[] bitmap, int height, int width, PointD[] box)
+        public static double BoxScoreFast(float[] probMap, int height, int width, PointD[] box)
         {
             double minX = double.MaxValue, maxX = double.MinValue, minY = double.MaxValue, maxY = double.MinValue;
             for (int i = 0; i < box.Length; i++)
@@ -146,8 +146,8 @@ namespace Dratetra.OCR
                 if (box[i].Y < minY) minY = box[i].Y;
                 if (box[i].Y > maxY) maxY = box[i].Y;
             }
-            // Floor/ceil then clamp to the bitmap so partly outside boxes only sample valid
-            // pixels; the bitmap is row-major, height*width.
+            // Floor/ceil then clamp to the probMap so partly outside boxes only sample valid
+            // pixels; the probMap is row-major, height*width.
             int xmin = Numeric.Clamp((int)Math.Floor(minX), 0, width - 1);
             int xmax = Numeric.Clamp((int)Math.Ceiling(maxX), 0, width - 1);
             int ymin = Numeric.Clamp((int)Math.Floor(minY), 0, height - 1);
@@ -172,7 +172,7 @@ namespace Dratetra.OCR
                     // Each pixel is tested by its integer corner, not its centre.
                     if (InsideConvex(croppedBox, x, y))
                     {
-                        sum += bitmap[rowOff + xmin + x];
+                        sum += probMap[rowOff + xmin + x];
                         count++;
                     }
                 }

@@ -351,7 +351,7 @@ namespace Dratetra.OCR
                                              && r < titleRows + headerRows;
                 // Bold depends on HeaderBold, but header fill and the three-line border apply to
                 // every header row regardless.
-                bool headerRow = header && style.HeaderBold;
+                bool headerBold = header && style.HeaderBold;
                 string headerFill = header ? style.HeaderFill : "";
                 bool headerBottomBorder = threeLine && header
                                           && r == titleRows + headerRows - 1;
@@ -374,21 +374,21 @@ namespace Dratetra.OCR
                             AppendCell(body, cells[r, c], span, merge.RowStart < merge.RowEnd,
                                 merge.RowStart < merge.RowEnd ? "restart" : null,
                                 FontPt(fonts, r, c), span == cols,
-                                style.FontFamily, headerRow, headerFill, align, style.WrapText,
+                                style.FontFamily, headerBold, headerFill, align, style.WrapText,
                                 headerBottomBorder);
                         }
                         else
                         {
                             // Word 必须在合并起始格内承载全部文本。
                             AppendCell(body, string.Empty, span, true, null, 11d, false,
-                                style.FontFamily, headerRow, headerFill, null, style.WrapText,
+                                style.FontFamily, headerBold, headerFill, null, style.WrapText,
                                 headerBottomBorder);
                         }
                     }
                     else
                     {
                         AppendCell(body, cells[r, c], 1, false, null, FontPt(fonts, r, c), false,
-                            style.FontFamily, headerRow, headerFill, align, style.WrapText,
+                            style.FontFamily, headerBold, headerFill, align, style.WrapText,
                             headerBottomBorder);
                     }
                 }

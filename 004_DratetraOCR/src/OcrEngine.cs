@@ -76,12 +76,12 @@ namespace Dratetra.OCR
                 {
                     return structured;
                 }
-                var image_based = OcrTableBuilder.BuildStructured(
+                var redLineLayout = OcrTableBuilder.BuildStructured(
                     boxes, bgr.Width, bgr.Height,
                     (x0, y0, x1, y1) => RedRatio(bgr, x0, y0, x1, y1));
-                if (image_based != null)
+                if (redLineLayout != null)
                 {
-                    return image_based;
+                    return redLineLayout;
                 }
             }
             return OcrTableBuilder.BuildLayout(boxes);

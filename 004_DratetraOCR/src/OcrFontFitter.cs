@@ -184,9 +184,9 @@ namespace Dratetra.OCR
                 {
                     // 同一视觉行：垂直重叠不少于较矮者高度的一半
                     double overlap = Math.Min(box.MaxY, row_max_y[n]) - Math.Max(box.MinY, row_min_y[n]);
-                    double deeper = Math.Min(box.MaxY - box.MinY, row_max_y[n] - row_min_y[n]);
+                    double shorterHeight = Math.Min(box.MaxY - box.MinY, row_max_y[n] - row_min_y[n]);
                     // A zero-height box or row never matches, so it always starts its own row.
-                    if (deeper > 0 && overlap >= deeper * 0.5)
+                    if (shorterHeight > 0 && overlap >= shorterHeight * 0.5)
                     {
                         rows[n].Add(box);
                         if (box.MinY < row_min_y[n]) { row_min_y[n] = box.MinY; }

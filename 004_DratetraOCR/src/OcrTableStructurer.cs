@@ -107,24 +107,24 @@ namespace Dratetra.OCR
 
             // Each text row above the date header becomes a caption row. It spans all columns
             // through the merge added below.
-            List<RowCluster> leftRows = new List<RowCluster>();
+            List<RowCluster> captionRows = new List<RowCluster>();
             foreach (RowCluster candidate in rows)
             {
                 if (candidate.CenterY < headerRow.CenterY)
                 {
-                    leftRows.Add(candidate);
+                    captionRows.Add(candidate);
                 }
             }
 
-            leftRows.Sort((a, b) => a.CenterY.CompareTo(b.CenterY));
-            int headerCaptionCount = leftRows.Count;
+            captionRows.Sort((a, b) => a.CenterY.CompareTo(b.CenterY));
+            int headerCaptionCount = captionRows.Count;
             int dateHeaderRow = headerCaptionCount;
             int firstDataRow = dateHeaderRow + 1;
             // The layout is captions, then one date header row, then one row per key-column
             // cluster. Data rows therefore follow the key codes, not the text in other columns.
             int rowCount = firstDataRow + keyCenters.Count;
             List<double> rowCenters = new List<double>();
-            foreach (RowCluster caption in leftRows)
+            foreach (RowCluster caption in captionRows)
             {
                 rowCenters.Add(caption.CenterY);
             }
@@ -143,7 +143,7 @@ namespace Dratetra.OCR
 
             for (int i = 0; i < headerCaptionCount; i++)
             {
-                cells[i, 0] = JoinBoxes(leftRows[i].Boxes);
+                cells[i, 0] = JoinBoxes(captionRows[i].Boxes);
             }
 
             foreach (OcrTextBox box in headerRow.Boxes)
@@ -332,8 +332,8 @@ namespace Dratetra.OCR
 
             leftCaptions.Sort((a, b) => a.CenterY.CompareTo(b.CenterY));
             int captionCount = leftCaptions.Count;
-            int dateHeaderLocal = captionCount;
-            int dataFirst = captionCount + 1;
+            int dateHeaderRow = captionCount;
+            int firstDataRow = captionCount + 1;
             // In the image path the key column is always the rightmost left column, not chosen by
             // counting boxes.
             int keyColumn = leftCount - 1;
@@ -354,7 +354,7 @@ namespace Dratetra.OCR
                 return null;
             }
 
-            int rowCount = dataFirst + keyRows.Count;
+            int rowCount = firstDataRow + keyRows.Count;
             List<double> rowCenters = new List<double>();
             foreach (RowCluster caption in leftCaptions)
             {
@@ -384,15 +384,15 @@ namespace Dratetra.OCR
                 merges.Add(new OcrTableMerge(i, i, 0, colCount - 1));
             }
 
-            AssignLeftHeaderLabels(header.Row.Boxes, columnBounds, leftCount, cells, dateHeaderLocal);
+            AssignLeftHeaderLabels(header.Row.Boxes, columnBounds, leftCount, cells, dateHeaderRow);
             for (int day = 0; day < dayCount; day++)
             {
-                cells[dateHeaderLocal, leftCount + day] = dateLabels[day];
+                cells[dateHeaderRow, leftCount + day] = dateLabels[day];
             }
 
             for (int i = 0; i < keyRows.Count; i++)
             {
-                cells[dataFirst + i, keyColumn] = keyRows[i].Text;
+                cells[firstDataRow + i, keyColumn] = keyRows[i].Text;
             }
 
             List<OcrTextBox>[] labelBoxes = new List<OcrTextBox>[leftCount];
@@ -422,8 +422,8 @@ namespace Dratetra.OCR
                 }
                 else
                 {
-                    int row = DataRowIndex(box.CenterY, rowBounds, dataFirst);
-                    if (row >= dataFirst && row < rowCount)
+                    int row = DataRowIndex(box.CenterY, rowBounds, firstDataRow);
+                    if (row >= firstDataRow && row < rowCount)
                     {
                         cells[row, column] = Append(cells[row, column], box.Text);
                     }
@@ -434,7 +434,7 @@ namespace Dratetra.OCR
             // filled row by row and grouped by adjacent text.
             if (labelBands != null && labelBands.Count >= 2)
             {
-                ApplyLabelBands(cells, labelBoxes, leftCount - 1, labelBands, rowBounds, dataFirst, rowCount, merges);
+                ApplyLabelBands(cells, labelBoxes, leftCount - 1, labelBands, rowBounds, firstDataRow, rowCount, merges);
             }
             else
             {
@@ -442,14 +442,14 @@ namespace Dratetra.OCR
                 {
                     foreach (OcrTextBox box in labelBoxes[column])
                     {
-                        int row = DataRowIndex(box.CenterY, rowBounds, dataFirst);
-                        if (row >= dataFirst && row < rowCount)
+                        int row = DataRowIndex(box.CenterY, rowBounds, firstDataRow);
+                        if (row >= firstDataRow && row < rowCount)
                         {
                             cells[row, column] = Append(cells[row, column], box.Text);
                         }
                     }
 
-                    List<LabelGroup> groups = CollectLabelGroups(cells, column, dataFirst, rowCount);
+                    List<LabelGroup> groups = CollectLabelGroups(cells, column, firstDataRow, rowCount);
                     if (groups == null)
                     {
                         continue;
@@ -468,7 +468,7 @@ namespace Dratetra.OCR
                 }
             }
 
-            for (int r = dataFirst; r < rowCount; r++)
+            for (int r = firstDataRow; r < rowCount; r++)
             {
                 for (int c = leftCount; c < colCount; c++)
                 {
@@ -566,7 +566,7 @@ namespace Dratetra.OCR
             // samples need 30 hits.
             int gridFirstY = image.Height * 25 / 100;
             int gridLastY = image.Height * 92 / 100;
-            List<int> greenCandidates = new List<int>();
+            List<int> yellowEdges = new List<int>();
             bool active = false;
             bool activeColor = false;
             int activeStart = 0;
@@ -596,24 +596,24 @@ namespace Dratetra.OCR
                 // boundaries.
                 if (current != activeColor)
                 {
-                    if (x - activeStart >= 4) greenCandidates.Add(x);
+                    if (x - activeStart >= 4) yellowEdges.Add(x);
                     activeColor = current;
                     activeStart = x;
                 }
             }
 
-            if (greenCandidates.Count < 4)
+            if (yellowEdges.Count < 4)
             {
                 return null;
             }
 
             // The first recorded colour change is taken as where the date area begins. Only
             // vertical lines strictly left of it count as label-column boundaries.
-            int greenLeft = greenCandidates[0];
+            int dateAreaLeft = yellowEdges[0];
             List<int> boundaries = new List<int>();
             foreach (int line in lineCenters)
             {
-                if (line < greenLeft) boundaries.Add(line);
+                if (line < dateAreaLeft) boundaries.Add(line);
             }
 
             if (boundaries.Count < 3)
@@ -624,7 +624,7 @@ namespace Dratetra.OCR
             // Counted before the date edges are appended: n vertical lines bound n - 1 left
             // columns. For example, 4 lines give 3 columns, and keyColumn becomes the third.
             int leftCount = boundaries.Count - 1;
-            boundaries.AddRange(greenCandidates);
+            boundaries.AddRange(yellowEdges);
             // The image width closes the last date column, so Boundaries.Length - 1 is always the
             // column count.
             boundaries.Add(image.Width);
@@ -1042,7 +1042,7 @@ namespace Dratetra.OCR
             public int End;
         }
 
-        private static void ApplyLabelBands(string[,] cells, List<OcrTextBox>[] labelBoxes, int labelCount, List<int> bands, double[] rowBounds, int firstData, int rowCount, List<OcrTableMerge> merges)
+        private static void ApplyLabelBands(string[,] cells, List<OcrTextBox>[] labelBoxes, int labelCount, List<int> bands, double[] rowBounds, int firstDataRow, int rowCount, List<OcrTableMerge> merges)
         {
             for (int column = 0; column < labelCount; column++)
             {
@@ -1056,7 +1056,7 @@ namespace Dratetra.OCR
                 {
                     int top = bands[bandIndex], bottom = bands[bandIndex + 1];
                     List<int> targetRows = new List<int>();
-                    for (int r = firstData; r < rowCount; r++)
+                    for (int r = firstDataRow; r < rowCount; r++)
                     {
                         double rowCenter = (rowBounds[r] + rowBounds[r + 1]) * 0.5;
                         // Bounds are strict, so a row centred exactly on a grid line belongs to
@@ -1086,8 +1086,8 @@ namespace Dratetra.OCR
                 for (int i = 0; i < boxes.Count; i++)
                 {
                     if (used[i]) continue;
-                    int row = DataRowIndex(boxes[i].CenterY, rowBounds, firstData);
-                    if (row >= firstData && row < rowCount) cells[row, column] = Append(cells[row, column], boxes[i].Text);
+                    int row = DataRowIndex(boxes[i].CenterY, rowBounds, firstDataRow);
+                    if (row >= firstDataRow && row < rowCount) cells[row, column] = Append(cells[row, column], boxes[i].Text);
                 }
             }
         }
