@@ -36,11 +36,11 @@ public static class RangeBulkPlan
     {
         if (!SameShape(originals, output)) return false;
         int oR = originals.GetLowerBound(0), oC = originals.GetLowerBound(1);
-        int pR = output.GetLowerBound(0), pC = output.GetLowerBound(1);
+        int outRow0 = output.GetLowerBound(0), outCol0 = output.GetLowerBound(1);
         for (int r = 0; r < output.GetLength(0); r++)
         for (int c = 0; c < output.GetLength(1); c++)
         {
-            var effective = output[r + pR, c + pC] ?? originals[r + oR, c + oC];
+            var effective = output[r + outRow0, c + outCol0] ?? originals[r + oR, c + oC];
             if (effective is not null and not string) return false;
         }
         return true;
@@ -64,7 +64,7 @@ public static class RangeBulkPlan
         if (originalFormats.GetLength(0) != rows || originalFormats.GetLength(1) != cols) return false;
 
         int oR = originals.GetLowerBound(0), oC = originals.GetLowerBound(1);
-        int pR = output.GetLowerBound(0), pC = output.GetLowerBound(1);
+        int outRow0 = output.GetLowerBound(0), outCol0 = output.GetLowerBound(1);
         int fR = originalFormats.GetLowerBound(0), fC = originalFormats.GetLowerBound(1);
         var outMatrix = new object?[rows, cols];
         var outFormats = new string?[rows, cols];
@@ -73,7 +73,7 @@ public static class RangeBulkPlan
         for (int r = 0; r < rows; r++)
         for (int c = 0; c < cols; c++)
         {
-            var value = output[r + pR, c + pC] ?? originals[r + oR, c + oC];
+            var value = output[r + outRow0, c + outCol0] ?? originals[r + oR, c + oC];
             // A null format is read as "General", so the blank and bool cases always pass a
             // non-null format on.
             var originalFormat = originalFormats[r + fR, c + fC] ?? "General";
@@ -135,12 +135,12 @@ public static class RangeBulkPlan
         int rows = output.GetLength(0), cols = output.GetLength(1);
         if (originals.GetLength(0) != rows || originals.GetLength(1) != cols) return null;
         int oR = originals.GetLowerBound(0), oC = originals.GetLowerBound(1);
-        int pR = output.GetLowerBound(0), pC = output.GetLowerBound(1);
+        int outRow0 = output.GetLowerBound(0), outCol0 = output.GetLowerBound(1);
         var filled = new object?[rows, cols];
         for (int r = 0; r < rows; r++)
             for (int c = 0; c < cols; c++)
             {
-                var value = output[r + pR, c + pC];
+                var value = output[r + outRow0, c + outCol0];
                 filled[r, c] = value ?? (IsBlank(originals[r + oR, c + oC]) ? BlankFill : null);
             }
         return filled;
@@ -152,12 +152,12 @@ public static class RangeBulkPlan
     public static object?[,] BuildWriteMatrix(object?[,] originals, object?[,] output)
     {
         int oR = originals.GetLowerBound(0), oC = originals.GetLowerBound(1);
-        int pR = output.GetLowerBound(0), pC = output.GetLowerBound(1);
+        int outRow0 = output.GetLowerBound(0), outCol0 = output.GetLowerBound(1);
         int rows = output.GetLength(0), cols = output.GetLength(1);
         var m = new object?[rows, cols];
         for (int r = 0; r < rows; r++)
             for (int c = 0; c < cols; c++)
-                m[r, c] = output[r + pR, c + pC] ?? originals[r + oR, c + oC] ?? string.Empty;
+                m[r, c] = output[r + outRow0, c + outCol0] ?? originals[r + oR, c + oC] ?? string.Empty;
         return m;
     }
 

@@ -34,7 +34,7 @@ namespace Dratetra.Core.Modules
             var sb = new StringBuilder();
             sb.Append("<menu xmlns=\"http://schemas.microsoft.com/office/2006/01/customui\">");
             bool any = false;
-            int ng = 0;
+            int submenuIndex = 0;
             if (groups != null)
             {
                 foreach (var g in groups)
@@ -66,11 +66,11 @@ namespace Dratetra.Core.Modules
                     }
                     else
                     {
-                        string gname = string.IsNullOrEmpty(g.Name) ? "更多功能" : g.Name;
+                        string groupName = string.IsNullOrEmpty(g.Name) ? "更多功能" : g.Name;
                         // Submenu ids use a running counter, so they stay unique even when group
                         // names repeat.
-                        sb.Append("<menu id=\"dyn_").Append(Esc(groupKey)).Append("_grp").Append(ng++)
-                          .Append("\" label=\"").Append(Esc(gname)).Append("\">");
+                        sb.Append("<menu id=\"dyn_").Append(Esc(groupKey)).Append("_grp").Append(submenuIndex++)
+                          .Append("\" label=\"").Append(Esc(groupName)).Append("\">");
                         foreach (var it in items)
                         {
                             AppendButton(sb, groupKey, it, onAction);

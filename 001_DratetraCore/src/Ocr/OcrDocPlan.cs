@@ -202,16 +202,16 @@ public sealed class OcrDocPlan
                 continue;
             }
 
-            string[] cells2 = new string[row.Array.Count];
+            string[] rowCells = new string[row.Array.Count];
             for (int j = 0; j < row.Array.Count; j++)
             {
-                cells2[j] = OcrJsonHelper.ToText(row.Array[j]);
+                rowCells[j] = OcrJsonHelper.ToText(row.Array[j]);
             }
 
-            rows.Add(cells2);
-            if (cells2.Length > maxCols)
+            rows.Add(rowCells);
+            if (rowCells.Length > maxCols)
             {
-                maxCols = cells2.Length;
+                maxCols = rowCells.Length;
             }
         }
 

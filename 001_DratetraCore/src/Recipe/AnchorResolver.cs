@@ -28,10 +28,10 @@ public static class AnchorResolver
         if (string.IsNullOrEmpty(anchor)) return false;
         var m = AnchorPattern.Match(anchor);
         if (!m.Success) return false;
-        var suffix = m.Groups[3].Value;   // row/col 行列序号；其他后缀（.below/无）为空
+        var indexText = m.Groups[3].Value;   // row/col 行列序号；其他后缀（.below/无）为空
         // The digit string may be too large for int, in which case TryParse fails and the anchor
         // is invalid. N must be at least 1.
-        return suffix.Length == 0 || (int.TryParse(suffix, out var n) && n >= 1);
+        return indexText.Length == 0 || (int.TryParse(indexText, out var n) && n >= 1);
     }
 
     /// <summary>

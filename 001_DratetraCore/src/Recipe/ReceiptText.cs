@@ -17,15 +17,15 @@ public static class ReceiptText
         // A value that already starts with the cell-by-cell marker is used as the whole body
         // without truncation; other values are quoted and cut to 60 characters.
         string body = w.StartsWith("逐格写入") ? written! : "写入「" + Truncate(w, 60) + "」";
-        string r = "已在 " + range + " " + body + "；读回=" + (string.IsNullOrEmpty(readback) ? "（读取失败）" : "「" + Truncate(readback!, 60) + "」") + "，格式=" + cat;
+        string receipt = "已在 " + range + " " + body + "；读回=" + (string.IsNullOrEmpty(readback) ? "（读取失败）" : "「" + Truncate(readback!, 60) + "」") + "，格式=" + cat;
         // A formula written into a text-formatted cell stays text, so the receipt adds a hint to
         // switch to General format and rewrite.
         if (written != null && written.TrimStart().StartsWith("=") && !hasFormula && cat == "文本")
         {
-            return r + "（格式为文本，公式未计算——可用 numfmt 常规 转格式后重写）";
+            return receipt + "（格式为文本，公式未计算——可用 numfmt 常规 转格式后重写）";
         }
 
-        return r;
+        return receipt;
     }
 
     public static string BuildFmtReceipt(

@@ -130,12 +130,12 @@ public sealed class AppConfig
         InstallId = id.ToLowerInvariant();
         Fingerprint = Field(json, "fingerprint");
         LegacyInstallId = Field(json, "legacy_install_id");
-        var su = Field(json, "server_url");
-        if (su.Length > 0) ServerUrl = su;
+        var serverUrl = Field(json, "server_url");
+        if (serverUrl.Length > 0) ServerUrl = serverUrl;
         // The http form of this host is upgraded to https on every read.
         ServerUrl = ServerUrl.Replace("http://203.0.113.10:8443/", "https://203.0.113.10:8443/");
-        var mu = Field(json, "mall_server_url");
-        if (mu.Length > 0) MallServerUrl = mu;
+        var mallUrl = Field(json, "mall_server_url");
+        if (mallUrl.Length > 0) MallServerUrl = mallUrl;
         TelemetryEnabled = Field(json, "telemetry_enabled") == "true";
         Registered = Field(json, "registered") == "true";
         BypassSignatureCheck = Field(json, "bypass_signature_check") == "true";

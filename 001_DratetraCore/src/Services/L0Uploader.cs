@@ -117,18 +117,18 @@ namespace Dratetra.Core.Services
                         batch.Add(line);
                         size += lineBytes;
                     }
-                    long lastSeq;
-                    try { lastSeq = await _transport.PostAsync(batch.ToArray(), CancellationToken.None).ConfigureAwait(false); }
+                    long accepted;
+                    try { accepted = await _transport.PostAsync(batch.ToArray(), CancellationToken.None).ConfigureAwait(false); }
                     catch { break; }
-                    if (lastSeq <= 0) break; // ok:false 或网络错误 → 保留整批，下次重试
-                    // 保守取 min(lastSeq, batch.Count)，确认数只作用于本批
-                    int confirmed = (int)Math.Min(lastSeq, batch.Count);
+                    if (accepted <= 0) break; // ok:false 或网络错误 → 保留整批，下次重试
+                    // 保守取 min(accepted, batch.Count)，确认数只作用于本批
+                    int confirmed = (int)Math.Min(accepted, batch.Count);
                     offset += confirmed;
                     totalConfirmed += confirmed;
                     // A partial confirmation ends this file's upload. With a 200-line batch and
-                    // lastSeq 150, offset advances by 150, and lines 151–200 go first on the next
+                    // accepted 150, offset advances by 150, and lines 151–200 go first on the next
                     // flush.
-                    if (lastSeq < batch.Count) break; // 未覆盖整批，剩余下次重试
+                    if (accepted < batch.Count) break; // 未覆盖整批，剩余下次重试
                 }
 
                 // —— 剩余行写回同名文件 ——
@@ -193,12 +193,12 @@ namespace Dratetra.Core.Services
             if (installId.Length > 0)
             {
                 const string key = "\"install_id\":";
-                int idk = prepared.IndexOf(key, StringComparison.Ordinal);
+                int idKeyPos = prepared.IndexOf(key, StringComparison.Ordinal);
                 // A new install_id is injected as the first member of the object.
-                if (idk < 0) prepared = InjectField(prepared, key + "\"" + JsonLite.Esc(installId) + "\"");
+                if (idKeyPos < 0) prepared = InjectField(prepared, key + "\"" + JsonLite.Esc(installId) + "\"");
                 else
                 {
-                    int q = idk + key.Length;
+                    int q = idKeyPos + key.Length;
                     while (q < prepared.Length && (prepared[q] == ' ' || prepared[q] == '\t')) q++;
                     if (q < prepared.Length && prepared[q] == '"')
                     {
@@ -306,8 +306,8 @@ namespace Dratetra.Core.Services
                 if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(timeStr)) return null;
                 // With RoundtripKind, a time without an offset keeps Unspecified kind.
                 // ToUniversalTime then treats it as local time.
-                if (!DateTime.TryParse(timeStr, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var t2)) return null;
-                return new PdfStartupMarker(version, t2.ToUniversalTime());
+                if (!DateTime.TryParse(timeStr, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var parsedTime)) return null;
+                return new PdfStartupMarker(version, parsedTime.ToUniversalTime());
             }
             catch { return null; }
         }
@@ -955,9 +955,9 @@ namespace Dratetra.Core.Services
                     if (confirmed <= 0) break; // ok:false 或网络错误 → 保留
                     // The confirmation is capped at the batch length, so the int cast is exact and
                     // never skips the next batch.
-                    int pos = (int)Math.Min(confirmed, batch.Length);
-                    offset += pos;
-                    totalConfirmed += pos;
+                    int accepted = (int)Math.Min(confirmed, batch.Length);
+                    offset += accepted;
+                    totalConfirmed += accepted;
                     if (confirmed < batch.Length) break; // 剩余下次重试
                 }
 
