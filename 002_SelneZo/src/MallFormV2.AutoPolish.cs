@@ -13,8 +13,8 @@ namespace SelneZo
         private static void ApplyAutoPolish(Microsoft.Office.Interop.Excel.Range target)
         {
             object[,] values = ReadRangeValues(target);
-            var cache = AutoPolishPlan.Compute(values);
-            bool isHeader = cache.HeaderBold;
+            var plan = AutoPolishPlan.Compute(values);
+            bool isHeader = plan.HeaderBold;
             // A header suggested by the plan is dropped when the cell directly above the range is
             // not blank, since the range then continues a table above it.
             if (isHeader && target.Row > 1)
@@ -49,10 +49,10 @@ namespace SelneZo
             }
             // Only columns present in both the plan and the range are touched. A width of zero or
             // less, or a width that is not a double, is skipped.
-            int cols = Math.Min(cache.MinColWidths.Length, target.Columns.Count);
+            int cols = Math.Min(plan.MinColWidths.Length, target.Columns.Count);
             for (int c = 0; c < cols; c++)
             {
-                int need = cache.MinColWidths[c];
+                int need = plan.MinColWidths[c];
                 if (need > 0)
                 {
                     try
@@ -77,7 +77,7 @@ namespace SelneZo
             {
                 try { target.Rows[1].Font.Bold = true; } catch { }
             }
-            if (cache.AutoRowHeight)
+            if (plan.AutoRowHeight)
             {
                 // Wrapping is set only on cells whose text contains a line break, and only within
                 // rows the range actually has.
@@ -115,7 +115,7 @@ namespace SelneZo
                 // of the range.
                 try { target.Rows[1].Interior.Color = AutoPolishPlan.HeaderFillColor; } catch { }
             }
-            Microsoft.Office.Interop.Excel.XlBordersIndex[] bis = new Microsoft.Office.Interop.Excel.XlBordersIndex[6]
+            Microsoft.Office.Interop.Excel.XlBordersIndex[] borderEdges = new Microsoft.Office.Interop.Excel.XlBordersIndex[6]
             {
                 Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeLeft,
                 Microsoft.Office.Interop.Excel.XlBordersIndex.xlEdgeTop,
@@ -126,7 +126,7 @@ namespace SelneZo
             };
             // All six edges are drawn thin and black, including the inside lines. Blank trailing
             // rows have these removed again afterwards.
-            foreach (Microsoft.Office.Interop.Excel.XlBordersIndex whichBorder in bis)
+            foreach (Microsoft.Office.Interop.Excel.XlBordersIndex whichBorder in borderEdges)
             {
                 try
                 {

@@ -79,34 +79,34 @@ namespace SelneZo
             try
             {
                 if (string.IsNullOrEmpty(range)) { push("执行失败：查询需要指定范围", "error"); return; }
-                Dratetra.Core.Recipe.A1Range who;
-                try { who = Recipe.A1Range.Parse(range); }
+                Dratetra.Core.Recipe.A1Range requested;
+                try { requested = Recipe.A1Range.Parse(range); }
                 catch (Core.DratetraException e) { push("执行失败：" + e.Message, "error"); return; }
                 // queryCell accepts exactly one cell. A multi-cell range is rejected here, before
                 // anything is read.
-                if (action == "queryCell" && (who.FirstRow != who.LastRow || who.FirstCol != who.LastCol)) { push("执行失败：queryCell 只支持单格（如 A1），多格查询请用 queryRange", "error"); return; }
+                if (action == "queryCell" && (requested.FirstRow != requested.LastRow || requested.FirstCol != requested.LastCol)) { push("执行失败：queryCell 只支持单格（如 A1），多格查询请用 queryRange", "error"); return; }
                 string snap = PerceptionService.ReadRangeSnapshot(range);
                 // An empty snapshot is treated as "no data selected". A snapshot that already
                 // begins with the failure prefix is passed through unchanged, as an error.
                 if (snap.Length == 0) { push("执行失败：当前没有选中任何数据，无法查询", "error"); return; }
                 if (snap.StartsWith("执行失败：")) { push(snap, "error"); return; }
-                int asked = who.LastRow - who.FirstRow + 1, asked2 = who.LastCol - who.FirstCol + 1;
+                int askedRows = requested.LastRow - requested.FirstRow + 1, askedCols = requested.LastCol - requested.FirstCol + 1;
                 // Rows are limited to 5000 and columns to 200 before the total cell cap is
                 // applied. The caps only shrink the range from its top-left corner, so the
                 // truncated address keeps the same origin as the request.
-                int capR = Math.Min(asked, 5000), capC = Math.Min(asked2, 200);
+                int capR = Math.Min(askedRows, 5000), capC = Math.Min(askedCols, 200);
                 // The 20000-cell cap wins over the column cap, and a row is never dropped for it.
                 // Example: 5000 rows × 200 columns would be 1,000,000 cells, so capC becomes 20000
                 // / 5000 = 4. The long cast keeps the product from overflowing.
                 if (capR * (long)capC > 20000) capC = Math.Max(1, 20000 / capR);
-                string capAddr = new Dratetra.Core.Recipe.A1Range(who.FirstRow, who.FirstRow + capR - 1, who.FirstCol, who.FirstCol + capC - 1).ToString();
+                string capAddr = new Dratetra.Core.Recipe.A1Range(requested.FirstRow, requested.FirstRow + capR - 1, requested.FirstCol, requested.FirstCol + capC - 1).ToString();
                 var rng = Globals.ThisAddIn.App.Range[capAddr, Type.Missing];
                 if (rng == null) { push("执行失败：找不到选区 " + range, "error"); return; }
                 object[,] data = ReadRangeValues(rng);
                 string receipt = Recipe.ReceiptText.BuildQueryReceipt(capAddr, data.GetLength(0), data.GetLength(1), data);
                 // Truncation is reported only when either dimension shrank, so the page can tell a
                 // partial read from a complete one.
-                push(capR < asked || capC < asked2
+                push(capR < askedRows || capC < askedCols
                     ? receipt + "\n（原请求 " + range + " 超出查询上限 5000 行 × 200 列 / 20000 格，已截断为 " + capAddr + "）"
                     : receipt, "ok");
             }

@@ -63,21 +63,21 @@ namespace SelneZo
             // 新建：在当前工作表之后新建空白工作表（由 Excel 自动命名）。
             if (what == "sheet.add") { target.Worksheet.Application.Worksheets.Add(Type.Missing, target.Worksheet); return FeatureResult.Ok(""); }
             // ---- 重命名 ----
-            if (what == "sheet.rename") { if (string.IsNullOrWhiteSpace(color)) return FeatureResult.Fail("新表名缺失（arg=表名）"); var nn = color.Trim(); try { target.Worksheet.Name = nn; return FeatureResult.Ok("工作表已重命名为「" + nn + "」"); } catch (Exception e) { return FeatureResult.Fail("重命名失败：" + e.Message); } }
+            if (what == "sheet.rename") { if (string.IsNullOrWhiteSpace(color)) return FeatureResult.Fail("新表名缺失（arg=表名）"); var newName = color.Trim(); try { target.Worksheet.Name = newName; return FeatureResult.Ok("工作表已重命名为「" + newName + "」"); } catch (Exception e) { return FeatureResult.Fail("重命名失败：" + e.Message); } }
             // 排序：arg = {"key","order","hasHeader"}；无合并单元格且非日期文本列时直接交给 Excel 排序，否则走合并单元格安全排序。
             if (what == "sort") {
-                var sg = JsonValue.Parse(color ?? "");
-                var keyCol = sg.Get("key").Trim().ToUpperInvariant();
+                var sortArgs = JsonValue.Parse(color ?? "");
+                var keyCol = sortArgs.Get("key").Trim().ToUpperInvariant();
                 if (keyCol.Length == 0) return FeatureResult.Fail("排序参数缺失 key（arg={\"key\":\"B\",\"order\":\"desc\",\"hasHeader\":true}）");
                 int keyIdx;
                 try { keyIdx = ColLetterToIndex(keyCol); } catch (FormatException fe) { return FeatureResult.Fail(fe.Message); }
-                var desc = sg.Get("order").Trim().ToLowerInvariant() == "desc";
-                var hdr = sg.Get("hasHeader");
+                var desc = sortArgs.Get("order").Trim().ToLowerInvariant() == "desc";
+                var hasHeaderArg = sortArgs.Get("hasHeader");
                 if (target.Areas.Count > 1) return FeatureResult.Fail("排序不支持多区域选区（多块不相邻区域），请框选连续区域再排序");
                 if (keyIdx >= target.Columns.Count) return FeatureResult.Fail("排序关键列「" + keyCol + "」超出选区列数（" + target.Columns.Count + " 列）");
                 // 首行表头：hasHeader 显式给出时按其取值，否则自动识别。
                 var colVals = ReadKeyColumnValues(target, keyIdx);
-                bool withHeader = ResolveHasHeader(hdr, colVals);
+                bool withHeader = ResolveHasHeader(hasHeaderArg, colVals);
                 // 关键列的数据行是否为日期文本列。
                 bool dateText = AlgSortHeuristics.IsDateTextColumn(withHeader && colVals.Count > 0 ? (IReadOnlyList<object>)colVals.GetRange(1, colVals.Count - 1) : colVals);
                 object mergeCells;   // MergeCells 可能读回 bool、int 或其他值，先按对象接收再按类型判断
@@ -93,61 +93,61 @@ namespace SelneZo
                 var v = ReadRangeValues(target);
                 int rows = v.GetLength(0), cols = v.GetLength(1), first = withHeader ? 1 : 0;
                 if (rows - first <= 1) return FeatureResult.Fail("可排序的数据行不足（仅 " + (rows - first) + " 行）");   // 至少 2 行才有意义
-                var fImg = ReadRangeArray(target, r => r.FormulaR1C1);   // 公式快照（写回用）
-                var fFlags = new List<(int r, int c, string f)>();
-                for (int r = first; r < rows; r++) for (int c = 0; c < cols; c++) { var s = fImg[r, c] as string; if (s != null && s.StartsWith("=")) try { if ((bool)(dynamic)target.Cells[r + 1, c + 1].HasFormula) fFlags.Add((r, c, s)); } catch {} }   // 只记录确有公式的单元格
-                var merged0 = DetectMergedRegions(target);   // 选区内的合并区域
+                var formulasR1C1 = ReadRangeArray(target, r => r.FormulaR1C1);   // 公式快照（写回用）
+                var formulaCells = new List<(int r, int c, string f)>();
+                for (int r = first; r < rows; r++) for (int c = 0; c < cols; c++) { var s = formulasR1C1[r, c] as string; if (s != null && s.StartsWith("=")) try { if ((bool)(dynamic)target.Cells[r + 1, c + 1].HasFormula) formulaCells.Add((r, c, s)); } catch {} }   // 只记录确有公式的单元格
+                var mergedRegions = DetectMergedRegions(target);   // 选区内的合并区域
                 var rows2d = new List<IReadOnlyList<object>>(rows - first);
                 for (int r = first; r < rows; r++) { var o = new List<object>(cols); for (int c = 0; c < cols; c++) o.Add(v[r, c]); rows2d.Add(o); }   // 数据行值矩阵
                 var regs = new List<Dratetra.Core.Algorithms.MergedCellRegion>();
-                foreach (var m in merged0) if (m.TopRow >= first) regs.Add(new Dratetra.Core.Algorithms.MergedCellRegion(m.TopRow - first, m.BottomRow - first, m.LeftColumn, m.RightColumn));
+                foreach (var m in mergedRegions) if (m.TopRow >= first) regs.Add(new Dratetra.Core.Algorithms.MergedCellRegion(m.TopRow - first, m.BottomRow - first, m.LeftColumn, m.RightColumn));
                     else if (m.BottomRow >= first) return FeatureResult.Fail("合并区域跨越表头与数据行（选区第 " + (m.TopRow + 1) + " 行起），无法安全排序——请先取消该合并再排序");
-                Dratetra.Core.Algorithms.MergedSortResult r2;
-                try { r2 = Dratetra.Core.Algorithms.MergedCellSorter.Sort(rows2d, keyIdx, desc, regs, dateText); } catch (DratetraException e) { return FeatureResult.Fail(e.Message); }
+                Dratetra.Core.Algorithms.MergedSortResult sorted;
+                try { sorted = Dratetra.Core.Algorithms.MergedCellSorter.Sort(rows2d, keyIdx, desc, regs, dateText); } catch (DratetraException e) { return FeatureResult.Fail(e.Message); }
                 var rowMap = new Dictionary<IReadOnlyList<object>, int>();   // 数据行引用 → 原始相对行序
                 for (int i = 0; i < rows2d.Count; i++) rowMap[rows2d[i]] = i;
-                var origS = new int[r2.Rows.Count]; var newDataS = new int[r2.Rows.Count];
-                for (int k = 0; k < origS.Length; k++) { origS[k] = rowMap[r2.Rows[k]]; newDataS[origS[k]] = k; }
-                foreach (var m in merged0) if (m.TopRow >= first) target.Cells[m.TopRow + 1, m.LeftColumn + 1].MergeArea.UnMerge();   // 先解除旧的数据区合并，再按 r2 重建
-                var dz = target.Offset[first, 0].Resize[rows - first, cols];   // 数据区
-                var outa = new object[rows - first, cols]; for (int k = 0; k < origS.Length; k++) { int op = first + origS[k]; for (int c = 0; c < cols; c++) outa[k, c] = v[op, c]; }   // 按新行序排列的值
-                dz.Value2 = outa;
-                foreach (var (r, c, f) in fFlags) { int nr = newDataS[r - first]; try { target.Cells[first + nr + 1, c + 1].FormulaR1C1 = f; } catch {} }   // 公式随行写回新位置
-                foreach (var m in r2.MergedRegions) { target.Cells[m.TopRow + first + 1, m.LeftColumn + 1].Resize[m.RowSpan, m.RightColumn - m.LeftColumn + 1].Merge(); }   // 按 r2 重建合并区域
+                var originalRowAt = new int[sorted.Rows.Count]; var newRowOf = new int[sorted.Rows.Count];
+                for (int k = 0; k < originalRowAt.Length; k++) { originalRowAt[k] = rowMap[sorted.Rows[k]]; newRowOf[originalRowAt[k]] = k; }
+                foreach (var m in mergedRegions) if (m.TopRow >= first) target.Cells[m.TopRow + 1, m.LeftColumn + 1].MergeArea.UnMerge();   // 先解除旧的数据区合并，再按 sorted 重建
+                var dataRange = target.Offset[first, 0].Resize[rows - first, cols];   // 数据区
+                var sortedValues = new object[rows - first, cols]; for (int k = 0; k < originalRowAt.Length; k++) { int sourceRow = first + originalRowAt[k]; for (int c = 0; c < cols; c++) sortedValues[k, c] = v[sourceRow, c]; }   // 按新行序排列的值
+                dataRange.Value2 = sortedValues;
+                foreach (var (r, c, f) in formulaCells) { int nr = newRowOf[r - first]; try { target.Cells[first + nr + 1, c + 1].FormulaR1C1 = f; } catch {} }   // 公式随行写回新位置
+                foreach (var m in sorted.MergedRegions) { target.Cells[m.TopRow + first + 1, m.LeftColumn + 1].Resize[m.RowSpan, m.RightColumn - m.LeftColumn + 1].Merge(); }   // 按 sorted 重建合并区域
                 var tag = hasMerge ? (dateText ? "含合并单元格与日期文本" : "含合并单元格") : "日期文本";
                 return FeatureResult.Ok("按第 " + (keyIdx + 1) + " 列（" + keyCol + "）" + dir + "（" + tag + "安全排序，公式随行保真）" + (withHeader ? "，首行表头不参与" : ""));
             }
             // 去重：color=JSON {"cols":[...],"hasHeader":false}
             if (what == "dedup") {
-                var jdd = JsonValue.Parse(color ?? "");
-                List<int> restCols;
-                try { restCols = ParseColLetters(jdd.Get("cols")); } catch (FormatException fe) { return FeatureResult.Fail(fe.Message); }
-                if (restCols.Count == 0) return FeatureResult.Fail("去重参数缺失 cols（arg={\"cols\":[\"A\",\"B\"]}）");
-                var withHeader = jdd.Get("hasHeader") != "false" && jdd.Get("hasHeader") != "0";
+                var dedupArgs = JsonValue.Parse(color ?? "");
+                List<int> dedupCols;
+                try { dedupCols = ParseColLetters(dedupArgs.Get("cols")); } catch (FormatException fe) { return FeatureResult.Fail(fe.Message); }
+                if (dedupCols.Count == 0) return FeatureResult.Fail("去重参数缺失 cols（arg={\"cols\":[\"A\",\"B\"]}）");
+                var withHeader = dedupArgs.Get("hasHeader") != "false" && dedupArgs.Get("hasHeader") != "0";
                 if (target.Areas.Count > 1) return FeatureResult.Fail("去重不支持多区域选区（多块不相邻区域），请框选连续区域再去重");
                 var dupUndo = AppAssembly.Undo;
                 var dupOp = new RangeSnapshotOperation("删除重复行", target);
-                target.RemoveDuplicates(restCols.ToArray(), withHeader ? XlYesNoGuess.xlYes : XlYesNoGuess.xlNo);
+                target.RemoveDuplicates(dedupCols.ToArray(), withHeader ? XlYesNoGuess.xlYes : XlYesNoGuess.xlNo);
                 dupUndo.Record(dupOp.CaptureAfter());   // 记录撤销
-                return FeatureResult.Ok("已按 " + restCols.Count + " 列去重" + (withHeader ? "，首行表头保留" : ""));
+                return FeatureResult.Ok("已按 " + dedupCols.Count + " 列去重" + (withHeader ? "，首行表头保留" : ""));
             }
             // 分列：color=JSON {"delimiter":",","cols":["B"]}，使用 TextToColumns，结果向右覆盖相邻列
             if (what == "split") {
-                var jds = JsonValue.Parse(color ?? "");
-                var delim = jds.Get("delimiter");
+                var splitArgs = JsonValue.Parse(color ?? "");
+                var delim = splitArgs.Get("delimiter");
                 if (delim.Length == 0) return FeatureResult.Fail("分列参数缺失 delimiter（arg={\"delimiter\":\",\",\"cols\":[\"B\"]}）");
-                List<int> datCols;
-                try { datCols = ParseColLetters(jds.Get("cols")); } catch (FormatException fe) { return FeatureResult.Fail(fe.Message); }
-                if (datCols.Count == 0) return FeatureResult.Fail("分列参数缺失 cols（arg={\"delimiter\":\",\",\"cols\":[\"B\"]}）");
+                List<int> splitCols;
+                try { splitCols = ParseColLetters(splitArgs.Get("cols")); } catch (FormatException fe) { return FeatureResult.Fail(fe.Message); }
+                if (splitCols.Count == 0) return FeatureResult.Fail("分列参数缺失 cols（arg={\"delimiter\":\",\",\"cols\":[\"B\"]}）");
                 if (target.Areas.Count > 1) return FeatureResult.Fail("分列不支持多区域选区（多块不相邻区域），请框选连续区域再分列");
-                foreach (var c0 in datCols) if (c0 > target.Columns.Count) return FeatureResult.Fail("分列列号超出选区列数（选区共 " + target.Columns.Count + " 列）");
+                foreach (var c0 in splitCols) if (c0 > target.Columns.Count) return FeatureResult.Fail("分列列号超出选区列数（选区共 " + target.Columns.Count + " 列）");
                 // 分隔符：逗号/分号/空格/制表符为内建选项，其余按单字符自定义分隔符处理
                 var tab = delim == "\t";
                 var custom = delim != "," && delim != ";" && delim != " " && !tab;
                 if (custom && delim.Length > 1) return FeatureResult.Fail("分隔符「" + delim + "」过长（自定义分隔符只支持单字符）");
                 // 估算分列后向右扩出的列数，超出工作表右边界时提前中止
                 var after = target.Columns.Count;
-                foreach (var c0 in datCols) { Microsoft.Office.Interop.Excel.Range col; col = target.Columns[c0]; int partsN = 0;
+                foreach (var c0 in splitCols) { Microsoft.Office.Interop.Excel.Range col; col = target.Columns[c0]; int partsN = 0;
                     for (int rr = 1; rr <= target.Rows.Count; rr++) { string txt; try { txt = col.Cells[rr, 1].Text as string ?? ""; } catch { return FeatureResult.Fail("无法读取分列列的显示文本（选区第 " + rr + " 行），已放弃分列——请重试"); }   // 按显示文本统计分隔符个数
                         int np = 0; int idx = txt.IndexOf(delim, StringComparison.Ordinal);
                         while (idx >= 0) { np++; idx = txt.IndexOf(delim, idx + delim.Length, StringComparison.Ordinal); }
@@ -158,12 +158,12 @@ namespace SelneZo
                     if (added > avail) return FeatureResult.Fail("分列结果超出工作表右边界（需向右 " + added + " 列，仅剩 " + avail + " 列）——请缩小分列范围或先插入空列"); }
                 var splitUndo = AppAssembly.Undo;
                 var splitOp = new RangeSnapshotOperation("分列", added > 0 ? target.Resize[target.Rows.Count, target.Columns.Count + added] : target);
-                foreach (var c0 in datCols) {
+                foreach (var c0 in splitCols) {
                     dynamic colR = target.Columns[c0];
                     colR.TextToColumns(Destination: colR.Cells[1, 1], DataType: XlTextParsingType.xlDelimited, TextQualifier: XlTextQualifier.xlTextQualifierDoubleQuote, Tab: tab, Semicolon: delim == ";", Comma: delim == ",", Space: delim == " ", Other: custom, OtherChar: custom ? delim : Type.Missing);   // 原位分列，数据向右覆盖相邻列
                 }
                 splitUndo.Record(splitOp.CaptureAfter());   // 可撤销
-                return FeatureResult.Ok("已按「" + delim + "」分列 " + datCols.Count + " 列（数据向右覆盖相邻列" + (added > 0 ? "，溢出选区右侧 " + added + " 列已纳入撤销范围" : "") + "）");
+                return FeatureResult.Ok("已按「" + delim + "」分列 " + splitCols.Count + " 列（数据向右覆盖相邻列" + (added > 0 ? "，溢出选区右侧 " + added + " 列已纳入撤销范围" : "") + "）");
             }
             long bgr;
             if (!PerceptionService.TryResolveColor(color, out bgr)) return FeatureResult.Fail("无法识别的颜色「" + color + "」（支持中文色名或 6 位十六进制）");

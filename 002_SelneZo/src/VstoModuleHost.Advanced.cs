@@ -13,8 +13,8 @@ namespace SelneZo
         {
             // A null kind becomes an empty string and fails the check below; matching ignores case
             // and surrounding spaces.
-            var t = (kind ?? "").Trim().ToLowerInvariant();
-            if (t != "checkbox" && t != "option" && t != "button")
+            var normalizedKind = (kind ?? "").Trim().ToLowerInvariant();
+            if (normalizedKind != "checkbox" && normalizedKind != "option" && normalizedKind != "button")
                 throw new DratetraException("控件类型无效（可选：checkbox/option/button）。");
             if (anchorCells == null || anchorCells.Length == 0)
                 throw new DratetraException("请先选择要放置控件的单元格。");
@@ -33,14 +33,14 @@ namespace SelneZo
                     // Shifts the control 2 points right and down from the cell's top-left corner,
                     // so it sits inside the cell rather than on its border.
                     double left = (double)cell.Left + 2, top = (double)cell.Top + 2;
-                    if (t == "checkbox") ((Excel.CheckBoxes)_sheet.CheckBoxes()).Add(left, top, 18, 18);
-                    else if (t == "option") ((Excel.OptionButtons)_sheet.OptionButtons()).Add(left, top, 18, 18);
+                    if (normalizedKind == "checkbox") ((Excel.CheckBoxes)_sheet.CheckBoxes()).Add(left, top, 18, 18);
+                    else if (normalizedKind == "option") ((Excel.OptionButtons)_sheet.OptionButtons()).Add(left, top, 18, 18);
                     else ((Excel.Buttons)_sheet.Buttons()).Add(left, top, 80, 24);
                     n++;
                 }
             }
             catch (System.Runtime.InteropServices.COMException ex) { throw new DratetraException(ComMessage($"插入表单控件失败（已插入 {n} 个）", ex)); }
-            string kindLabel = t == "checkbox" ? "复选框" : (t == "option" ? "单选框" : "按钮");
+            string kindLabel = normalizedKind == "checkbox" ? "复选框" : (normalizedKind == "option" ? "单选框" : "按钮");
             // Returns n as the affected count and 0 for the second count.
             return FeatureResult.Ok($"已插入 {n} 个{kindLabel}。", n, 0);
         }

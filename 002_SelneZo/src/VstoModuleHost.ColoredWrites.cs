@@ -45,10 +45,10 @@ namespace SelneZo
 
                 // 目标的真实尺寸 = 左上角起始格 + 结果矩形
                 Excel.Range topLeft = sheet.Range[a1Address.Replace("$", string.Empty)];
-                Excel.Range target = topLeft.Offset[rows - 1, cols - 1];
-                Excel.Range targetAddress = sheet.Range[topLeft, target];
+                Excel.Range bottomRight = topLeft.Offset[rows - 1, cols - 1];
+                Excel.Range targetRange = sheet.Range[topLeft, bottomRight];
 
-                double occupied = sheet.Application.WorksheetFunction.CountA(targetAddress);
+                double occupied = sheet.Application.WorksheetFunction.CountA(targetRange);
                 var steps = new List<IUndoableOperation>();
                 int inserted = 0;
                 IUndoableOperation insertOp = null;
@@ -111,12 +111,12 @@ namespace SelneZo
             int rows, int cols, int ole, List<IUndoableOperation> steps, int inserted, IUndoableOperation insertOp)
         {
             Excel.Range topLeft = sheet.Range[a1Address.Replace("$", string.Empty)];
-            Excel.Range target = topLeft.Offset[rows - 1, cols - 1];
-            Excel.Range targetAddress = sheet.Range[topLeft, target];
-            string a1 = targetAddress.Address;
+            Excel.Range bottomRight = topLeft.Offset[rows - 1, cols - 1];
+            Excel.Range targetRange = sheet.Range[topLeft, bottomRight];
+            string a1 = targetRange.Address;
 
             IUndoableOperation fillOp;
-            if (UniformFillColorOperation.TryReadUniformColor(targetAddress, out int priorColor))
+            if (UniformFillColorOperation.TryReadUniformColor(targetRange, out int priorColor))
             {
                 fillOp = new UniformFillColorOperation("填色", sheet, a1, priorColor, ole);
             }
@@ -125,7 +125,7 @@ namespace SelneZo
                 int total;
                 try
                 {
-                    total = (int)(double)targetAddress.CountLarge;
+                    total = (int)(double)targetRange.CountLarge;
                 }
                 catch
                 {
@@ -144,7 +144,7 @@ namespace SelneZo
                 }
 
                 var snapshot = new List<(string Address, int Color)>(total);
-                foreach (Excel.Range cell in targetAddress.Cells)
+                foreach (Excel.Range cell in targetRange.Cells)
                 {
                     int color = UniformFillColorOperation.TryReadUniformColor(cell, out int read)
                         ? read
@@ -168,7 +168,7 @@ namespace SelneZo
 
             try
             {
-                targetAddress.Interior.Color = ole;
+                targetRange.Interior.Color = ole;
             }
             catch
             {

@@ -248,10 +248,10 @@ namespace SelneZo
                 // overlaps the range is excluded.
                 Range topLeft = shape.TopLeftCell;
                 if (topLeft == null) return false;
-                int right = range.Row + range.Rows.Count - 1;
-                int bottom = range.Column + range.Columns.Count - 1;
-                return topLeft.Row >= range.Row && topLeft.Row <= right
-                    && topLeft.Column >= range.Column && topLeft.Column <= bottom;
+                int lastRow = range.Row + range.Rows.Count - 1;
+                int lastCol = range.Column + range.Columns.Count - 1;
+                return topLeft.Row >= range.Row && topLeft.Row <= lastRow
+                    && topLeft.Column >= range.Column && topLeft.Column <= lastCol;
             }
             catch { return false; }
         }

@@ -423,7 +423,7 @@ namespace SelneZo
                 newWb = app.Workbooks.Add();
                 // A new workbook always has at least one sheet, so index 1 exists.
                 var targetSheet = (Excel.Worksheet)newWb.Worksheets[1];
-                AddWorkbookFromRows(targetSheet, sourceRows1Based);
+                CopyRowsIntoSheet(targetSheet, sourceRows1Based);
                 // The sheet is renamed after the rows are filled, using the same base name as the
                 // file.
                 targetSheet.Name = UniqueSheetName(newWb, fileNameBase);

@@ -230,19 +230,19 @@ namespace SelneZo
             if (colOffsets.Length > 1000)
                 throw new DratetraException("删除列数超过 1000 列，请缩小选区后重试。");
 
-            int sel = _selRange.Columns.Count;
+            int selCols = _selRange.Columns.Count;
             foreach (int off in colOffsets)
-                if (off < 0 || off >= sel)
-                    throw new DratetraException("删除列偏移越界（0~" + (sel - 1) + "）。");
+                if (off < 0 || off >= selCols)
+                    throw new DratetraException("删除列偏移越界（0~" + (selCols - 1) + "）。");
             int[] sorted = (int[])colOffsets.Clone();
             Array.Sort(sorted);
             var uniq = new List<int>();
             foreach (int o in sorted)
                 if (uniq.Count == 0 || uniq[uniq.Count - 1] != o) uniq.Add(o);
 
-            Microsoft.Office.Interop.Excel.Range ur = _sheet.UsedRange;
-            int lastRow = ur.Row + ur.Rows.Count - 1;
-            dynamic snap = _sheet.Range[_sheet.Cells[1, _anchorCol], _sheet.Cells[lastRow, _anchorCol + sel - 1]];
+            Microsoft.Office.Interop.Excel.Range used = _sheet.UsedRange;
+            int lastRow = used.Row + used.Rows.Count - 1;
+            dynamic snap = _sheet.Range[_sheet.Cells[1, _anchorCol], _sheet.Cells[lastRow, _anchorCol + selCols - 1]];
             dynamic snapValue = RangeIo.Capture(snap);
             AppAssembly.Undo.Record(new ColumnsSnapshotOperation(
                 "删除列", snap, snapValue.Values, snapValue.NumberFormat, uniq.ToArray()));

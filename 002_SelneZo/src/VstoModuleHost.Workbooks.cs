@@ -289,7 +289,7 @@ namespace SelneZo
         /// 把指定行（可多段、不连续）按连续段依次复制到目标工作表，原表行不变。
         /// 列范围从第 1 列到 UsedRange 的最后一列，复制后同步列宽。
         /// </summary>
-        private void AddWorkbookFromRows(Excel.Worksheet target, int[] sourceRows1Based)
+        private void CopyRowsIntoSheet(Excel.Worksheet target, int[] sourceRows1Based)
         {
             var used = _sheet.UsedRange;
             int usedColEnd = used.Column + used.Columns.Count - 1;
