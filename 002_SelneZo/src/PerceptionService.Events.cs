@@ -60,12 +60,12 @@ namespace SelneZo
                 // Value2 arrays are usually 1-based, so indexes are offset by the real lower
                 // bounds instead of assuming 0.
                 int lb0 = arr.GetLowerBound(0), lb1 = arr.GetLowerBound(1);
-                int n1 = arr.GetLength(0), n2 = arr.GetLength(1);
-                int show1 = Math.Min(n1, rows), show2 = Math.Min(n2, cols);
+                int arrRows = arr.GetLength(0), arrCols = arr.GetLength(1);
+                int shownRows = Math.Min(arrRows, rows), shownCols = Math.Min(arrCols, cols);
                 var sb = new StringBuilder();
-                for (int i = 0; i < show1; i++)
+                for (int i = 0; i < shownRows; i++)
                 {
-                    for (int j = 0; j < show2; j++)
+                    for (int j = 0; j < shownCols; j++)
                     {
                         if (j > 0) sb.Append(" | ");
                         object v = arr.GetValue(lb0 + i, lb1 + j);
@@ -78,12 +78,12 @@ namespace SelneZo
                 // area was truncated.
                 if (detailedHint)
                 {
-                    if (totalRows > show1 || totalCols > show2) sb.Append("（已截断：原区域共 ").Append(totalRows).Append(" 行 × ").Append(totalCols).Append(" 列，仅示前 ").Append(show1).Append(" 行 × ").Append(show2).Append(" 列；其余请用 range 参数分段读取）\n");
+                    if (totalRows > shownRows || totalCols > shownCols) sb.Append("（已截断：原区域共 ").Append(totalRows).Append(" 行 × ").Append(totalCols).Append(" 列，仅示前 ").Append(shownRows).Append(" 行 × ").Append(shownCols).Append(" 列；其余请用 range 参数分段读取）\n");
                 }
                 else
                 {
-                    if (n1 > show1) sb.Append("（共 ").Append(n1).Append(" 行，仅示前 ").Append(show1).Append(" 行）\n");
-                    if (n2 > show2) sb.Append("（共 ").Append(n2).Append(" 列，仅示前 ").Append(show2).Append(" 列）\n");
+                    if (arrRows > shownRows) sb.Append("（共 ").Append(arrRows).Append(" 行，仅示前 ").Append(shownRows).Append(" 行）\n");
+                    if (arrCols > shownCols) sb.Append("（共 ").Append(arrCols).Append(" 列，仅示前 ").Append(shownCols).Append(" 列）\n");
                 }
                 // Trailing newlines are trimmed so joined multi-area output has no blank lines
                 // between blocks.

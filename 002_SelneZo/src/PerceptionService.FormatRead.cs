@@ -27,35 +27,35 @@ namespace SelneZo
                 // cells) is refused without touching a single cell.
                 if (total > 5000) return "执行失败：格式读取上限 5000 格（当前 " + total + " 格），请缩小范围或分批读";
                 var lines = new StringBuilder();
-                var anom = 0;
+                var formattedCount = 0;
                 var shown = 0;
-                var r0 = target.Rows.Count;
-                var c0 = target.Columns.Count;
+                var rowCount = target.Rows.Count;
+                var colCount = target.Columns.Count;
                 // Cells[r, c] is 1-based and relative to the top-left of target, so the loops run
                 // from 1 through the row and column counts.
-                for (var r = 1; r <= r0; r++)
+                for (var r = 1; r <= rowCount; r++)
                 {
-                    for (var c = 1; c <= c0; c++)
+                    for (var c = 1; c <= colCount; c++)
                     {
                         dynamic cell = target.Cells[r, c];
-                        var iName = ColorName((long)cell.Interior.Color, "无填充");
-                        var fName = cell.Font.Color is DBNull ? "默认字色" : ColorName((long)cell.Font.Color, "默认字色");
+                        var fillName = ColorName((long)cell.Interior.Color, "无填充");
+                        var fontColorName = cell.Font.Color is DBNull ? "默认字色" : ColorName((long)cell.Font.Color, "默认字色");
                         var bold = cell.Font.Bold is bool && (bool)cell.Font.Bold;
                         // A cell produces a line only if it has a fill, a non-default font colour,
-                        // or bold; a cell with all three defaults is counted in neither anom nor
+                        // or bold; a cell with all three defaults is counted in neither formattedCount nor
                         // the list.
-                        if (!(iName == "无填充" && fName == "默认字色" && !bold))
+                        if (!(fillName == "无填充" && fontColorName == "默认字色" && !bold))
                         {
-                            anom++;
+                            formattedCount++;
                             // At most 500 lines are written, which bounds the output size even
                             // when all 5000 cells are formatted.
                             if (shown < 500)
                             {
                                 lines.Append(cell.Address);
                                 lines.Append(" ");
-                                lines.Append(iName);
+                                lines.Append(fillName);
                                 lines.Append("|");
-                                lines.Append(fName);
+                                lines.Append(fontColorName);
                                 lines.Append("|");
                                 lines.Append(bold ? "加粗" : "不加粗");
                                 lines.Append("\n");
@@ -64,10 +64,10 @@ namespace SelneZo
                         }
                     }
                 }
-                // The "+" suffix and "only first 500" note appear only when anom exceeds 500; anom
+                // The "+" suffix and "only first 500" note appear only when formattedCount exceeds 500; formattedCount
                 // keeps counting past the 500 listed lines, so the header reports the true total.
-                var head = "格式清单（" + rangeAddr + " 共 " + total + " 格，有格式 " + anom + (anom > 500 ? ("+，仅示前 " + 500) : "") + " 格）";
-                return anom == 0 ? (head + "\n（全部为默认格式）") : (head + "\n" + lines.ToString().TrimEnd('\n'));
+                var head = "格式清单（" + rangeAddr + " 共 " + total + " 格，有格式 " + formattedCount + (formattedCount > 500 ? ("+，仅示前 " + 500) : "") + " 格）";
+                return formattedCount == 0 ? (head + "\n（全部为默认格式）") : (head + "\n" + lines.ToString().TrimEnd('\n'));
             }
             catch (Exception ex)
             {

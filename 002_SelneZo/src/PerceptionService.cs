@@ -108,11 +108,11 @@ namespace SelneZo
                 }
                 // 老的预览：单格时取缓存
                 string old = cells == 1 ? TakeOld(sheetName + "!" + addr) : "";
-                string neu = BuildPreview(target, cells, 6, 4);
+                string newPreview = BuildPreview(target, cells, 6, 4);
                 // 「撤销」判定：同格修改后的值与修改前的值相同
                 if (cells == 1 && old.Length > 0)
                 {
-                    if (neu == old)
+                    if (newPreview == old)
                     {
                         if (kind == "number" || kind == "text") kind = "undo";
                     }
@@ -125,7 +125,7 @@ namespace SelneZo
                     ",\"kind\":" + JsonStr(kind) +
                     ",\"formula\":" + JsonStr(formula) +
                     ",\"old\":" + JsonStr(old) +
-                    ",\"new\":" + JsonStr(neu) +
+                    ",\"new\":" + JsonStr(newPreview) +
                     "}";
                 PostEventAsync(json);
                 _lastActivityAt = DateTime.Now; // 同上
