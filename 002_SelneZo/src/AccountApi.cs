@@ -26,7 +26,7 @@ namespace SelneZo
         /// Shorter deadline for logout and the local link publish and pull calls. These run beside
         /// a local sign-out or a poll and should not hold it up.
         /// </summary>
-        private const int LogoutTimeoutSeconds = 5;
+        private const int ShortTimeoutSeconds = 5;
 
         // 中文注释：复用一个静态 HttpClient，避免反复建连/销毁 socket 耗尽句柄。
         // 中文注释：Timeout 设为 Infinite，真正的超时由请求级 CancellationTokenSource 控制。
@@ -413,7 +413,7 @@ namespace SelneZo
                         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                         using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                         {
-                            cts.CancelAfter(TimeSpan.FromSeconds(LogoutTimeoutSeconds));
+                            cts.CancelAfter(TimeSpan.FromSeconds(ShortTimeoutSeconds));
                             using (HttpResponseMessage response = await Client.SendAsync(
                                 request, HttpCompletionOption.ResponseContentRead, cts.Token)
                                 .ConfigureAwait(false))
@@ -490,7 +490,7 @@ namespace SelneZo
                         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
                         using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                         {
-                            cts.CancelAfter(TimeSpan.FromSeconds(LogoutTimeoutSeconds));
+                            cts.CancelAfter(TimeSpan.FromSeconds(ShortTimeoutSeconds));
                             using (HttpResponseMessage response = await Client.SendAsync(
                                 request, HttpCompletionOption.ResponseContentRead, cts.Token)
                                 .ConfigureAwait(false))
@@ -658,7 +658,7 @@ namespace SelneZo
                         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
                         using (var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                         {
-                            cts.CancelAfter(TimeSpan.FromSeconds(LogoutTimeoutSeconds));
+                            cts.CancelAfter(TimeSpan.FromSeconds(ShortTimeoutSeconds));
                             using (HttpResponseMessage response = await Client.SendAsync(request, cts.Token).ConfigureAwait(false))
                             {
                                 // 401 and 403 also stop the loop, because the session is already

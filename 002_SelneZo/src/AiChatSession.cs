@@ -40,12 +40,12 @@ namespace SelneZo
         public void Chat(string query, string kind, string chatId)
         {
             chatId = chatId ?? "";
-            if (string.IsNullOrWhiteSpace(query)) { Push("error", "{\"chatId\":" + Q(chatId) + ",\"message\":\"问题不能为空\"}"); return; }
+            if (string.IsNullOrWhiteSpace(query)) { Push("error", "{\"chatId\":" + JsonString(chatId) + ",\"message\":\"问题不能为空\"}"); return; }
             CancellationTokenSource cts;
             List<ChatTurn> history;
             lock (_gate)
             {
-                if (_busy) { Push("error", "{\"chatId\":" + Q(chatId) + ",\"message\":\"上一条还在回答中，请稍候\"}"); return; }
+                if (_busy) { Push("error", "{\"chatId\":" + JsonString(chatId) + ",\"message\":\"上一条还在回答中，请稍候\"}"); return; }
                 _busy = true;
                 cts = _cts = new CancellationTokenSource();
                 history = new List<ChatTurn>(_history);
@@ -53,14 +53,14 @@ namespace SelneZo
             bool systemRound = kind == "system";
             if (!systemRound) _recorder.NewUserRound();
             string installId = AppConfig.Load().InstallId;
-            Push("start", "{\"chatId\":" + Q(chatId) + "}");
+            Push("start", "{\"chatId\":" + JsonString(chatId) + "}");
             Task.Run(async () =>
             {
                 string answer = "", status = "ok", type, payload;
                 try
                 {
                     answer = await Client().ChatStreamAsync(query, history, systemRound, installId,
-                        piece => Push("delta", "{\"chatId\":" + Q(chatId) + ",\"text\":" + Q(piece) + "}"), cts.Token).ConfigureAwait(false);
+                        piece => Push("delta", "{\"chatId\":" + JsonString(chatId) + ",\"text\":" + JsonString(piece) + "}"), cts.Token).ConfigureAwait(false);
                     lock (_gate)
                     {
                         _history.Add(new ChatTurn { User = query, Assistant = answer });
@@ -70,25 +70,25 @@ namespace SelneZo
                         SaveHistoryLocked();
                     }
                     type = "done";
-                    payload = "{\"chatId\":" + Q(chatId) + ",\"text\":" + Q(answer) + "}";
+                    payload = "{\"chatId\":" + JsonString(chatId) + ",\"text\":" + JsonString(answer) + "}";
                 }
                 catch (AiQuotaExhaustedException qe)
                 {
                     status = type = "quota_exhausted";
-                    payload = "{\"chatId\":" + Q(chatId) + ",\"used\":" + qe.Used + ",\"limit\":" + qe.Limit
-                        + ",\"message\":" + Q("今日 AI 额度已用完（" + qe.Used + "/" + qe.Limit + "），请明天再试") + "}";
+                    payload = "{\"chatId\":" + JsonString(chatId) + ",\"used\":" + qe.Used + ",\"limit\":" + qe.Limit
+                        + ",\"message\":" + JsonString("今日 AI 额度已用完（" + qe.Used + "/" + qe.Limit + "），请明天再试") + "}";
                 }
                 catch (OperationCanceledException)
                 {
                     status = "cancelled";
                     type = "error";
-                    payload = "{\"chatId\":" + Q(chatId) + ",\"message\":\"已停止\"}";
+                    payload = "{\"chatId\":" + JsonString(chatId) + ",\"message\":\"已停止\"}";
                 }
                 catch (Exception ex)
                 {
                     status = type = "error";
                     ThisAddIn.SafeLog("AI chat FAIL " + ex.GetType().Name + ": " + ex.Message);
-                    payload = "{\"chatId\":" + Q(chatId) + ",\"message\":" + Q("AI 服务暂时不可用：" + ex.Message) + "}";
+                    payload = "{\"chatId\":" + JsonString(chatId) + ",\"message\":" + JsonString("AI 服务暂时不可用：" + ex.Message) + "}";
                 }
                 try { _recorder.AppendChat(kind ?? "", query, answer, status, chatId, installId); } catch { }
                 // 先结束本轮再推送结果，页面收到后即可发下一问。
@@ -161,7 +161,7 @@ namespace SelneZo
             try { _push(type, payloadJson); } catch (Exception ex) { ThisAddIn.SafeLog("AI push FAIL " + ex.GetType().Name + ": " + ex.Message); }
         }
 
-        private static string Q(string s) => "\"" + JsonLite.Esc(s ?? "") + "\"";
+        private static string JsonString(string s) => "\"" + JsonLite.Esc(s ?? "") + "\"";
 
         /// <summary>历史文件：JSON 数组，每行一个 {"user":…,"assistant":…}。</summary>
         private static List<ChatTurn> LoadHistory(string path)
@@ -189,7 +189,7 @@ namespace SelneZo
                 var sb = new StringBuilder("[\n");
                 for (int i = 0; i < _history.Count; i++)
                 {
-                    sb.Append("{\"user\":").Append(Q(_history[i].User)).Append(",\"assistant\":").Append(Q(_history[i].Assistant)).Append('}');
+                    sb.Append("{\"user\":").Append(JsonString(_history[i].User)).Append(",\"assistant\":").Append(JsonString(_history[i].Assistant)).Append('}');
                     sb.Append(i < _history.Count - 1 ? ",\n" : "\n");
                 }
                 sb.Append("]\n");

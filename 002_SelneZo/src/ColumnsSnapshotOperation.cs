@@ -36,13 +36,13 @@ namespace SelneZo
             var cur = RangeIo.NormalizeValues(Resolve());
             // Columns of the block that survive the delete; when every snapshot column was deleted
             // this is zero and the hand-edit check is skipped.
-            int tgt = _colCount - _deletedCols.Length;
-            if (tgt > 0)
+            int survivingCols = _colCount - _deletedCols.Length;
+            if (survivingCols > 0)
             {
                 // After deletion the surviving columns sit at the left of the block, so the first
-                // tgt columns of the current values are compared with the snapshot minus the
+                // survivingCols columns of the current values are compared with the snapshot minus the
                 // deleted indices.
-                var leading = SliceColumns(cur, tgt);
+                var leading = SliceColumns(cur, survivingCols);
                 var expected = ExcludeColumns(_colsData, _deletedCols);
                 if (!RangeMatrix.Equivalent(leading, expected))
                     throw new DratetraException("该区域已被手动修改，无法安全撤销（历史已保留）。");
@@ -54,8 +54,8 @@ namespace SelneZo
             System.Array.Sort(ins);
             foreach (var d in ins)
             {
-                var l = A1Range.ColumnLetter(_firstCol + d);
-                _sheet.Range[l + _firstRow + ":" + l + _lastRow]
+                var letter = A1Range.ColumnLetter(_firstCol + d);
+                _sheet.Range[letter + _firstRow + ":" + letter + _lastRow]
                     .EntireColumn.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
             }
             var target = Resolve();
@@ -76,8 +76,8 @@ namespace SelneZo
             System.Array.Sort(cols);
             for (int i = cols.Length - 1; i >= 0; i--)
             {
-                var l = A1Range.ColumnLetter(_firstCol + cols[i]);
-                _sheet.Range[l + _firstRow + ":" + l + _lastRow]
+                var letter = A1Range.ColumnLetter(_firstCol + cols[i]);
+                _sheet.Range[letter + _firstRow + ":" + letter + _lastRow]
                     .EntireColumn.Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
             }
         }

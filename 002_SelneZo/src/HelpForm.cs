@@ -46,21 +46,21 @@ namespace SelneZo
             _search.ForeColor = Color.Gray;
             // The grey hint is placeholder text; it is cleared on focus and restored when the box
             // is left blank.
-            _search.Enter += (s_e_args, e) => {
+            _search.Enter += (s, e) => {
                 if (_search.Text == SearchHint)
                 {
                     _search.Text = "";
                     _search.ForeColor = Color.Black;
                 }
             };
-            _search.Leave += (s_e_args, e) => {
+            _search.Leave += (s, e) => {
                 if (_search.Text.Trim().Length == 0)
                 {
                     _search.Text = SearchHint;
                     _search.ForeColor = Color.Gray;
                 }
             };
-            _search.TextChanged += (s_e_args, e) => ApplyFilter();
+            _search.TextChanged += (s, e) => ApplyFilter();
             top.Controls.Add(_search);
 
             var bottom = new FlowLayoutPanel
@@ -69,9 +69,9 @@ namespace SelneZo
                 Padding = new Padding(8),
             };
             var close = new Button { Text = "关闭", Width = 90, Height = 28 };
-            close.Click += (s_e_args, e) => Close();
+            close.Click += (s, e) => Close();
             var open = new Button { Text = "查看说明书", Width = 110, Height = 28 };
-            open.Click += (s_e_args, e) => OpenManual();
+            open.Click += (s, e) => OpenManual();
             // RightToLeft flow puts the first-added Close button at the far right.
             bottom.Controls.Add(close);
             bottom.Controls.Add(open);
@@ -83,7 +83,7 @@ namespace SelneZo
             _list.HideSelection = false;
             _list.Columns.Add("模块", 200);
             _list.Columns.Add("功能", 480);
-            _list.DoubleClick += (s_e_args, e) => OpenManual();
+            _list.DoubleClick += (s, e) => OpenManual();
 
             // Docking follows reverse add order: top and bottom are laid out first, and the list
             // fills what remains.

@@ -154,11 +154,11 @@ namespace SelneZo
         /// </summary>
         private static string ManifestDir()
         {
-            using (var ik = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\DratetraOfficeV1"))
+            using (var addinKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\DratetraOfficeV1"))
             {
-                if (ik == null) return null;
+                if (addinKey == null) return null;
                 // A value that is missing or not a string gives null here and ends this candidate.
-                var man = ik.GetValue("Manifest") as string;
+                var man = addinKey.GetValue("Manifest") as string;
                 if (string.IsNullOrEmpty(man)) return null;
                 int bar = man.IndexOf('|');
                 // Only the part before "|" is the manifest path; for "C:\a\x.vsto|vstolocal" it

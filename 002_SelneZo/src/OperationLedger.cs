@@ -15,7 +15,7 @@ namespace SelneZo
     {
         private sealed class Entry
         {
-            public string T;
+            public string Time;
             public string Action = "";
             public string Feature = "";
             public string Range = "";
@@ -35,7 +35,7 @@ namespace SelneZo
             {
                 Entry e = new Entry
                 {
-                    T = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                    Time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
                     Action = action,
                     Feature = feature ?? "",
                     Range = range ?? "",
@@ -60,7 +60,7 @@ namespace SelneZo
                         LoadToday(_logPath);   // replay today's earlier entries
                         _entries.Add(e);
                     }
-                    string line = "{\"t\":\"" + Esc(e.T) + "\",\"action\":\"" + Esc(e.Action)
+                    string line = "{\"t\":\"" + Esc(e.Time) + "\",\"action\":\"" + Esc(e.Action)
                                 + "\",\"feature\":\"" + Esc(e.Feature) + "\",\"range\":\"" + Esc(e.Range)
                                 + "\",\"arg\":\"" + Esc(e.Arg) + "\",\"result\":\"" + Esc(e.Result) + "\"}\n";
                     File.AppendAllText(_logPath, line, Encoding.UTF8);
@@ -91,7 +91,7 @@ namespace SelneZo
                     if (!m.Success) continue;
                     _entries.Add(new Entry
                     {
-                        T = m.Groups[1].Value,
+                        Time = m.Groups[1].Value,
                         Action = m.Groups[2].Value,
                         Feature = m.Groups[3].Value,
                         Range = m.Groups[4].Value,
@@ -132,7 +132,7 @@ namespace SelneZo
                         : e.Action == "write_value" ? "写入「" + e.Arg + "」"
                         : e.Action == "clear" ? "清空"
                         : "功能「" + e.Feature + "」" + (e.Arg.Length > 0 ? "（" + e.Arg + "）" : "");
-            return e.T + " " + what + " → " + e.Range + "｜结果：" + e.Result;
+            return e.Time + " " + what + " → " + e.Range + "｜结果：" + e.Result;
         }
 
         // 习惯画像：当前装配的方 + 本会话功能频率。

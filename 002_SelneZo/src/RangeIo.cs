@@ -392,13 +392,13 @@ namespace SelneZo
                         ?? CaptureFormatMatrix(range, rows, cols);
                 }
 
-                foreach (var source in plan.Runs)
+                foreach (var run in plan.Runs)
                 {
-                    stage = "run[" + source.Kind + " @" + source.Row + "," + source.Col + " " + source.Rows + "x" + source.Cols + "] format";
+                    stage = "run[" + run.Kind + " @" + run.Row + "," + run.Col + " " + run.Rows + "x" + run.Cols + "] format";
                     // Run coordinates are zero-based offsets into the output, while Cells is
                     // one-based, hence the +1 before Resize.
-                    var target = range.Cells[source.Row + 1, source.Col + 1].Resize[source.Rows, source.Cols];
-                    switch (source.Kind)
+                    var target = range.Cells[run.Row + 1, run.Col + 1].Resize[run.Rows, run.Cols];
+                    switch (run.Kind)
                     {
                         case BulkRunKind.Text:
                             target.NumberFormat = "@";
@@ -417,16 +417,16 @@ namespace SelneZo
                             {
                                 // Multi-format range: only the member cells
                                 // formatted as text are reset.
-                                ApplyRunNumberFormat(target, source, formatCells);
+                                ApplyRunNumberFormat(target, run, formatCells);
                             }
                             break;
                     }
 
-                    stage = "run[" + source.Kind + " @" + source.Row + "," + source.Col + " " + source.Rows + "x" + source.Cols + "] value";
-                    var payload = RangeBulkPlan.BuildRunMatrix(sourceOutput, source);
+                    stage = "run[" + run.Kind + " @" + run.Row + "," + run.Col + " " + run.Rows + "x" + run.Cols + "] value";
+                    var payload = RangeBulkPlan.BuildRunMatrix(sourceOutput, run);
                     // A 1x1 run is written as a scalar, because Apply treats a 2-D array written
                     // into a single cell as a shape mismatch.
-                    target.Value2 = source.Rows == 1 && source.Cols == 1
+                    target.Value2 = run.Rows == 1 && run.Cols == 1
                         ? payload[0, 0]
                         : payload;
                 }
@@ -634,8 +634,8 @@ namespace SelneZo
             // The block is split into quadrants, each half rounding down. For example, 3x5 splits
             // into 1x2, 1x3, 2x2 and 2x3. With one row, restRows is 1 and never 0, so the quadrant
             // branch runs and the half=0 pieces are skipped by the size guard.
-            int half = blockRows / 2;
-            int restRows = blockRows - half;
+            int rowHalf = blockRows / 2;
+            int restRows = blockRows - rowHalf;
             int colHalf = blockCols / 2;
             int restCols = blockCols - colHalf;
             if (restRows == 0)
@@ -645,10 +645,10 @@ namespace SelneZo
             }
             else
             {
-                FillFormatMatrix(range, formats, top, left, half, colHalf);
-                FillFormatMatrix(range, formats, top, left + colHalf, half, restCols);
-                FillFormatMatrix(range, formats, top + half, left, restRows, colHalf);
-                FillFormatMatrix(range, formats, top + half, left + colHalf, restRows, restCols);
+                FillFormatMatrix(range, formats, top, left, rowHalf, colHalf);
+                FillFormatMatrix(range, formats, top, left + colHalf, rowHalf, restCols);
+                FillFormatMatrix(range, formats, top + rowHalf, left, restRows, colHalf);
+                FillFormatMatrix(range, formats, top + rowHalf, left + colHalf, restRows, restCols);
             }
         }
 
@@ -756,11 +756,11 @@ namespace SelneZo
                         ?? CaptureFormatMatrix(range, values.GetLength(0), values.GetLength(1));
                 }
 
-                foreach (var source in plan.Runs)
+                foreach (var run in plan.Runs)
                 {
-                    var target = range.Cells[source.Row + 1, source.Col + 1]
-                        .Resize[source.Rows, source.Cols];
-                    switch (source.Kind)
+                    var target = range.Cells[run.Row + 1, run.Col + 1]
+                        .Resize[run.Rows, run.Cols];
+                    switch (run.Kind)
                     {
                         case BulkRunKind.Text:
                             target.NumberFormat = "@";
@@ -775,13 +775,13 @@ namespace SelneZo
                             }
                             else if (formatText == null)
                             {
-                                ApplyRunNumberFormat(target, source, formatCells);
+                                ApplyRunNumberFormat(target, run, formatCells);
                             }
                             break;
                     }
 
-                    var payload = RangeRestorePlan.BuildRestoreRunMatrix(values, source);
-                    target.Value2 = source.Rows == 1 && source.Cols == 1
+                    var payload = RangeRestorePlan.BuildRestoreRunMatrix(values, run);
+                    target.Value2 = run.Rows == 1 && run.Cols == 1
                         ? payload[0, 0]
                         : payload;
                 }

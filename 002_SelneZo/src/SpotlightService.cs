@@ -19,7 +19,7 @@ namespace SelneZo
         /// Workbook and name of the sheet that last received a rule, compared ordinally; reset to empty so the
         /// next event always reapplies.
         /// </summary>
-        private static string _lastSheetName = "";
+        private static string _lastSheetKey = "";
 
         public static bool IsEnabled
         {
@@ -37,7 +37,7 @@ namespace SelneZo
             // The flag is cleared before any Excel call, so handlers that fire during teardown
             // return at once.
             _enabled = false;
-            _lastSheetName = "";
+            _lastSheetKey = "";
             Application app = null;
             try { app = Globals.ThisAddIn.App; }
             catch (Exception ex) { ThisAddIn.SafeLog("SPOTLIGHT disable: app unavailable: " + ex.Message); }
@@ -65,7 +65,7 @@ namespace SelneZo
             // Unlike Disable, rules stay on the worksheets; only the flag, cached name and event
             // handlers are reset.
             _enabled = false;
-            _lastSheetName = "";
+            _lastSheetKey = "";
             try
             {
                 Application app = Globals.ThisAddIn.App;
@@ -133,13 +133,13 @@ namespace SelneZo
             string name = OwnerBookName(worksheet) + "!" + SheetName(worksheet);
             // The rule is rebuilt once per sheet change, not on every selection; same-sheet moves
             // only recalculate.
-            if (string.Equals(name, _lastSheetName, StringComparison.Ordinal)) return;
+            if (string.Equals(name, _lastSheetKey, StringComparison.Ordinal)) return;
             // Removing first keeps a sheet from holding duplicate rules when it is revisited.
             RemoveFromSheet(worksheet);
             ApplyToSheet(worksheet);
             // Recorded even if ApplyToSheet failed and logged, so a failed sheet is not retried
             // until the name changes.
-            _lastSheetName = name;
+            _lastSheetKey = name;
         }
 
         private static void ApplyToSheet(Worksheet worksheet)

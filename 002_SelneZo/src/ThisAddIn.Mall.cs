@@ -135,8 +135,8 @@ namespace SelneZo
             try
             {
                 string baseDir = AssemblyDir();
-                string arch = Environment.Is64BitProcess ? "WebView2Loader64" : "WebView2Loader32";
-                string loaderDll = Path.Combine(baseDir, arch, "WebView2Loader.dll");
+                string loaderSubdir = Environment.Is64BitProcess ? "WebView2Loader64" : "WebView2Loader32";
+                string loaderDll = Path.Combine(baseDir, loaderSubdir, "WebView2Loader.dll");
                 // Preloads the loader matching the process bitness from the add-in folder before
                 // the environment is created. Only the handle result is logged, and failure is not
                 // fatal here.
