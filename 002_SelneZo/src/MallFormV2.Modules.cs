@@ -242,7 +242,7 @@ namespace SelneZo
             path = safePath;
             // Excel refuses automation while a cell is in edit mode, so running is refused with a
             // hint instead.
-            if (!Globals.ThisAddIn.App.Interactive || !Globals.ThisAddIn.App.CommandBars.GetEnabledMso("FileNewDefault"))
+            if (Globals.ThisAddIn.CellBeingEdited)
             {
                 PushState("当前有单元格正在编辑中，请先按回车或 Esc 再执行", "busy");
                 return;

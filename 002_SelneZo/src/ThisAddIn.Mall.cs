@@ -197,7 +197,7 @@ namespace SelneZo
             // Checks after the read and query paths, so read-only actions still work while a cell
             // is being edited. The write paths below are blocked while Excel is not interactive or a
             // cell is in edit mode.
-            if (!app.Interactive || !app.CommandBars.GetEnabledMso("FileNewDefault")) { push("当前有单元格正在编辑中，请先按回车或 Esc 再执行", "busy"); return; }
+            if (Globals.ThisAddIn.CellBeingEdited) { push("当前有单元格正在编辑中，请先按回车或 Esc 再执行", "busy"); return; }
             if (action == "ledger") { push(OperationLedger.Summary(), "ok"); return; }
             // The format snapshot runs on a worker thread, and push is called from that thread
             // rather than the UI thread.

@@ -31,6 +31,10 @@ namespace SelneZo
         /// <summary>宿主 Excel 的 Application。</summary>
         public Excel.Application App { get; }
 
+        /// <summary>A cell is in edit mode, when Excel refuses automation: Interactive stays true
+        /// then, but built-in commands such as FileNewDefault are disabled.</summary>
+        internal bool CellBeingEdited => !App.Interactive || !App.CommandBars.GetEnabledMso("FileNewDefault");
+
         /// <summary>埋点（ops-*.jsonl）；Startup 前事件丢弃。</summary>
         internal static ITelemetryService Telemetry { get; private set; } = new NoopTelemetryService();
 

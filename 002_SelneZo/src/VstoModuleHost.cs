@@ -77,7 +77,7 @@ namespace SelneZo
             try
             {
                 Excel.Application app = Globals.ThisAddIn.App;
-                if (!app.Interactive || !app.CommandBars.GetEnabledMso("FileNewDefault")) return FeatureResult.Fail("当前有单元格正在编辑中，请先按回车或 Esc 再执行");
+                if (Globals.ThisAddIn.CellBeingEdited) return FeatureResult.Fail("当前有单元格正在编辑中，请先按回车或 Esc 再执行");
                 string range = step.Range;
                 if (string.IsNullOrEmpty(range) || range.Length > 60)
                     return FeatureResult.Fail("执行失败：选区地址无效");
