@@ -322,6 +322,9 @@ public sealed class AmountCnEngine : IEngine
             }
         }
 
+        if (fraction.Length > 0 && DigitOf(fraction[fraction.Length - 1]) >= 0)
+            throw new DratetraException($"「{original}」格式不正确：末尾数字缺少「角」或「分」单位。");
+
         if (jiaoSeen)
         {
             var digit = LastDigitBefore(fraction, jiaoIndex);

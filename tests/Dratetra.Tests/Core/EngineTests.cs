@@ -29,6 +29,7 @@ namespace Dratetra.Tests.Core
             Assert.Throws<DratetraException>(() => engine.ToCn(-1m));
             Assert.Throws<DratetraException>(() => engine.ToCn(AmountCnEngine.MaxAmount + 1m));
             Assert.Throws<DratetraException>(() => engine.FromCn("壹仟贰佰"));
+            Assert.Throws<DratetraException>(() => engine.FromCn("壹元伍角壹"));
             Assert.Throws<DratetraException>(() => engine.FromCn("  "));
         }
 
