@@ -152,6 +152,7 @@ namespace SelneZo
                         int np = 0; int idx = txt.IndexOf(delim, StringComparison.Ordinal);
                         while (idx >= 0) { np++; idx = txt.IndexOf(delim, idx + delim.Length, StringComparison.Ordinal); }
                         if (np > partsN) partsN = np; }
+                    if (splitCols.Exists(other => other > c0 && other <= c0 + partsN)) return FeatureResult.Fail("选区第 " + c0 + " 列分列后会覆盖同样要分列的右侧列——请分次分列或先插入空列");
                     if (c0 + partsN > after) after = c0 + partsN; }
                 var added = after - target.Columns.Count;
                 if (added > 0) { int avail = target.Worksheet.Columns.Count - target.Column - target.Columns.Count + 1;

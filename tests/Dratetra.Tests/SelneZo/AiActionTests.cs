@@ -123,6 +123,12 @@ namespace Dratetra.Tests.SelneZo
             Assert.Null(b.V("A5"));
             Book.Undo();
             Assert.Equal("丁", b.V("A5"));
+
+            b.Rows("D1", new object[] { "a,b", "c,d" });
+            const string splitBoth = "{\"delimiter\":\",\",\"cols\":[\"A\",\"B\"]}";
+            string id3 = b.Exec("fmt", "D1:E1", feature: "split", arg: splitBoth)[0].text;
+            Assert.Equal("error", b.Exec("fmt", "D1:E1", feature: "split", arg: splitBoth, confirmed: true, actionId: id3).Single().kind);
+            Assert.Equal("c,d", b.V("E1"));   // splitting D would have overwritten E, also listed
         }
 
         [Fact]
