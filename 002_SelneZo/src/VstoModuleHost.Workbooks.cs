@@ -25,7 +25,7 @@ namespace SelneZo
             switch (ext)
             {
                 case "xlsx": fileFormat = (int)Excel.XlFileFormat.xlOpenXMLWorkbook; break;
-                case "xls":  fileFormat = (int)Excel.XlFileFormat.xlWorkbookNormal; break;
+                case "xls":  fileFormat = (int)Excel.XlFileFormat.xlExcel8; break;
                 case "csv":  fileFormat = (int)Excel.XlFileFormat.xlCSV; break;
                 case "pdf":  fileFormat = 0; break; // ExportAsFixedFormat 路径不会传它
                 default:
@@ -248,6 +248,8 @@ namespace SelneZo
             bool oldDisplayAlerts = true;
             bool displayAlertsSet = false;
             Excel.Workbook sourceWorkbook = null;
+            // A workbook the user already has open is printed as it stands and stays open.
+            Excel.Workbook opened = FindOpenWorkbook(app, filePath);
 
             try
             {
@@ -255,7 +257,7 @@ namespace SelneZo
                 app.DisplayAlerts = false;
                 displayAlertsSet = true;
 
-                sourceWorkbook = app.Workbooks.Open(
+                sourceWorkbook = opened ?? app.Workbooks.Open(
                     filePath, 0, true, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                     Type.Missing, Type.Missing, Type.Missing, Type.Missing,
@@ -273,7 +275,7 @@ namespace SelneZo
             }
             finally
             {
-                if (sourceWorkbook != null)
+                if (sourceWorkbook != null && sourceWorkbook != opened)
                 {
                     try { ((Excel._Workbook)sourceWorkbook).Close(false); } catch { }
                 }

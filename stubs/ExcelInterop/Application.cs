@@ -235,6 +235,8 @@ namespace Microsoft.Office.Interop.Excel
             if (!Com.Given(Filename)) throw Com.Fail("缺少文件名");
             string path = Path.GetFullPath(Convert.ToString(Filename));
             var fmt = Com.Given(FileFormat) ? (XlFileFormat)Convert.ToInt32(FileFormat) : FileIo.FormatOf(path);
+            // As in current Excel, the normal workbook format is the current default, .xlsx, whatever the extension.
+            if (fmt == XlFileFormat.xlWorkbookNormal) fmt = XlFileFormat.xlOpenXMLWorkbook;
             if (Com.Given(Password)) OpenPassword = Convert.ToString(Password);
             FileIo.Save(this, path, fmt);
             FullPath = path; Name = Path.GetFileName(path); this.FileFormat = fmt; ReadOnly = false;

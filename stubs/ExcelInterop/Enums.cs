@@ -11,7 +11,7 @@ namespace Microsoft.Office.Interop.Excel
     public enum XlHAlign { xlHAlignCenter = -4108, xlHAlignLeft = -4131, xlHAlignRight = -4152 }
     public enum XlBordersIndex { xlEdgeLeft = 7, xlEdgeTop = 8, xlEdgeBottom = 9, xlEdgeRight = 10, xlInsideVertical = 11, xlInsideHorizontal = 12 }
     public enum XlColorIndex { xlColorIndexNone = -4142 }
-    public enum XlFileFormat { xlCSV = 6, xlWorkbookNormal = -4143, xlOpenXMLWorkbook = 51 }
+    public enum XlFileFormat { xlCSV = 6, xlWorkbookNormal = -4143, xlOpenXMLWorkbook = 51, xlExcel8 = 56 }
     public enum XlFixedFormatType { xlTypePDF = 0 }
     public enum XlSaveAsAccessMode { xlNoChange = 1 }
     public enum XlCellType { xlCellTypeFormulas = -4123 }

@@ -29,7 +29,7 @@ namespace Microsoft.Office.Interop.Excel
             switch (Path.GetExtension(path).ToLowerInvariant())
             {
                 case ".csv": return XlFileFormat.xlCSV;
-                case ".xls": return XlFileFormat.xlWorkbookNormal;
+                case ".xls": return XlFileFormat.xlExcel8;
                 default: return XlFileFormat.xlOpenXMLWorkbook;
             }
         }
@@ -40,7 +40,7 @@ namespace Microsoft.Office.Interop.Excel
             try
             {
                 if (fmt == XlFileFormat.xlCSV) LoadCsv(wb, path);
-                else if (fmt == XlFileFormat.xlWorkbookNormal) Xls.Load(wb, path);
+                else if (fmt == XlFileFormat.xlExcel8) Xls.Load(wb, path);
                 else LoadXlsx(wb, path, password);
             }
             catch (Exception ex) when (!(ex is System.Runtime.InteropServices.COMException))
@@ -60,7 +60,7 @@ namespace Microsoft.Office.Interop.Excel
                 if (wb.OpenPassword.Length > 0 && fmt != XlFileFormat.xlOpenXMLWorkbook) throw Com.Fail("此 Excel 替身只能给 .xlsx 文件设置打开密码");
                 if (fmt == XlFileFormat.xlCSV) SaveCsv(wb.ActiveSheetInternal ?? wb.SheetList[0], path);
                 else if (fmt == XlFileFormat.xlOpenXMLWorkbook) SaveXlsx(wb, path);
-                else if (fmt == XlFileFormat.xlWorkbookNormal) Xls.Save(wb, path);
+                else if (fmt == XlFileFormat.xlExcel8) Xls.Save(wb, path);
                 else throw Com.Fail("此 Excel 替身不支持该文件格式：" + (int)fmt);
             }
             catch (Exception ex) when (!(ex is System.Runtime.InteropServices.COMException))

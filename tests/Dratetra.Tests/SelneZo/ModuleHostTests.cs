@@ -171,6 +171,14 @@ namespace Dratetra.Tests.SelneZo
             Assert.Equal(FeatureStatus.Success, host.ConvertWorkbookFormat(xlsx, "csv", dir).Status);
             Assert.Contains("A02,7", File.ReadAllText(Path.Combine(dir, "明细.csv")));
             Assert.Equal(FeatureStatus.Failed, host.ConvertWorkbookFormat(xlsx, "doc", dir).Status);
+            Assert.Equal(FeatureStatus.Success, host.ConvertWorkbookFormat(xlsx, "xls", dir).Status);
+            Assert.Equal(new[] { "明细" }, host.ListWorkbookSheets(Path.Combine(dir, "明细.xls")));   // the file holds the 97-2003 format its name says
+
+            var open = b.App.Workbooks.Open(xlsx);
+            open.Worksheets[1].Range["A3"].Value2 = "改";
+            Assert.Equal(FeatureStatus.Success, host.PrintWorkbook(xlsx).Status);
+            Assert.Equal("改", open.Worksheets[1].Range["A3"].Value2);
+            Assert.Contains(open.Name, host.ListOpenWorkbookNames());   // the user's open copy and its edit stay
         }
 
         [Fact]
