@@ -378,7 +378,8 @@ namespace SelneZo
             try
             {
                 Microsoft.Office.Interop.Excel.Validation validation = target.Validation;
-                if (validation.Type == 0) return FeatureResult.Ok("", 0, 0);
+                // Excel fails to read the type where the range has no rule or mixed rules; the range is then cleared as a whole.
+                try { if (validation.Type == 0) return FeatureResult.Ok("", 0, 0); } catch (COMException) { }
                 validation.Delete();
             }
             catch (COMException ex) { throw new DratetraException(ComMessage("清除数据有效性失败", ex)); }

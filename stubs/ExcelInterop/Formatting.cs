@@ -119,7 +119,9 @@ namespace Microsoft.Office.Interop.Excel
             foreach (var (r, c) in _r.Positions()) { var v = _r.Sheet.Get(r, c)?.Validation; if (v != null) f(v); }
         }
 
-        public int Type => First?.Type ?? 0;
+        // As in Excel, reading the type fails where the range has no rule or more than one kind of rule.
+        public int Type => _r.Positions().Select(p => _r.Sheet.Get(p.r, p.c)?.Validation?.Type).Distinct().Count() == 1 && First != null
+            ? First.Type : throw Com.Fail("该区域没有数据验证或验证规则不一");
         public string Formula1 => First?.Formula1 ?? throw Com.Fail("该区域没有数据验证");
         public bool IgnoreBlank { get => First?.IgnoreBlank ?? true; set => Each(v => v.IgnoreBlank = value); }
         public bool InCellDropdown { get => First?.InCellDropdown ?? true; set => Each(v => v.InCellDropdown = value); }

@@ -212,8 +212,10 @@ namespace Dratetra.Tests.SelneZo
             host.SetDataValidation("A2:A3", "list", "男,女", null, "请选择");
             Assert.Equal(((int)XlDVType.xlValidateList, "男,女", "请选择"), (b.R("A2").Validation.Type, b.R("A2").Validation.Formula1, b.R("A3").Validation.InputMessage));
             Assert.Throws<DratetraException>(() => host.SetDataValidation("A2", "whole", "", null, null));
-            host.ClearDataValidation("A2:A3");
-            Assert.Equal(0, b.R("A2").Validation.Type);
+            host.ClearDataValidation("A1:A2");   // A1 has no rule, A2 has one: mixed
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => b.R("A2").Validation.Type);
+            Assert.Equal((int)XlDVType.xlValidateList, b.R("A3").Validation.Type);
+            Assert.Equal(FeatureStatus.Success, host.ClearDataValidation("C1").Status);   // no rule at all
 
             Assert.Equal(1, host.SetFormulaHidden("A1:B1", true));
             Assert.True((bool)b.R("B1").FormulaHidden);
