@@ -134,13 +134,14 @@ namespace Dratetra.DemoBridge
                     // colCount are dropped.
                     object v = c - 1 < rows[r].Count ? OutputPaths.CellValue(rows[r][c - 1]) : "";
                     object cel = Cell(ws, rr, c);
-                    OfficeCom.Set(cel, "Value", v);
                     // Only values that CellValue turns into long or double are right-aligned and
-                    // given a thousands format; everything else is stored as text via "@".
+                    // given a thousands format; everything else is stored as text via "@", which is
+                    // set before the value so the sheet does not convert it to a number or date.
                     bool numeric = v is long || v is double;
+                    try { OfficeCom.Set(cel, "NumberFormat", numeric ? @"#,##0.##" : "@"); } catch { }
+                    OfficeCom.Set(cel, "Value", v);
                     StyleRange(cel, size: 10, halign: numeric ? XlRight : XlLeft,
                         fill: (r % 2 == 1 ? StripeBg : (int?)null), border: BorderColor);
-                    try { OfficeCom.Set(cel, "NumberFormat", numeric ? @"#,##0.##" : "@"); } catch { }
                 }
             }
             // Leaves one blank row after the table: with headerRow 5 and 3 rows, the next section

@@ -131,7 +131,15 @@ namespace WpsStandIn.Ket
         public object Value
         {
             get { object v; return _sheet.Values.TryGetValue(Worksheet.Key(_r1, _c1), out v) ? v : ""; }
-            set { foreach (var k in CellKeys()) _sheet.Values[k] = value; }
+            // As the spreadsheet does, a cell not formatted as text "@" turns number-like text such as "38,000" into a number.
+            set
+            {
+                double number;
+                foreach (var k in CellKeys())
+                    _sheet.Values[k] = value is string s && (!_sheet.Formats.TryGetValue(k, out var f) || f != "@")
+                        && double.TryParse(s, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out number)
+                        ? number : value;
+            }
         }
 
         public string NumberFormat
