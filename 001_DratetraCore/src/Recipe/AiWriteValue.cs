@@ -24,12 +24,13 @@ public static class AiWriteValue
             var arr = ParseArrayText(trimmed);
             if (arr.Count > 0)
             {
-                // 二维数组时元素是 JSON 数组文本，需要再拆一层
+                // 二维数组时元素是 JSON 数组文本，需要再拆一层：各行元素按行依次展开
                 var first = arr[0];
-                // Only the first row of a 2-D array is kept. Later rows are dropped on this path.
                 if (first.StartsWith("[") && first.EndsWith("]"))
                 {
-                    var inner = ParseArrayText(first);
+                    var inner = new List<string>();
+                    foreach (var row in arr)
+                        if (row.StartsWith("[") && row.EndsWith("]")) inner.AddRange(ParseArrayText(row));
                     if (inner.Count > 0) return inner.ToArray();
                 }
                 return arr.ToArray();

@@ -57,6 +57,7 @@ namespace Dratetra.Tests.Core
         public void AiWriteValue_BuildsGridsScalarsAndMismatches()
         {
             Assert.Equal(new[] { "1", "x" }, AiWriteValue.SplitWriteParts("[\"1\",\"x\"]"));
+            Assert.Equal(new[] { "1", "x", "2", "y" }, AiWriteValue.SplitWriteParts("[[\"1\",\"x\"],[\"2\",\"y\"]]"));
             Assert.Equal(new[] { "a", "b" }, AiWriteValue.SplitWriteParts("a\tb"));
 
             Assert.Equal(WriteGridKind.Grid, AiWriteValue.TryBuildWriteGrid("[[\"1\",\"a\"],[\"007\",\"2.5\"]]", 3, 3, out var grid, out _, out _));
