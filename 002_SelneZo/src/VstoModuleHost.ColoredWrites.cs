@@ -18,7 +18,7 @@ namespace SelneZo
             {
                 ole = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml(color));
             }
-            catch (ArgumentException)
+            catch (Exception colorError) when (colorError is ArgumentException || colorError is FormatException)
             {
                 return FeatureResult.Fail("颜色格式无效（应为 #RRGGBB）：" + color + "。");
             }

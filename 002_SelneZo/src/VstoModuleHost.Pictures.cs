@@ -183,7 +183,7 @@ namespace SelneZo
                 // "#RRGGBB" → OLE 颜色 0x00BBGGRR
                 rgb = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml(color));
             }
-            catch (System.ArgumentException)
+            catch (System.Exception colorError) when (colorError is System.ArgumentException || colorError is System.FormatException)
             {
                 throw new DratetraException("颜色格式无效（应为 #RRGGBB）：" + color + "。");
             }

@@ -50,7 +50,7 @@ namespace SelneZo
                     newColor = System.Drawing.ColorTranslator.ToOle(
                         System.Drawing.ColorTranslator.FromHtml(colors[i]));
                 }
-                catch (ArgumentException)
+                catch (Exception colorError) when (colorError is ArgumentException || colorError is FormatException)
                 {
                     // An unparseable colour aborts the whole call by exception before any cell is
                     // written, because all colours are parsed in this first pass.

@@ -159,10 +159,10 @@ namespace SelneZo
                 return FeatureResult.Fail("填色单元格超过 2000 格，请缩小选区后重试。");
             int ole;
             // FromHtml parses the colour text and ToOle converts it to the BGR integer Excel's
-            // Interior.Color expects. A parse failure surfaces as an ArgumentException, which is
-            // rethrown here as a user-facing error.
+            // Interior.Color expects. A parse failure surfaces as an ArgumentException, or a
+            // FormatException for non-hex digits, which is rethrown here as a user-facing error.
             try { ole = System.Drawing.ColorTranslator.ToOle(System.Drawing.ColorTranslator.FromHtml(color)); }
-            catch (ArgumentException) { throw new DratetraException("颜色格式无效（应为 #RRGGBB）：" + color + "。"); }
+            catch (Exception colorError) when (colorError is ArgumentException || colorError is FormatException) { throw new DratetraException("颜色格式无效（应为 #RRGGBB）：" + color + "。"); }
             var before = new System.Collections.Generic.List<(string, int)>();
             // Addresses are joined into comma-separated unions of at most 30 so that each interop
             // call stays short. For example, 65 cells take 3 calls: 30, 30 and 5.
